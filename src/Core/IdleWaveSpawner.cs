@@ -220,7 +220,7 @@ namespace IxriVia.Core
             // Only the fight phase trickles.
             if (GameStateMachine.Instance != null
                 && GameStateMachine.Instance.CurrentPhase
-                   != GameStateMachine.GamePhase.PHASE_FIGHT)
+                   != GamePhase.Flow)
                 return false;
             // Story-unlock hold flag.
             if (StoryUnlockController.Instance != null

@@ -119,7 +119,7 @@ namespace IxriVia.UI
             if (GameSession.Instance == null || GameSession.Instance.Mode != AppMode.Gameplay) return false;
             if (OldHudBarGate.ScreenOpen) return false;          // HUD extras yield till the old bar goes
             if (CGGalleryController.Instance != null && CGGalleryController.Instance.IsOpen) return false;
-            if (GameStateMachine.Instance == null || GameStateMachine.Instance.CurrentPhase != GamePhase.PrepPhase) return false;
+            if (GameStateMachine.Instance == null || GameStateMachine.Instance.CurrentPhase != GamePhase.Flow) return false;
             if (WaveController.Instance == null || !WaveController.Instance.CanAdvance) return false;
             if (StoryUnlockController.Instance != null && StoryUnlockController.Instance.IsGated) return false;
             if (EndOfContentController.Instance != null && EndOfContentController.Instance.IsAtEndOfContent) return false;

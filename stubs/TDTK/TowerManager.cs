@@ -113,10 +113,27 @@ namespace TDTK
             }
             BuildPlatform platform = instance.platformList.Find(p => p.name == platformName && p.gameObject.activeInHierarchy);
             UnitTower prefab = instance.buildableList.Find(t => t != null && t.prefabID == prefabId);
-            string error = platform == null ? "No active build platform " + platformName
-                : prefab == null ? "Tower " + prefabId + " is not buildable"
-                : platform.unavailablePrefabIDList.Contains(prefabId) ? "Tower " + prefabId + " cannot be built on " + platformName
-                : instance.activeTowerList.Exists(t => t != null && t.buildPlatform == platform) ? platformName + " is occupied"
+            if (platform == null || prefab == null)
+            {
+                GameControl.InvalidAction(platform == null ? "No active build platform " + platformName : "Tower " + prefabId + " is not buildable");
+                return null;
+            }
+            return BuildTower(prefab, platform);
+        }
+
+        /// <summary>
+        /// Builds the prefab on the platform when the platform is free and takes it, the build limit
+        /// allows another and the cost is covered: spends, instantiates, raises onNewTowerE. Null when refused.
+        /// </summary>
+        public static UnitTower BuildTower(UnitTower prefab, BuildPlatform platform)
+        {
+            if (instance == null || prefab == null || platform == null)
+            {
+                return null;
+            }
+            int prefabId = prefab.prefabID;
+            string error = platform.unavailablePrefabIDList.Contains(prefabId) ? "Tower " + prefabId + " cannot be built on " + platform.name
+                : instance.activeTowerList.Exists(t => t != null && t.buildPlatform == platform) ? platform.name + " is occupied"
                 : null;
             if (error == null)
             {

@@ -25,6 +25,10 @@ namespace TDTK
         public static Func<Unit, bool> freezeE;
         /// <summary>A tower's minimum time between volleys (0 = none).</summary>
         public static Func<Unit, float> volleyFloorE;
+        /// <summary>
+        /// Raised before a unit loses HP: (target, source tower or null for effects, HP removed).
+        /// </summary>
+        public static Action<Unit, UnitTower, float> onDamagedE;
 
         public int prefabID;
         public int level;
@@ -91,14 +95,14 @@ namespace TDTK
             {
                 return;
             }
-            TakeDamage(info.damage);
+            TakeDamage(info.damage, info.srcUnit);
             if (info.aoeRange > 0f && info.splashDamageMul > 0f)
             {
                 foreach (Unit u in SpawnManager.GetUnitsWithinRange(GetPos(), info.aoeRange, UnitTower._TargetGroup.Ground))
                 {
                     if (u != this)
                     {
-                        u.TakeDamage(info.damage * info.splashDamageMul);
+                        u.TakeDamage(info.damage * info.splashDamageMul, info.srcUnit);
                     }
                 }
             }
@@ -135,12 +139,13 @@ namespace TDTK
             Destroy(gameObject);
         }
 
-        internal void TakeDamage(float damage)
+        internal void TakeDamage(float damage, UnitTower source)
         {
             if (IsDestroyed() || fullHP <= 0f)
             {
                 return;
             }
+            onDamagedE?.Invoke(this, source, Mathf.Min(damage, hp));
             hp -= damage;
             if (hp <= 0f)
             {
@@ -222,7 +227,7 @@ namespace TDTK
             }
             else if (rate < 0f)
             {
-                TakeDamage(-rate * Time.deltaTime);
+                TakeDamage(-rate * Time.deltaTime, null);
             }
         }
     }

@@ -73,6 +73,9 @@ namespace UnityEngine
 
         /// <summary>Mip levels skipped on every texture.</summary>
         public static int globalTextureMipmapLimit { get; set; }
+
+        /// <summary>Vertical blanks to wait per frame (0 = V-Sync off).</summary>
+        public static int vSyncCount { get; set; } = 1;
     }
 
     /// <summary>How a cursor image is drawn.</summary>
