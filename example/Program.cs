@@ -1,13 +1,21 @@
 // The host's part: this console program stands where the Unity player and the game's scene
 // would. It builds the scene's objects, runs frames at 1/60 s and feeds the player's input.
 using System;
+using System.Globalization;
+using Naninovel;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace IxriVia.Example
 {
     /// <summary>Reads one command a line from standard input and plays it into the running game.</summary>
     public static class Program
     {
+        /// <summary>Frames the host waits for a `nani` line; a longer one (waiting for a click) goes on.</summary>
+        const int NaniFrameLimit = 600;
+
         public static void Main(string[] args)
         {
             EngineHost.SceneBuilder = GameScene.Build;
@@ -29,6 +37,7 @@ namespace IxriVia.Example
             int space = line.IndexOf(' ');
             string verb = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            string[] words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             switch (verb)
             {
                 case "frames":
@@ -37,6 +46,30 @@ namespace IxriVia.Example
                 case "key":
                     EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), rest));
                     EngineHost.Frame();
+                    break;
+                case "mouse":
+                    EngineHost.SetMousePosition(new Vector3(Number(words[0]), Number(words[1]), 0f));
+                    EngineHost.Frame();
+                    break;
+                case "click":
+                    if (!EventSystem.HostClick(rest)) Console.WriteLine("No active button: " + rest);
+                    EngineHost.Frame();
+                    break;
+                case "gui":
+                    GUI.HostPress(rest);
+                    EngineHost.Frame();
+                    break;
+                case "type":
+                    if (!TMP_InputField.HostType(rest)) Console.WriteLine("No focused input field.");
+                    EngineHost.Frame();
+                    break;
+                case "build":
+                    if (TDTK.TowerManager.HostBuild(words[0], int.Parse(words[1])) == null)
+                        Console.WriteLine("Nothing built on " + words[0] + ".");
+                    EngineHost.Frame();
+                    break;
+                case "nani":
+                    RunScriptLine(rest);
                     break;
                 case "dump":
                     Dump();
@@ -50,7 +83,25 @@ namespace IxriVia.Example
             return true;
         }
 
-        /// <summary>Prints each active GameObject's path, with its text where it shows one.</summary>
+        static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        /// <summary>Hands one script line to Naninovel's player and runs frames until it is done.</summary>
+        static void RunScriptLine(string line)
+        {
+            if (!Engine.Initialized)
+            {
+                Console.WriteLine("Naninovel is not initialized.");
+                return;
+            }
+            Awaitable run = ((ScriptPlayer)Engine.GetService<IScriptPlayer>()).HostRunLine(line);
+            for (int i = 0; i < NaniFrameLimit && !run.IsCompleted; i++) EngineHost.Frame();
+            if (!run.IsCompleted) Console.WriteLine("Still running after " + NaniFrameLimit + " frames (it goes on with the next frames): " + line);
+        }
+
+        /// <summary>
+        /// Prints each active GameObject's path, with its text where it shows one; what sits under a
+        /// disabled Canvas is not drawn, so it is left out.
+        /// </summary>
         static void Dump()
         {
             foreach (GameObject go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
@@ -63,7 +114,12 @@ namespace IxriVia.Example
         static void DumpTree(Transform t, string path)
         {
             if (!t.gameObject.activeInHierarchy) return;
-            Console.WriteLine(path);
+            Canvas canvas = t.GetComponent<Canvas>();
+            if (canvas != null && !canvas.enabled) return;
+            TMP_Text tmp = t.GetComponent<TMP_Text>();
+            Text text = t.GetComponent<Text>();
+            string shown = tmp != null ? tmp.text : text != null ? text.text : null;
+            Console.WriteLine(string.IsNullOrEmpty(shown) ? path : path + "  \"" + shown.Replace("\n", "\\n") + "\"");
             for (int i = 0; i < t.childCount; i++)
             {
                 Transform child = t.GetChild(i);
