@@ -109,13 +109,49 @@ namespace UnityEngine
             if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(context);
         }
 
-        // Host entry point: builds the first scene through SceneBuilder and raises sceneLoaded.
+        // Host entry point: starts play as the player does — the [RuntimeInitializeOnLoadMethod]
+        // methods of the loaded assemblies run (the scene-load ones around it), then the first scene is
+        // built through SceneBuilder and sceneLoaded is raised.
         public static void Boot(int buildIndex)
         {
             if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(context);
+            RunInitializers(t => t != RuntimeInitializeLoadType.AfterSceneLoad);
             SceneManager.NewScene(buildIndex);
             SceneBuilder?.Invoke(buildIndex);
             SceneManager.RaiseLoaded();
+            RunInitializers(t => t == RuntimeInitializeLoadType.AfterSceneLoad);
+        }
+
+        static List<KeyValuePair<System.Reflection.MethodInfo, RuntimeInitializeLoadType>> initializers;
+        static int scannedAssemblies;
+
+        static void RunInitializers(Func<RuntimeInitializeLoadType, bool> when)
+        {
+            var loaded = AppDomain.CurrentDomain.GetAssemblies();
+            if (initializers == null || scannedAssemblies != loaded.Length)
+            {
+                initializers = new List<KeyValuePair<System.Reflection.MethodInfo, RuntimeInitializeLoadType>>();
+                scannedAssemblies = loaded.Length;
+                foreach (var assembly in loaded)
+                {
+                    if (assembly.IsDynamic || assembly.FullName.StartsWith("System") || assembly.FullName.StartsWith("Microsoft")) continue;
+                    Type[] types;
+                    try { types = assembly.GetTypes(); }
+                    catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                    foreach (Type type in types)
+                    {
+                        foreach (var method in type.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        {
+                            var attribute = (RuntimeInitializeOnLoadMethodAttribute)Attribute.GetCustomAttribute(method, typeof(RuntimeInitializeOnLoadMethodAttribute));
+                            if (attribute != null && method.GetParameters().Length == 0) initializers.Add(new KeyValuePair<System.Reflection.MethodInfo, RuntimeInitializeLoadType>(method, attribute.loadType));
+                        }
+                    }
+                }
+            }
+            foreach (var initializer in initializers)
+            {
+                if (when(initializer.Value)) initializer.Key.Invoke(null, null);
+            }
         }
 
         // Host entry point: holds a key (or Mouse0..Mouse2) for the next frame.
