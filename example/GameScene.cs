@@ -40,6 +40,7 @@ namespace IxriVia.Example
                 GameObject go = Object.Instantiate(Resources.Load<GameObject>("Scenes/" + root));
                 go.name = root;
                 if (root == "UI") ui = go;
+                if (root == "Level") GiveBuiltinCube(go);
             }
             WireGalleryButton(ui);
             AddDebugOverlay();
@@ -61,7 +62,28 @@ namespace IxriVia.Example
             foreach (GirlId girl in Enum.GetValues(typeof(GirlId)))
             {
                 characters.AddActor(new CharacterActor(girl.ToString()));
+                Register<Sprite>("Characters/" + girl);
             }
+            // The resources Naninovel's resource configuration lists: CG clips and audio.
+            Register<UnityEngine.Video.VideoClip>("Backgrounds/CGVideo");
+            Register<AudioClip>("Audio");
+        }
+
+        /// <summary>Registers each resource of the folder as a Naninovel asset ("Audio/moan_riley_01").</summary>
+        static void Register<T>(string folder) where T : Object
+        {
+            foreach (T asset in Resources.LoadAll<T>(folder)) Assets.Register(folder + "/" + asset.name);
+        }
+
+        /// <summary>Each MeshFilter the level left without a mesh draws Unity's built-in cube.</summary>
+        static void GiveBuiltinCube(GameObject level)
+        {
+            GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            foreach (MeshFilter filter in level.GetComponentsInChildren<MeshFilter>(true))
+            {
+                if (filter.sharedMesh == null) filter.sharedMesh = cube.GetComponent<MeshFilter>().sharedMesh;
+            }
+            Object.DestroyImmediate(cube);
         }
 
         /// <summary>The HUD's gallery button opens the gallery (an inspector listener in the scene).</summary>

@@ -18,7 +18,8 @@ namespace IxriVia.Example
 
         public static void Main(string[] args)
         {
-            EngineHost.SceneBuilder = GameScene.Build;
+            // One argument, `workshop`, starts the HUD design workshop scene instead of the game.
+            EngineHost.SceneBuilder = args.Length > 0 && args[0] == "workshop" ? WorkshopScene.Build : GameScene.Build;
             EngineHost.Boot(0);
             EngineHost.Frame();
             string line;
@@ -61,6 +62,10 @@ namespace IxriVia.Example
                     break;
                 case "type":
                     if (!TMP_InputField.HostType(rest)) Console.WriteLine("No focused input field.");
+                    EngineHost.Frame();
+                    break;
+                case "drag":
+                    TDTK.TowerManager.HostDrag(words.Length > 0 ? int.Parse(words[0]) : -1);
                     EngineHost.Frame();
                     break;
                 case "build":

@@ -323,8 +323,8 @@ namespace IxriVia.Abilities
             if (def == null) return;
             if (cooldowns.ContainsKey(s.girl.Value)) return; // still cooling down
 
-            // Self abilities fire at the tower's own position with no targeting step.
-            if (def.targeting == AbilityTargeting.Self)
+            // Instant abilities fire at the tower's own position with no targeting step.
+            if (def.targeting == AbilityTargeting.Instant)
             {
                 Fire(slotIdx, s.tower.transform.position);
                 return;

@@ -178,6 +178,9 @@ namespace IxriVia.Core
         {
             // Cleared on every scene load, including ones that are not a resume.
             DefeatPending = false;
+            // Any other entry into gameplay (Continue, the dev jump) resumes at the save's progress.
+            if (pendingResumeWave < 0 && GameSession.Instance != null && GameSession.Instance.Mode == AppMode.Gameplay)
+                pendingResumeWave = GameSession.Instance.Current?.lastWaveCompleted ?? -1;
             if (pendingResumeWave < 0)
             {
                 HideCover(instant: true); // normal entry

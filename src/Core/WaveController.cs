@@ -151,6 +151,9 @@ namespace IxriVia.Core
             }
             GameStateMachine.Instance?.SetPhase(GamePhase.Flow);
             readyToAdvance = true;  // clear complete, Advance available
+            // The save's progress marker, read by the story gates, map stages and the respawn.
+            var data = GameSession.Instance != null ? GameSession.Instance.Current : null;
+            if (data != null) data.lastWaveCompleted = wave;
             OnWaveCompleted?.Invoke(wave);
         }
 

@@ -36,9 +36,10 @@ namespace IxriVia.UI
         /// </summary>
         private static Sprite vignetteCache;
 
-        private TMP_Text patreonCaption;
-        private readonly List<(TMP_Text label, string key)> menuLabels = new();
-        private readonly List<(string code, TMP_Text label)> langLabels = new();
+        // Static like the title UI they sit on, which outlives a scene reload (and its styler).
+        private static TMP_Text patreonCaption;
+        private static readonly List<(TMP_Text label, string key)> menuLabels = new();
+        private static readonly List<(string code, TMP_Text label)> langLabels = new();
 
         private void Start()
         {
@@ -83,22 +84,26 @@ namespace IxriVia.UI
         {
             var root = titleUI.transform;
             // The vignette doubles as the "styled" marker because it is built first, so a second
-            // Style call on the same root adds nothing.
-            if (root.Find("LTS_Vignette") != null) return;   // already styled
+            // Style call on the same root adds nothing: the styler of a reloaded scene (the title
+            // UI outlives it) only takes over the language updates.
+            bool styled = root.Find("LTS_Vignette") != null;
 
             // Order matters. BuildCreditsButton and StyleButtons find QUIT/EXIT, and
             // CollectMenuLabels picks keys, by matching the native English label text, so all
             // three must run before ApplyLanguageTexts overwrites that text. The credits button is
             // built before StyleButtons and CollectMenuLabels so it is restyled and keyed like the
             // native buttons.
-            BuildVignette(root);
-            BuildLogo(root);
-            BuildVersionLabel(root);
-            BuildPatreonCard(root);
-            BuildCreditsButton(root);
-            StyleButtons(root);
-            CollectMenuLabels(root);
-            BuildLanguageRow(root);
+            if (!styled)
+            {
+                BuildVignette(root);
+                BuildLogo(root);
+                BuildVersionLabel(root);
+                BuildPatreonCard(root);
+                BuildCreditsButton(root);
+                StyleButtons(root);
+                CollectMenuLabels(root);
+                BuildLanguageRow(root);
+            }
             ApplyLanguageTexts();
             if (LanguageManager.Instance != null)
             {
@@ -108,7 +113,7 @@ namespace IxriVia.UI
                 LanguageManager.Instance.OnLanguageChanged += OnLanguageChanged;
             }
 
-            Debug.Log("[TitleMenuStyler] Title menu styled (live-backdrop design).");
+            if (!styled) Debug.Log("[TitleMenuStyler] Title menu styled (live-backdrop design).");
         }
 
         // Bottom-left tiny version read-out.

@@ -527,7 +527,7 @@ namespace IxriVia.UI
             // Measure the TRUE unconstrained single-line width (NOT le.preferredWidth,
             // which is clamped to the authored width and would never let the button grow).
             float natural = label.GetPreferredValues(label.text, 10000f, 0f).x + padX;
-            le.minWidth = natural;                                  // grow to fit the longest variant
+            le.minWidth = Mathf.Max(le.minWidth, natural);          // grow to fit the longest variant
             // preferredWidth only ever grows, so the button keeps the width of its longest label
             // so far.
             le.preferredWidth = Mathf.Max(le.preferredWidth, natural);

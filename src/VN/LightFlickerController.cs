@@ -47,8 +47,9 @@ namespace IxriVia.VN
             if (!_active) return;
             if (GameSession.Instance == null || GameSession.Instance.Mode != AppMode.VN)
             {
-                // Leaving VN mode switches the flicker off for good, and a new Play is needed to
-                // restart it.
+                // Leaving VN mode switches the flicker off for good (the tint back to white), and
+                // a new Play is needed to restart it.
+                ResetTint();
                 _active = false;
                 return;
             }

@@ -107,7 +107,7 @@ namespace IxriVia.VN
                 {
                     yield return new WaitForSeconds(PollInterval);
                     audioManager = Audio();
-                    if (audioManager == null) yield break;
+                    if (audioManager == null) break;
                 }
                 playingPath = null;
 

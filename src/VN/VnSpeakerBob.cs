@@ -54,6 +54,7 @@ namespace IxriVia.VN
         static readonly Dictionary<string, HashSet<string>> appearanceCache =
             new Dictionary<string, HashSet<string>>();
         string cycleBase;
+        string lastFlip;
         int[] cycleSeq;
         int cycleIdx;
 
@@ -120,6 +121,7 @@ namespace IxriVia.VN
                         // This is set only when a frame actually changed, so RestoreActor leaves
                         // untouched poses alone.
                         cycled = true; // restore the original appearance on release
+                        lastFlip = next;
                         if (flipFadeSeconds > 0.01f)
                             Async.Forget(actor.ChangeAppearance(
                                 next, new Tween(flipFadeSeconds, EasingType.Linear, true, true)));
@@ -198,6 +200,8 @@ namespace IxriVia.VN
                 phase = 0f;
             }
             actorId = id;
+            // A frame still up from the last line's flip is not the script's pose: put the pose back.
+            if (cycled && speakerActor.Appearance == lastFlip) speakerActor.Appearance = baseAppearance;
             // The appearance is re-read on every line, so a pose changed by the script between
             // lines becomes the new restore target.
             baseAppearance = speakerActor.Appearance;

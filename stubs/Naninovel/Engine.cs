@@ -84,7 +84,10 @@ namespace Naninovel
             services.Add(new InputManager());
             services.Add(new LocalizationManager());
             services.Add(ui);
-            services.Add(new CameraManager(cameraObject.AddComponent<Camera>()));
+            // Naninovel's camera configuration defaults to an orthographic camera.
+            var camera = cameraObject.AddComponent<Camera>();
+            camera.orthographic = true;
+            services.Add(new CameraManager(camera));
             initialized = true;
         }
     }

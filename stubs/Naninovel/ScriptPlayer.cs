@@ -1,6 +1,6 @@
 // Stand-in for Naninovel's script player service (Naninovel runtime): IScriptPlayer with its main
-// track, the played script, and a host entry point that runs one script line through the
-// project's Command subclasses.
+// track, the played script, and a host entry point that runs one script line: a command through
+// the project's Command subclasses, or a text line through the default printer.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -83,9 +83,11 @@ namespace Naninovel
 
         // Host entry point: runs one script line "@alias positional name:value …" (values may be
         // "quoted") through the project's Command with that alias and returns its Execute
-        // awaitable; the caller runs frames until it completes.
+        // awaitable; the caller runs frames until it completes. A line without "@" is a text
+        // line (see PrintLine).
         public Awaitable HostRunLine(string line)
         {
+            if (!string.IsNullOrWhiteSpace(line) && !line.TrimStart().StartsWith("@")) return PrintLine(line.Trim());
             var parts = Split(line ?? "");
             if (parts.Count == 0 || !parts[0].StartsWith("@") || parts[0].Length == 1)
             {
@@ -132,6 +134,33 @@ namespace Naninovel
             (Engine.GetService<IStateManager>() as StateManager)?.PushState();
             var token = mainTrack.BeginCommand(command);
             return command.Execute(new ExecutionContext(token, mainTrack));
+        }
+
+        /// <summary>
+        /// A text line "Author.Appearance: text", "Author: text" or "text": an appearance shows the
+        /// author's character with it, then the default printer prints the text.
+        /// </summary>
+        Awaitable PrintLine(string line)
+        {
+            string author = null;
+            int colon = line.IndexOf(": ", StringComparison.Ordinal);
+            if (colon > 0 && line.IndexOf(' ') == colon + 1)
+            {
+                author = line.Substring(0, colon);
+                line = line.Substring(colon + 2);
+                int dot = author.IndexOf('.');
+                var character = dot > 0 ? Engine.GetService<ICharacterManager>()?.GetActor(author.Substring(0, dot)) : null;
+                if (character != null)
+                {
+                    character.Appearance = author.Substring(dot + 1);
+                    character.Visible = true;
+                }
+                if (dot > 0) author = author.Substring(0, dot);
+            }
+            lineIndex++;
+            (Engine.GetService<IStateManager>() as StateManager)?.PushState();
+            mainTrack.BeginCommand(null);
+            return (Engine.GetService<ITextPrinterManager>() as TextPrinterManager)?.Print(author, line) ?? Async.Completed;
         }
 
         static bool Assign(Command command, FieldInfo field, string value)
@@ -244,6 +273,9 @@ namespace Naninovel
         internal AsyncToken BeginCommand(Command command)
         {
             PlayedCommand = command;
+            // A played line is part of a playing script: the track plays on (waiting for the next
+            // line) until it is stopped or reset.
+            if (!Playing) SetPlaying(true);
             // Commands share one token until the track stops (or skip mode ends).
             if (tokenSource == null || tokenSource.Canceled || (tokenSource.Completed && !player.Skipping))
                 tokenSource = new AsyncTokenSource { Completed = player.Skipping };

@@ -109,10 +109,13 @@ namespace Naninovel
         bool IsSfxPlaying(string path);
     }
 
-    /// <summary>The audio service: volumes (0..1) and the sound effects playing until stopped.</summary>
+    /// <summary>
+    /// The audio service: volumes (0..1) and the sound effects playing until stopped, or until
+    /// their clip (Resources "Audio/&lt;path&gt;") has run out in unscaled time unless looping.
+    /// </summary>
     public class AudioManager : IAudioManager
     {
-        readonly HashSet<string> playingSfx = new HashSet<string>();
+        readonly Dictionary<string, float> playingSfx = new Dictionary<string, float>();
 
         public float BgmVolume { get; set; } = 1f;
         public float SfxVolume { get; set; } = 1f;
@@ -121,7 +124,8 @@ namespace Naninovel
 
         public Awaitable PlaySfx(string path, float volume, float fade, bool loop, string group)
         {
-            playingSfx.Add(path);
+            float length = Resources.Load<AudioClip>("Audio/" + path)?.length ?? 0f;
+            playingSfx[path] = loop ? float.PositiveInfinity : Time.unscaledTime + length;
             return Async.Completed;
         }
 
@@ -133,7 +137,7 @@ namespace Naninovel
 
         public bool IsSfxPlaying(string path)
         {
-            return playingSfx.Contains(path);
+            return playingSfx.TryGetValue(path, out float end) && Time.unscaledTime < end;
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for TDTK's scene components (TDTK tower-defense toolkit): Path, BuildPlatform, CameraControl,
-// ShootObject and AudioManager. Audio output is inert; the volume is kept.
+// ShootObject and AudioManager. Audio output is inert; the played clips, their sources and the volume are kept.
 
 using System.Collections.Generic;
 using UnityEngine;
@@ -78,13 +78,15 @@ namespace TDTK
     {
     }
 
-    /// <summary>TDTK's sound player; output is inert, the SFX volume and world ducking are kept.</summary>
+    /// <summary>TDTK's sound player: clips go on the manager's sources (no sound is made); the SFX volume and world ducking are kept.</summary>
     public class AudioManager : MonoBehaviour
     {
         internal static AudioManager instance;
         private static float volumeSFX = 1f;
         private static float duckLevel = 1f;
         private static float duckUntil;
+
+        private readonly List<AudioSource> sources = new List<AudioSource>();
 
         public AudioClip invalidAction;
         public AudioClip perkPurchased;
@@ -103,14 +105,48 @@ namespace TDTK
             }
         }
 
-        /// <summary>Plays a world sound (inert).</summary>
+        /// <summary>Plays a world sound: the clip goes on a free source of the manager at pos (no sound is made).</summary>
         public static void PlaySound(AudioClip clip, Vector3 pos, float volume, float delay)
         {
+            AudioSource source = FreeSource(clip);
+            if (source == null)
+            {
+                return;
+            }
+            source.transform.position = pos;
+            source.volume = volume * volumeSFX;
+            source.Play();
         }
 
-        /// <summary>Plays a UI sound (inert).</summary>
+        /// <summary>Plays a UI sound on a free source of the manager (no sound is made).</summary>
         public static void PlayUISound(AudioClip clip, float volume)
         {
+            AudioSource source = FreeSource(clip);
+            if (source == null)
+            {
+                return;
+            }
+            source.volume = volume * volumeSFX;
+            source.Play();
+        }
+
+        /// <summary>A source of the manager that is not playing, holding the clip; null without a clip or a manager.</summary>
+        private static AudioSource FreeSource(AudioClip clip)
+        {
+            if (clip == null || instance == null)
+            {
+                return null;
+            }
+            AudioSource source = instance.sources.Find(s => s != null && !s.isPlaying);
+            if (source == null)
+            {
+                source = new GameObject("AudioSource").AddComponent<AudioSource>();
+                source.transform.SetParent(instance.transform, false);
+                source.playOnAwake = false;
+                instance.sources.Add(source);
+            }
+            source.clip = clip;
+            return source;
         }
 
         public static float GetVolumeSFX()

@@ -19,6 +19,7 @@ namespace TDTK
         internal List<UnitTower> activeTowerList = new List<UnitTower>();
 
         private List<BuildPlatform> platformList = new List<BuildPlatform>();
+        private UnitTower dragTower;
 
         private void Awake()
         {
@@ -61,16 +62,23 @@ namespace TDTK
             }
         }
 
-        /// <summary>False: the stand-in has no drag-and-drop build.</summary>
+        /// <summary>True while a tower picked from the build menu is being dragged to a platform.</summary>
         public static bool InDragNDropPhase()
         {
-            return false;
+            return GetDragNDropTower() != null;
         }
 
-        /// <summary>The tower being dragged: null, as there is no drag-and-drop build.</summary>
+        /// <summary>The tower being dragged, or null.</summary>
         public static UnitTower GetDragNDropTower()
         {
-            return null;
+            return instance != null ? instance.dragTower : null;
+        }
+
+        // Host entry point: picks buildable prefab prefabId up for drag-and-drop, as TDTK's build button does in
+        // drag-and-drop mode (any other id puts the held one down again); HostBuild drops it on a platform.
+        public static void HostDrag(int prefabId)
+        {
+            if (instance != null) instance.dragTower = instance.buildableList.Find(t => t != null && t.prefabID == prefabId);
         }
 
         /// <summary>The live list of buildable tower prefabs.</summary>
@@ -107,6 +115,7 @@ namespace TDTK
                 Debug.LogWarning("[TowerManager] No TowerManager in the scene.");
                 return null;
             }
+            instance.dragTower = null;
             if (instance.platformList.Exists(p => p == null) || !instance.platformList.Exists(p => p.name == platformName))
             {
                 Init();

@@ -88,7 +88,10 @@ namespace UnityEngine
             {
                 if (o is GameObject go && go.transform.parentT == null) DestroyNow(go);
             }
-            foreach (Object o in all) o.destroyed = true;
+            // Loaded assets (not prefabs) outlive a reset as they outlive scenes in Unity, so an
+            // asset a game's static cache still holds stays live; the next load is fresh all the same.
+            var assets = new HashSet<Object>(Resources.cache.Values.Where(a => !(a is GameObject) && !(a is Component)));
+            foreach (Object o in all) if (!assets.Contains(o)) o.destroyed = true;
             all.Clear();
             behaviours.Clear();
             behavioursChanged = true;

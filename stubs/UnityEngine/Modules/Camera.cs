@@ -22,31 +22,19 @@ namespace UnityEngine
         [SerializeField] private Color m_BackgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
         [SerializeField] private CameraClearFlags m_ClearFlags = CameraClearFlags.Skybox;
 
-        /// <summary>
-        /// The first enabled camera on an active scene object tagged "MainCamera"; when none is tagged, the
-        /// first enabled one created. Null when there is none.
-        /// </summary>
+        /// <summary>The first enabled camera on an active scene object tagged "MainCamera"; null when there is none.</summary>
         public static Camera main
         {
             get
             {
-                Camera first = null;
                 foreach (Camera c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
                 {
-                    if (!c.isActiveAndEnabled)
-                    {
-                        continue;
-                    }
-                    if (c.tag == "MainCamera")
+                    if (c.isActiveAndEnabled && c.tag == "MainCamera")
                     {
                         return c;
                     }
-                    if (first == null)
-                    {
-                        first = c;
-                    }
                 }
-                return first;
+                return null;
             }
         }
 
