@@ -18,9 +18,6 @@ namespace IxriVia.Tests
     {
         static readonly FieldInfo TierCache = typeof(PerformanceMode).GetField("cached", BindingFlags.NonPublic | BindingFlags.Static);
 
-        // A field initializer runs before the scene boots.
-        private readonly bool freshTier = ForgetTier();
-
         protected static bool ForgetTier()
         {
             TierCache.SetValue(null, -1);
@@ -31,7 +28,6 @@ namespace IxriVia.Tests
         {
             if (PerformanceMode.Quality != PerformanceMode.Tier.High) PerformanceMode.SetQuality(PerformanceMode.Tier.High);
             base.Dispose();
-            ForgetTier();
         }
 
         protected static void Play()

@@ -15,13 +15,6 @@ namespace IxriVia.Tests
     /// </summary>
     public class DebugOverlayTests : GameWorld
     {
-        public override void Dispose()
-        {
-            // "Unlock All" lifts the perk gates for the whole process.
-            PerkTreeGater.DevUnlockAll = false;
-            base.Dispose();
-        }
-
         /// <summary>Presses the overlay button (or toggle) with that label on the next OnGUI pass.</summary>
         static void Press(string label)
         {

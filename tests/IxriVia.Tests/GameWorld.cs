@@ -16,9 +16,6 @@ namespace IxriVia.Tests
     {
         protected GameWorld()
         {
-            // Frame counts start again in each test: a frame an earlier test marked as having used
-            // Escape must not swallow this one's.
-            SettingsMenuController.escapeUsedFrame = -1;
             EngineHost.SceneBuilder = GameScene.Build;
             EngineHost.Boot(0);
             EngineHost.Frames(2);

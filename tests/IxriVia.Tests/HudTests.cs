@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using IxriVia.Core;
 using IxriVia.Towers;
 using IxriVia.UI;
@@ -18,31 +16,6 @@ namespace IxriVia.Tests
     public abstract class HudWorld : GameWorld
     {
         protected static WaveController Waves => WaveController.Instance;
-
-        /// <summary>
-        /// The game's static sprite and font caches and its once-per-launch flags (the card shown,
-        /// the cheat's lifted perk gates) outlive EngineHost.Reset in this one test process; the
-        /// caches would hand out the previous test's destroyed assets. A new launch starts them
-        /// afresh, so they are reset before and after each test.
-        /// </summary>
-        protected HudWorld() => ResetLaunch();
-
-        public override void Dispose()
-        {
-            ResetLaunch();
-            base.Dispose();
-        }
-
-        static void ResetLaunch()
-        {
-            foreach (Type type in typeof(GameSession).Assembly.GetTypes())
-                foreach (FieldInfo f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (f.IsInitOnly && f.FieldType.IsGenericType && f.FieldType.GetGenericArguments().Length == 2
-                        && typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType.GetGenericArguments()[1]))
-                        ((IDictionary)f.GetValue(null)).Clear();
-            typeof(EndOfContentCard).GetField("shownThisSession", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-            PerkTreeGater.DevUnlockAll = false;
-        }
 
         /// <summary>Starts a new game and marks the tutorials seen, so they do not pause the run.</summary>
         protected static void Play()
