@@ -104,8 +104,9 @@ namespace IxriVia.Example
         }
 
         /// <summary>
-        /// Prints each active GameObject's path, with its text where it shows one; what sits under a
-        /// disabled Canvas is not drawn, so it is left out.
+        /// Prints each active GameObject's path, with its text where it shows one and, for an active
+        /// Selectable, the screen point at its centre; what sits under a disabled Canvas is not drawn,
+        /// so it is left out.
         /// </summary>
         static void Dump()
         {
@@ -124,7 +125,17 @@ namespace IxriVia.Example
             TMP_Text tmp = t.GetComponent<TMP_Text>();
             Text text = t.GetComponent<Text>();
             string shown = tmp != null ? tmp.text : text != null ? text.text : null;
-            Console.WriteLine(string.IsNullOrEmpty(shown) ? path : path + "  \"" + shown.Replace("\n", "\\n") + "\"");
+            string line = string.IsNullOrEmpty(shown) ? path : path + "  \"" + shown.Replace("\n", "\\n") + "\"";
+            Selectable selectable = t.GetComponent<Selectable>();
+            if (selectable != null && selectable.isActiveAndEnabled && t is RectTransform rect)
+            {
+                // The screen point at the control's centre, for `mouse X Y` + `key Mouse0`.
+                Vector3[] corners = new Vector3[4];
+                rect.GetWorldCorners(corners);
+                Vector3 centre = (corners[0] + corners[2]) * 0.5f;
+                line += "  @(" + Mathf.RoundToInt(centre.x) + "," + Mathf.RoundToInt(centre.y) + ")";
+            }
+            Console.WriteLine(line);
             for (int i = 0; i < t.childCount; i++)
             {
                 Transform child = t.GetChild(i);

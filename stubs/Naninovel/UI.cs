@@ -24,13 +24,13 @@ namespace Naninovel
 
         public UIManager(Transform root)
         {
-            var title = Node("TitleUI", root).AddComponent<TitleUI>();
+            var title = Screen("TitleUI", root).AddComponent<TitleUI>();
             var titleButtons = Node("ButtonsPanel", title.transform, typeof(Image), typeof(VerticalLayoutGroup));
             foreach (var (name, label) in new[] { ("NewGameButton", "NEW GAME"), ("ContinueButton", "CONTINUE"),
                 ("SettingsButton", "SETTINGS"), ("ExitButton", "EXIT") })
                 MakeButton(titleButtons.transform, name, label, false);
 
-            var printer = Node("DialoguePrinter", root);
+            var printer = Screen("DialoguePrinter", root);
             printer.SetActive(false);
             PrinterPanel = printer.AddComponent<UITextPrinterPanel>();
             var textPanel = Node("TextPanel", printer.transform, typeof(Image), typeof(VerticalLayoutGroup));
@@ -39,12 +39,12 @@ namespace Naninovel
             PrinterPanel.textLabel = Node("Text", textPanel.transform).AddComponent<TextMeshProUGUI>();
             Node("Buttons", textPanel.transform, typeof(Image), typeof(HorizontalLayoutGroup));
 
-            var choices = Node("ChoiceHandler", root);
+            var choices = Screen("ChoiceHandler", root);
             choices.SetActive(false);
             choices.AddComponent<Image>();
             ChoicePanel = choices.AddComponent<ChoiceHandlerPanel>();
 
-            var panel = Node("ControlPanel", root);
+            var panel = Screen("ControlPanel", root);
             panel.SetActive(false);
             controlPanel = panel.AddComponent<ControlPanel>();
             controlPanel.buttons = Node("Buttons", panel.transform, typeof(Image), typeof(HorizontalLayoutGroup));
@@ -63,7 +63,7 @@ namespace Naninovel
             MakeButton(row, "HideButton", "HIDE", true).AddComponent<ControlPanelHideButton>();
             MakeButton(row, "SettingsButton", "SETTINGS", true).AddComponent<ControlPanelSettingsButton>();
 
-            LoadingPanel = Node("LoadingScreen", root, typeof(Image));
+            LoadingPanel = Screen("LoadingScreen", root, typeof(Image));
             LoadingPanel.SetActive(false);
             uis.AddRange(new MonoBehaviour[] { title, PrinterPanel, ChoicePanel, controlPanel });
         }
@@ -84,6 +84,17 @@ namespace Naninovel
         internal void ShowControlPanel(bool show)
         {
             if (controlPanel != null) controlPanel.gameObject.SetActive(show);
+        }
+
+        /// <summary>A UI that covers the whole engine canvas.</summary>
+        static GameObject Screen(string name, Transform root, params Type[] components)
+        {
+            var node = Node(name, root, components);
+            var rect = (RectTransform)node.transform;
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.sizeDelta = Vector2.zero;
+            return node;
         }
 
         internal static GameObject Node(string name, Transform parent, params Type[] components)

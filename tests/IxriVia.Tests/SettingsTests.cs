@@ -113,6 +113,23 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void ThePointerPressedOnAVolumeSliderSetsItAndTheSave()
+        {
+            StartNewGame();
+            Escape();
+            var corners = new Vector3[4];
+            ((RectTransform)GameObject.Find(Col + "Col_SoundLang/Row_MUSIC/Slider").transform).GetWorldCorners(corners);
+
+            // Pressed a quarter of the way along the track, the slider jumps there.
+            EngineHost.SetMousePosition(new Vector3(Mathf.Lerp(corners[0].x, corners[2].x, 0.25f), (corners[0].y + corners[2].y) / 2f, 0f));
+            EngineHost.PressKey(KeyCode.Mouse0);
+            Frames(2);
+            Assert.Equal("25%", GameObject.Find(Col + "Col_SoundLang/Row_MUSIC").GetComponentsInChildren<TMP_Text>()[1].text);
+            Click("Close_X");
+            Assert.Equal(0.25f, SaveSystem.PeekSlot(1).musicVolume, 2);
+        }
+
+        [Fact]
         public void TheLanguageRowRelabelsTheMenuHighlightsTheChoiceAndKeepsIt()
         {
             StartNewGame();

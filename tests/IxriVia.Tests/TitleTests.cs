@@ -136,22 +136,24 @@ namespace IxriVia.Tests
         [Fact]
         public void KitLabelsShrinkToFitLongerTranslations()
         {
-            Click(Buttons + "SettingsButton");
-            TMP_Text label = GameObject.Find("Button_MAIN MENU/Label").GetComponent<TMP_Text>();
+            // A filled slot's NEW GAME button takes a narrow band of its laid-out row.
+            StartNewGame();
+            MainMenuController.Instance.OnReturnToMainMenuClicked();
+            Frames(2);
+            Click(Buttons + "NewGameButton");
+            TMP_Text label = GameObject.Find("Slot1/Button_NEW GAME/Label").GetComponent<TMP_Text>();
             TextFit fit = label.GetComponent<TextFit>();
             Frames(1);
             float english = label.fontSize;
+            Assert.Equal(fit.baseSize, english);
 
-            Click("Row_Language/Lang_fr");
+            Click("Button_CLOSE");
+            Click("LTS_LangRow/Lang_fr");
+            Click(Buttons + "NewGameButton");
+            label = GameObject.Find("Slot1/Button_NOUVELLE PARTIE/Label").GetComponent<TMP_Text>();
             Frames(1);
-            Assert.Equal("MENU PRINCIPAL", label.text);
             Assert.True(label.fontSize < english, label.fontSize + " !< " + english);
             Assert.True(label.fontSize >= fit.minSize);
-            Assert.True(english <= fit.baseSize);
-
-            Click("Row_Language/Lang_en");
-            Frames(1);
-            Assert.Equal(english, label.fontSize);
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine's Canvas, RenderMode, CanvasGroup, CanvasRenderer and
 // RectTransformUtility (UnityEngine.UIModule). Nothing is drawn; a root canvas drives its
 // RectTransform to cover the screen (scaled by its CanvasScaler) like Unity does, so the world
-// corners of UI elements are screen pixels.
+// corners of UI elements are screen pixels; ForceUpdateCanvases (at frame start and end) also runs
+// the layout groups.
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
@@ -28,6 +29,9 @@ namespace UnityEngine
         {
             EngineHost.FrameStarted -= EventSystem.OnFrameStarted;
             EngineHost.FrameStarted += EventSystem.OnFrameStarted;
+            // Unity lays the canvases out before it draws the frame, too.
+            EngineHost.FrameEnded -= ForceUpdateCanvases;
+            EngineHost.FrameEnded += ForceUpdateCanvases;
         }
 
         private void OnEnable()
@@ -73,9 +77,15 @@ namespace UnityEngine
             return root;
         }
 
+        /// <summary>Sizes the root canvases to the screen, then lays out the UI under each enabled root.</summary>
         public static void ForceUpdateCanvases()
         {
-            foreach (Canvas c in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None)) c.DriveRect();
+            Canvas[] canvases = Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None);
+            foreach (Canvas c in canvases) c.DriveRect();
+            foreach (Canvas c in canvases)
+            {
+                if (c.enabled && c.gameObject.activeInHierarchy && c.IsRoot) HorizontalOrVerticalLayoutGroup.Rebuild(c.transform);
+            }
         }
 
         internal bool IsRoot

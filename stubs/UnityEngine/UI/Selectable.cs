@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UI's Selectable, ColorBlock, SpriteState, Button, Slider, Scrollbar and
-// ScrollRect (UnityEngine.UI). Transitions are not drawn; values, events and the interactable
-// gating (own flag, enabled, active, parent CanvasGroups) are real.
+// ScrollRect (UnityEngine.UI). Transitions are not drawn; values, events, the slider's pointer
+// handling and the interactable gating (own flag, enabled, active, parent CanvasGroups) are real.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -112,8 +112,9 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>A value between minValue and maxValue; moves its fill and handle rects.</summary>
-    public class Slider : Selectable
+    /// <summary>A value between minValue and maxValue; moves its fill and handle rects; the pointer
+    /// pressed on it sets the value and drags it while the left button is held.</summary>
+    public class Slider : Selectable, IPointerDownHandler, IPointerUpHandler
     {
         [SerializeField] private RectTransform m_FillRect;
         [SerializeField] private RectTransform m_HandleRect;
@@ -130,6 +131,36 @@ namespace UnityEngine.UI
         /// <summary>Clamped to the range; a change raises onValueChanged.</summary>
         public float value { get { return m_Value; } set { Set(value); } }
         public UnityEvent<float> onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
+
+        private bool m_Dragging;
+
+        /// <summary>A press sets the value at the pointer (click-to-position) and starts a drag.</summary>
+        public void OnPointerDown(PointerEventData eventData)
+        {
+            if (!IsUsable()) return;
+            m_Dragging = true;
+            FollowPointer();
+        }
+
+        public void OnPointerUp(PointerEventData eventData)
+        {
+            m_Dragging = false;
+        }
+
+        /// <summary>While the left button stays held after the press, the value follows the pointer.</summary>
+        private void Update()
+        {
+            m_Dragging = m_Dragging && Input.GetMouseButton(0) && IsUsable();
+            if (m_Dragging) FollowPointer();
+        }
+
+        /// <summary>The value at the pointer's place along the slider's screen rect, left to right.</summary>
+        private void FollowPointer()
+        {
+            Rect r = RectTransformUtility.ScreenRect((RectTransform)transform);
+            float n = r.width > 0f ? Mathf.Clamp01((Input.mousePosition.x - r.xMin) / r.width) : 0f;
+            value = Mathf.Lerp(m_MinValue, m_MaxValue, n);
+        }
 
         private void Set(float input)
         {
