@@ -115,15 +115,22 @@ namespace IxriVia.Tests
         {
             EnterVn();
             Nani("@flicker power:0.5");
-            float darkest = 1f;
-            for (int i = 0; i < 120; i++)
-            {
-                Frames(1);
-                darkest = Mathf.Min(darkest, Back("Chapter1").TintColor.r);
-            }
+            float darkest = DarkestTint("Chapter1", 120);
             Assert.InRange(darkest, 0.5f, 0.95f);
             Nani("@flicker off");
             Assert.Equal(Color.white, Back("Chapter1").TintColor);
+        }
+
+        /// <summary>Runs the frames one by one and gives the darkest red tint the background took.</summary>
+        private float DarkestTint(string background, int frames)
+        {
+            float darkest = 1f;
+            for (int i = 0; i < frames; i++)
+            {
+                Frames(1);
+                darkest = Mathf.Min(darkest, Back(background).TintColor.r);
+            }
+            return darkest;
         }
 
         [Fact]
@@ -131,19 +138,10 @@ namespace IxriVia.Tests
         {
             EnterVn();
             Nani("@flicker");
-            float darkest = 1f;
-            for (int i = 0; i < 120; i++)
-            {
-                Frames(1);
-                darkest = Mathf.Min(darkest, Back("Chapter1").TintColor.r);
-            }
+            float darkest = DarkestTint("Chapter1", 120);
             Assert.InRange(darkest, 0.92f, 0.999f);
             Nani("@flicker play id:MainBackground power:3");
-            for (int i = 0; i < 120; i++)
-            {
-                Frames(1);
-                Assert.True(Back("MainBackground").TintColor.r >= 0.5f);
-            }
+            Assert.True(DarkestTint("MainBackground", 120) >= 0.5f);
             Gui("→ Gameplay");
             Frames(1);
             Assert.Equal(Color.white, Back("MainBackground").TintColor);
