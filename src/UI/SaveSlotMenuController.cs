@@ -234,6 +234,9 @@ namespace IxriVia.UI
             GameObject box = new GameObject("Box", typeof(RectTransform), typeof(Image),
                 typeof(VerticalLayoutGroup));
             box.transform.SetParent(panelRoot.transform, false);
+            // A button with no action: a click inside the box stops here and never reaches the
+            // backdrop's close.
+            box.AddComponent<Button>().transition = Selectable.Transition.None;
             RectTransform boxRt = (RectTransform)box.transform;
             boxRt.anchorMin = new Vector2(0.5f, 0.5f); boxRt.anchorMax = new Vector2(0.5f, 0.5f);
             boxRt.pivot = new Vector2(0.5f, 0.5f);
@@ -314,6 +317,9 @@ namespace IxriVia.UI
             GameObject box = new GameObject("Box", typeof(RectTransform), typeof(Image),
                 typeof(VerticalLayoutGroup));
             box.transform.SetParent(nameRoot.transform, false);
+            // A button with no action: a click inside the box stops here and never reaches the
+            // backdrop's close.
+            box.AddComponent<Button>().transition = Selectable.Transition.None;
             RectTransform boxRt = (RectTransform)box.transform;
             boxRt.anchorMin = new Vector2(0.5f, 0.5f); boxRt.anchorMax = new Vector2(0.5f, 0.5f);
             boxRt.pivot = new Vector2(0.5f, 0.5f);
@@ -396,6 +402,9 @@ namespace IxriVia.UI
             GameObject box = new GameObject("Box", typeof(RectTransform), typeof(Image),
                 typeof(VerticalLayoutGroup));
             box.transform.SetParent(diffRoot.transform, false);
+            // A button with no action: a click inside the box stops here and never reaches the
+            // backdrop's close.
+            box.AddComponent<Button>().transition = Selectable.Transition.None;
             RectTransform boxRt = (RectTransform)box.transform;
             boxRt.anchorMin = new Vector2(0.5f, 0.5f); boxRt.anchorMax = new Vector2(0.5f, 0.5f);
             boxRt.pivot = new Vector2(0.5f, 0.5f);

@@ -472,6 +472,9 @@ namespace IxriVia.UI
             GameObject boxGo = new GameObject("Box",
                 typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
             boxGo.transform.SetParent(panelRoot.transform, false);
+            // A button with no action: a click inside the box stops here and never reaches the
+            // backdrop's close.
+            boxGo.AddComponent<Button>().transition = Selectable.Transition.None;
             var boxRt = (RectTransform)boxGo.transform;
             boxRt.anchorMin = new Vector2(0.5f, 0.5f);
             boxRt.anchorMax = new Vector2(0.5f, 0.5f);

@@ -41,6 +41,22 @@ namespace IxriVia.Tests
             EngineHost.Frame();
         }
 
+        /// <summary>The screen centre of the UI object at that path (or name).</summary>
+        protected static Vector3 Centre(string path)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)GameObject.Find(path).transform).GetWorldCorners(corners);
+            return (corners[0] + corners[2]) / 2f;
+        }
+
+        /// <summary>A left click at that screen point, as the player's mouse gives it.</summary>
+        protected static void ClickAt(Vector3 screen)
+        {
+            EngineHost.SetMousePosition(screen);
+            Key(KeyCode.Mouse0);
+            EngineHost.Frame();
+        }
+
         /// <summary>The text of the active object at that path (or name).</summary>
         protected static string TextOf(string path)
         {

@@ -60,6 +60,17 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void ANewGameKeepsTheLanguageChosenOnTheTitle()
+        {
+            Click("LTS_LangRow/Lang_fr");
+            StartNewGame(1, "Ann");
+
+            Assert.Equal("fr", LocalizationTable.CurrentLanguage);
+            Assert.Equal("fr", SaveSystem.PeekSlot(1).preferredLanguage);
+            Assert.Equal("fr", PlayerPrefs.GetString(LanguageManager.PrefsKey));
+        }
+
+        [Fact]
         public void AnUnknownLanguageFallsBackToEnglishAndIsStoredAsEnglish()
         {
             PlayerPrefs.SetString(LanguageManager.PrefsKey, "de");

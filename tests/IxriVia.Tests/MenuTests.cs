@@ -43,6 +43,22 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void AClickInsideAMenuBoxKeepsItOpenAndOnlyTheBackdropClosesIt()
+        {
+            Click("NewGameButton");
+            ClickAt(Centre("Canvas_SaveSlots/PanelRoot/Box/HeaderPlate"));
+            Assert.NotNull(GameObject.Find("Canvas_SaveSlots/PanelRoot"));
+            Click("Slot1/Button_NEW GAME");
+            ClickAt(Centre("DifficultyRoot/Box/HeaderPlate"));
+            Click("Button_NORMAL");
+            ClickAt(Centre("NameRoot/Box/HeaderPlate"));
+            Assert.NotNull(GameObject.Find("NameRoot"));
+
+            ClickAt(new Vector3(100f, 100f, 0f));
+            Assert.Null(GameObject.Find("NameRoot"));
+        }
+
+        [Fact]
         public void TypedNamesAreSanitisedClampedToTwentyAndABlankNameBecomesMarcus()
         {
             NewGameByClicks(1, "Button_NORMAL", "  Ri<ley>{} [x]\\ ");

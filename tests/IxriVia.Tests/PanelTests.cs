@@ -143,12 +143,17 @@ namespace IxriVia.Tests
             Assert.Equal(new[] { "W2", "Riley joins", "REPLAY" }, Texts("Row_Scene_1_1"));
             Assert.Equal(new[] { "W6", "???" }, Texts("Row_Scene_1_2"));
 
+            // A click on a row's text stays inside the archive.
+            ClickAt(Centre("Row_Scene_1_1/Label"));
+            Assert.True(StoryReplayController.Instance.IsOpen);
+
             Click("Row_Scene_1_1/Button_Replay");
             Frames(5);
-            // The chapter plays (at once here) and the archive comes back.
+            // The chapter plays (at once here) and the archive comes back; the backdrop closes it.
             Assert.Equal(AppMode.Gameplay, Session.Mode);
             Assert.True(StoryReplayController.Instance.IsOpen);
-            StoryReplayController.Instance.Close();
+            ClickAt(new Vector3(100f, 100f, 0f));
+            Assert.False(StoryReplayController.Instance.IsOpen);
             Assert.Equal(1f, Time.timeScale);
         }
 

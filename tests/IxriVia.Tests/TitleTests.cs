@@ -14,13 +14,6 @@ namespace IxriVia.Tests
     {
         const string Buttons = "TitleUI/ButtonsPanel/";
 
-        static Vector3 Centre(string path)
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)GameObject.Find(path).transform).GetWorldCorners(corners);
-            return (corners[0] + corners[2]) / 2f;
-        }
-
         static TMP_Text LabelOf(string path) => GameObject.Find(path + "/Label").GetComponent<TMP_Text>();
 
         [Fact]
