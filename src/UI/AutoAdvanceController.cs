@@ -40,7 +40,9 @@ namespace IxriVia.UI
         private GameObject buttonGo;
         private TMP_Text label;
         private Image slab;
-        private bool wasBlocked;
+        // Starts set, so a controller that comes up in gameplay (a continued save) arms on its
+        // first frame as it does on coming back into gameplay.
+        private bool wasBlocked = true;
         // The WaveController on this object.
         private WaveController wave;
         private float scanTimer;

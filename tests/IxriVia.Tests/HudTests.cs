@@ -198,6 +198,22 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void AutoAdvanceSwitchedOnIsArmedAgainOnContinue()
+        {
+            Play();
+            Click("dial_autowave");
+            Key(KeyCode.Escape);
+            Click("Button_MAIN MENU");
+            Click("NewGameButton");
+            Click("Slot1/Button_CONTINUE");
+            Frames(5);
+
+            Assert.InRange(AutoAdvanceController.CountdownSeconds, 19.8f, 20f);
+            Seconds(20.5f);
+            Assert.Equal(1, Waves.CurrentWave);
+        }
+
+        [Fact]
         public void AutoFireToggleYieldsToTheDialButWorksOnItsOwn()
         {
             Play();
