@@ -89,6 +89,8 @@ namespace IxriVia.UI
             if (patreonButtonLabel != null && UiKit.Available) patreonButtonLabel.color = UiKit.Amber;
             ApplyLocalizedLabels();
             ApplyLayoutFix011();
+            // A continued save at the end of content entered it before this subscribed.
+            TryShowOncePerLaunch();
         }
 
         private void ApplyLayoutFix011()

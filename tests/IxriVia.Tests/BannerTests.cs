@@ -133,6 +133,25 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void EndOfContentCardShowsOnceWhenASaveAtTheEndIsContinued()
+        {
+            SaveSystem.Save(new SaveData { lastWaveCompleted = 180, tutorialSeen = true, tutorialGirlSeen = true, unlockedStoryScenes = { "Scene_4_12" } });
+            Click("NewGameButton");
+            Click("Slot1/Button_CONTINUE");
+            Frames(5);
+            Assert.True(Shown("Canvas_EndOfContent/Panel"));
+
+            Seconds(3.1f);
+            Click("Canvas_EndOfContent/Panel/DismissButton");
+            Key(KeyCode.Escape);
+            Click("Button_MAIN MENU");
+            Click("NewGameButton");
+            Click("Slot1/Button_CONTINUE");
+            Frames(5);
+            Assert.False(Shown("Canvas_EndOfContent/Panel"));
+        }
+
+        [Fact]
         public void GalleryUnlockToastsQueueOneAtATime()
         {
             Play();
