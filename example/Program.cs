@@ -106,7 +106,7 @@ namespace IxriVia.Example
         /// <summary>
         /// Prints each active GameObject's path, with its text where it shows one and, for an active
         /// Selectable, the screen point at its centre; what sits under a disabled Canvas is not drawn,
-        /// so it is left out.
+        /// so it is left out. Then what the last IMGUI pass drew, one text a line.
         /// </summary>
         static void Dump()
         {
@@ -115,6 +115,7 @@ namespace IxriVia.Example
                 if (go.transform.parent != null) continue;
                 DumpTree(go.transform, go.name);
             }
+            foreach (string drawn in GUI.HostDrawn) Console.WriteLine("GUI  \"" + drawn.Replace("\n", "\\n") + "\"");
         }
 
         static void DumpTree(Transform t, string path)

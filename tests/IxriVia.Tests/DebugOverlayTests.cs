@@ -68,6 +68,21 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void TheReadoutsShowTheLiveModeSaveAndWave()
+        {
+            Assert.Contains("Mode: MainMenu", GUI.HostDrawn);
+            NewGame().survivorPoints = 7;
+            Frames(1);
+            Assert.Contains("Mode: Gameplay", GUI.HostDrawn);
+            Assert.Contains("SP: 7", GUI.HostDrawn);
+            Assert.Contains("Wave: 1  Kills: 0/10  CanAdvance: True", GUI.HostDrawn);
+
+            Press("Advance Wave (summon next)");
+            Frames(1);
+            Assert.Contains("Wave: 1  Kills: 0/10  CanAdvance: False", GUI.HostDrawn);
+        }
+
+        [Fact]
         public void SessionButtonsSaveReloadSwitchModeAndDelete()
         {
             NewGame().survivorPoints = 1234;

@@ -56,6 +56,7 @@ namespace UnityEngine
                 Awaitable.Pump();
                 context.Pump();
                 Broadcast(m => m.LateUpdate);
+                GUI.BeginPass();
                 Broadcast(m => m.OnGUI);
                 Coroutines.Step(true);
                 if (pendingScene >= 0) LoadPendingScene();

@@ -1,6 +1,9 @@
 // Stand-in for UnityEngine's immediate-mode GUI (UnityEngine.IMGUIModule): GUI, GUILayout, GUILayoutOption,
 // GUIStyle, GUIContent, Event, EventType and ScaleMode. Nothing is laid out or drawn; every pass is a Repaint,
-// and a button or toggle reports a click when the host has pressed its label with GUI.HostPress.
+// a button or toggle reports a click when the host has pressed its label with GUI.HostPress, and the texts
+// of the labels, buttons and toggles of the last pass are kept for the host (GUI.HostDrawn).
+
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -51,6 +54,22 @@ namespace UnityEngine
     public static class GUI
     {
         private static string s_Pressed;
+        private static readonly List<string> s_Drawn = new List<string>();
+
+        // Host entry point: the texts of the labels, buttons and toggles that the last OnGUI pass drew, in order.
+        public static IReadOnlyList<string> HostDrawn => s_Drawn;
+
+        /// <summary>Starts an OnGUI pass: what the previous one drew is dropped.</summary>
+        internal static void BeginPass()
+        {
+            s_Drawn.Clear();
+        }
+
+        /// <summary>Keeps a text the current pass draws.</summary>
+        internal static void Drawn(string text)
+        {
+            if (!string.IsNullOrEmpty(text)) s_Drawn.Add(text);
+        }
 
         /// <summary>Handler that draws a window's contents.</summary>
         public delegate void WindowFunction(int id);
@@ -79,8 +98,10 @@ namespace UnityEngine
             EngineHost.FrameEnded -= ClearPress;
         }
 
+        /// <summary>A button or toggle with that label is drawn; true when the host has pressed it.</summary>
         internal static bool Pressed(string label)
         {
+            Drawn(label);
             return s_Pressed != null && label != null && label.Trim() == s_Pressed;
         }
 
@@ -98,6 +119,7 @@ namespace UnityEngine
         /// <summary>A text label.</summary>
         public static void Label(Rect position, string text)
         {
+            Drawn(text);
         }
 
         /// <summary>Draws a texture.</summary>
@@ -136,6 +158,7 @@ namespace UnityEngine
         /// <summary>A text label.</summary>
         public static void Label(string text, params GUILayoutOption[] options)
         {
+            GUI.Drawn(text);
         }
 
         /// <summary>Fixed space.</summary>
