@@ -209,8 +209,9 @@ namespace IxriVia.Tests
             Frames(5);
 
             Assert.InRange(AutoAdvanceController.CountdownSeconds, 19.8f, 20f);
+            Assert.Equal(-1, SpawnManager.GetCurrentWaveIndex());
             Seconds(20.5f);
-            Assert.Equal(1, Waves.CurrentWave);
+            Assert.Equal(0, SpawnManager.GetCurrentWaveIndex());
         }
 
         [Fact]
