@@ -106,9 +106,7 @@ namespace IxriVia.Tests
             Assert.Equal("Dégâts accrus I", perk.name);
             Assert.Equal("Ferme", farm.unitName);
             Assert.Equal(LocalizationTable.Get("hud.advance"), UIHUDButton.spawnButtonLabel);
-            EngineHost.SetMousePosition(Camera.main.WorldToScreenPoint(farm.GetTargetPoint()));
-            Key(KeyCode.Mouse0);
-            Frames(1);
+            ClickAt(Camera.main.WorldToScreenPoint(farm.GetTargetPoint()));
             Assert.Equal("FERME", TextOf("TowerPanel/Panel/Header/Name"));
 
             Key(KeyCode.Escape);

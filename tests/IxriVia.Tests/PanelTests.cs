@@ -18,9 +18,7 @@ namespace IxriVia.Tests
         /// <summary>Left-clicks where the tower is drawn, as the player selects it.</summary>
         static void Select(UnitTower tower)
         {
-            EngineHost.SetMousePosition(Camera.main.WorldToScreenPoint(tower.GetTargetPoint()));
-            Key(KeyCode.Mouse0);
-            Frames(1);
+            ClickAt(Camera.main.WorldToScreenPoint(tower.GetTargetPoint()));
         }
 
         static string[] Texts(string path) =>
