@@ -19,11 +19,13 @@ public class _DebugSaveButton : MonoBehaviour
     private void Awake()
     {
         // Defensive: self-destruct outside the editor and debug builds, also
-        // in case this is instantiated at runtime.
+        // in case this is instantiated at runtime; a build with IXRIVIA_SHOW_DEBUG keeps it.
+#if !IXRIVIA_SHOW_DEBUG
         if (!Application.isEditor && !Debug.isDebugBuild)
         {
             Destroy(this);
         }
+#endif
     }
 
     private void Update()
@@ -390,8 +392,8 @@ public class _DebugSaveButton : MonoBehaviour
                 TDTK.RscManager.GetResourceList();
             for (int i = 0; i < res.Count; i++)
             {
-                res[i] = (int)Mathf.Min((float)(res[i] + (long)amount),
-                    1e9f);
+                res[i] = (int)System.Math.Min(res[i] + (long)amount,
+                    1000000000L);
             }
             TDTK.TDTK.OnRscChanged(res);
         }
@@ -399,8 +401,8 @@ public class _DebugSaveButton : MonoBehaviour
             Object.FindAnyObjectByType<TDTK.PerkManager>();
         if (pm != null)
         {
-            pm.rsc = (int)Mathf.Min((float)(pm.rsc + (long)amount),
-                1e9f);
+            pm.rsc = (int)System.Math.Min(pm.rsc + (long)amount,
+                1000000000L);
             TDTK.TDTK.OnPerkRscChanged(pm.rsc);
         }
         Debug.Log($"[_DebugSaveButton] +{amount} to every resource.");

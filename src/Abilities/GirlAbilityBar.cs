@@ -219,10 +219,10 @@ namespace IxriVia.Abilities
                 UpdateHudStats();
             }
 
-            UpdateSlotVisuals();
+            UpdateSlotVisuals(frozen);
 
-            // While frozen, the visuals above still update, but hotkeys and targeting are ignored
-            // and any pending target is dropped.
+            // While frozen, the visuals above still update, but hotkeys, slot clicks and
+            // targeting are ignored and any pending target is dropped.
             if (frozen) { CancelTargeting(); return; }
 
             // 1-4 keys
@@ -424,6 +424,8 @@ namespace IxriVia.Abilities
             targetingSlot = -1;
             if (indicator != null)
             {
+                // The indicator's material was made for it, so it goes with it.
+                Destroy(indicator.GetComponent<MeshRenderer>().sharedMaterial);
                 Destroy(indicator);
                 indicator = null;
             }
@@ -571,7 +573,7 @@ namespace IxriVia.Abilities
             }
         }
 
-        private void UpdateSlotVisuals()
+        private void UpdateSlotVisuals(bool frozen)
         {
             for (int i = 0; i < SlotCount; i++)
             {
@@ -611,7 +613,7 @@ namespace IxriVia.Abilities
                     s.letter.text = face != null ? "" : s.girl.Value.ToString().Substring(0, 1);
                     s.letter.color = Color.white;
                 }
-                s.button.interactable = true;
+                s.button.interactable = !frozen;
 
                 bool onCooldown = cooldowns.TryGetValue(s.girl.Value, out float remain);
                 if (s.cdRoot != null && s.cdRoot.activeSelf != onCooldown) s.cdRoot.SetActive(onCooldown);

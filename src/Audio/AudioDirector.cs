@@ -21,7 +21,11 @@ namespace IxriVia.Audio
         /// each button to a single click listener.
         /// </summary>
         private readonly HashSet<int> wiredButtons = new HashSet<int>();
-        private bool waveHooked;
+        /// <summary>
+        /// The wave controller whose events are hooked. A controller that replaces it (a scene
+        /// reload) is hooked anew.
+        /// </summary>
+        private WaveController hookedWave;
         /// <summary>
         /// Both scan timers start at 0, so the first scans run on the first frame.
         /// </summary>
@@ -48,13 +52,13 @@ namespace IxriVia.Audio
             TDTK.TDTK.onNewTowerE -= OnNewTower;
             TDTK.TDTK.onGameOverE -= OnGameOver;
 
-            // The wave events are unhooked only if TryHookWave attached them.
-            if (waveHooked && WaveController.Instance != null)
+            // The wave events are unhooked only from the controller TryHookWave attached them to.
+            if (hookedWave != null)
             {
-                WaveController.Instance.OnWaveStarted -= OnWaveStarted;
-                WaveController.Instance.OnWaveCompleted -= OnWaveCompleted;
-                waveHooked = false;
+                hookedWave.OnWaveStarted -= OnWaveStarted;
+                hookedWave.OnWaveCompleted -= OnWaveCompleted;
             }
+            hookedWave = null;
         }
 
         private void Update()
@@ -102,13 +106,13 @@ namespace IxriVia.Audio
 
         private void TryHookWave()
         {
-            if (waveHooked || WaveController.Instance == null)
+            if (hookedWave == WaveController.Instance || WaveController.Instance == null)
             {
                 return;
             }
             WaveController.Instance.OnWaveStarted += OnWaveStarted;
             WaveController.Instance.OnWaveCompleted += OnWaveCompleted;
-            waveHooked = true;
+            hookedWave = WaveController.Instance;
         }
 
         private void EnsureAudioManager()

@@ -39,7 +39,7 @@ namespace IxriVia.Bridge
 
         void OnSceneLoaded(Scene s, LoadSceneMode m) { mirrorArmed = false; StartCoroutine(PushNextFrame()); }
         void Start() { StartCoroutine(PushNextFrame()); }
-        void OnSaveLoaded(SaveData _) { StartCoroutine(PushNextFrame()); }
+        void OnSaveLoaded(SaveData _) { mirrorArmed = false; StartCoroutine(PushNextFrame()); }
 
         System.Collections.IEnumerator PushNextFrame()
         {

@@ -21,10 +21,10 @@ namespace IxriVia.Core
         public static event System.Action<string, int> OnIntimateUnlocked;
 
         /// <summary>
-        /// True only while OnWaveCompleted is subscribed. It stops Hook from adding a second
-        /// handler when Hook is called again.
+        /// The controller whose OnWaveCompleted is subscribed, null while none is. It stops Hook
+        /// from adding a second handler to it; a controller that replaces it is hooked anew.
         /// </summary>
-        private bool hooked;
+        private WaveController hooked;
 
         private void OnEnable()
         {
@@ -49,20 +49,19 @@ namespace IxriVia.Core
 
         private void Hook()
         {
-            // Hook runs from OnEnable, from Start and on every scene load. The flag makes it do
-            // nothing after the first success and while no controller exists yet.
-            if (hooked || WaveController.Instance == null) return;
+            // Hook runs from OnEnable, from Start and on every scene load. It does nothing while
+            // the current controller is already hooked or no controller exists yet.
+            if (hooked == WaveController.Instance || WaveController.Instance == null) return;
             WaveController.Instance.OnWaveCompleted += OnWaveCompleted;
-            hooked = true;
+            hooked = WaveController.Instance;
         }
 
         private void Unhook()
         {
-            // With the controller already gone there is nothing to remove. Clearing the flag lets
+            // With the controller already gone there is nothing to remove. Clearing the field lets
             // the next Hook subscribe to a new controller.
-            if (!hooked || WaveController.Instance == null) { hooked = false; return; }
-            WaveController.Instance.OnWaveCompleted -= OnWaveCompleted;
-            hooked = false;
+            if (hooked != null) hooked.OnWaveCompleted -= OnWaveCompleted;
+            hooked = null;
         }
 
         // ------------------------------------------------------------------

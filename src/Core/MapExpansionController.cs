@@ -96,6 +96,7 @@ namespace IxriVia.Core
                 StoryUnlockController.Instance.OnStoryGateCleared -= OnGateCleared;
                 StoryUnlockController.Instance.OnStoryGateRaised -= OnGateRaised;
             }
+            gateHooked = false;
         }
 
         void OnDestroy()

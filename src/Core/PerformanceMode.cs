@@ -200,7 +200,7 @@ namespace IxriVia.Core
             }
 
             // freeze: active scene only (the scene check also skips DontDestroyOnLoad objects)
-            var anims = FindObjectsByType<Animator>(FindObjectsInactive.Exclude);
+            var anims = FindObjectsByType<Animator>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             for (int i = 0; i < anims.Length; i++)
             {
                 var a = anims[i];
@@ -213,7 +213,7 @@ namespace IxriVia.Core
                 a.enabled = false;
                 frozenBehaviours.Add(a);
             }
-            var lights = FindObjectsByType<Light>(FindObjectsInactive.Exclude);
+            var lights = FindObjectsByType<Light>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             for (int i = 0; i < lights.Length; i++)
             {
                 var l = lights[i];
@@ -227,7 +227,7 @@ namespace IxriVia.Core
             }
             // env particles: looping + not part of a unit/shot, and not fog (that has its own
             // per-tier treatment in ApplyToFog)
-            var pss = FindObjectsByType<ParticleSystem>(FindObjectsInactive.Exclude);
+            var pss = FindObjectsByType<ParticleSystem>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             for (int i = 0; i < pss.Length; i++)
             {
                 var ps = pss[i];

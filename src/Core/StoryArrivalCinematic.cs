@@ -56,7 +56,7 @@ namespace IxriVia.Core
 
         private Coroutine playing;
         private bool saveHooked;
-        private bool waveHooked;
+        private WaveController hookedWave;
         private Entry activeEntry;
         /// <summary>
         /// Parking transforms captured when a drive starts, so AbortDrive can put vehicles back
@@ -113,16 +113,16 @@ namespace IxriVia.Core
                 GameSession.Instance.OnSaveLoaded -= HandleSaveLoaded;
             // Flags are reset so a later OnEnable or Update subscribes again.
             saveHooked = false;
-            if (waveHooked && WaveController.Instance != null)
-                WaveController.Instance.OnWaveCompleted -= HandleWaveCompleted;
-            waveHooked = false;
+            if (hookedWave != null)
+                hookedWave.OnWaveCompleted -= HandleWaveCompleted;
+            hookedWave = null;
         }
 
         private void TryHookWave()
         {
-            if (waveHooked || WaveController.Instance == null) return;
+            if (hookedWave == WaveController.Instance || WaveController.Instance == null) return;
             WaveController.Instance.OnWaveCompleted += HandleWaveCompleted;
-            waveHooked = true;
+            hookedWave = WaveController.Instance;
         }
 
         // Drives a parked convoy back out and despawns it once its departure wave is done.
@@ -151,6 +151,7 @@ namespace IxriVia.Core
                 activeEntry = entry;
                 playing = StartCoroutine(DepartConvoy(entry, vehicles));
                 Debug.Log($"[StoryArrival] '{entry.storySceneId}': convoy departing after wave {wave}.");
+                break;
             }
         }
 

@@ -114,12 +114,14 @@ namespace IxriVia.Core
 
         private void LateUpdate()
         {
-            // A new active scene drops every cached renderer and exclusion, then waits
-            // SettleSeconds before collecting so objects spawned on load are in place.
+            // A new active scene shows what the old one hid, drops every cached renderer and
+            // exclusion, then waits SettleSeconds before collecting so objects spawned on load are
+            // in place.
             int scene = SceneManager.GetActiveScene().handle;
             if (scene != sceneHandle)
             {
                 sceneHandle = scene;
+                Restore();
                 ClearScene();
                 excluded.Clear();
                 nextStepAt = Time.unscaledTime + SettleSeconds;
@@ -253,10 +255,12 @@ namespace IxriVia.Core
             info.st = new Vector4(1f, 1f, 0f, 0f);
             info.cut = -1f;
             // Cull mode 0 is Off, 1 Front and 2 Back. A material with none of these properties
-            // counts as Back.
+            // counts as Back. Front culling shows only back faces, which the id pass cannot draw,
+            // so such a material is not solid: it neither hides others nor is hidden.
             float cull = m.HasProperty("_BUILTIN_CullMode") ? m.GetFloat("_BUILTIN_CullMode")
                        : m.HasProperty("_Cull") ? m.GetFloat("_Cull")
                        : m.HasProperty("_CullMode") ? m.GetFloat("_CullMode") : 2f;
+            if (cull > 0.5f && cull < 1.5f) info.solid = false;
             info.pass = cull < 1.5f ? 1 : 0; // 1 = Off (two-sided cloth): draw the back side too
             bool clip = (m.HasProperty("_BUILTIN_AlphaClip") && m.GetFloat("_BUILTIN_AlphaClip") > 0.5f)
                         || m.IsKeywordEnabled("_ALPHATEST_ON") || m.GetTag("RenderType", false) == "TransparentCutout";

@@ -116,7 +116,7 @@ namespace IxriVia.Core
         }
 
         // Set when a wave clears (or play resumes); cleared once Advance
-        // is tapped.
+        // is tapped or a wave starts.
         bool readyToAdvance = true;
 
         // ----------------------------------------------------------------
@@ -128,6 +128,8 @@ namespace IxriVia.Core
         {
             // Stop the advance watchdog: the real wave start won the race.
             if (advanceWatchdog != null) { StopCoroutine(advanceWatchdog); advanceWatchdog = null; }
+            // The gate stays shut while the wave runs, however it was started.
+            readyToAdvance = false;
             currentWave = wave;
             killsThisWave = 0;
             // Boss waves enter Boss rather than Flow.

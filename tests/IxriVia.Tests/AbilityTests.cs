@@ -4,6 +4,7 @@ using IxriVia.UI;
 using TDTK;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -273,6 +274,11 @@ namespace IxriVia.Tests
             Seconds(3f);
             Assert.Equal(held, Cooldown(1));
             Assert.Equal(held + "s", Badge(2));
+            // A ready slot's button takes no click either.
+            Gui("Reset Ability Cooldowns");
+            Frames(1);
+            Assert.False(EventSystem.HostClick(Slot(1)));
+            Assert.Null(Cooldown(1));
         }
 
         [Fact]

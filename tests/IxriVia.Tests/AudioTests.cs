@@ -95,6 +95,14 @@ namespace IxriVia.Tests
             }
             Assert.False(Loop("HordeLoop(Auto)").isPlaying);
             Assert.NotNull(Sound("wave_complete"));
+
+            // A wave controller that replaces the first one (as a reloaded scene brings) is heard too.
+            Object.Destroy(IxriVia.Core.WaveController.Instance);
+            Frames(1);
+            var next = new GameObject("WaveController").AddComponent<IxriVia.Core.WaveController>();
+            Frames(1);
+            next.SyncWaveStarted(2);
+            Assert.True(Loop("HordeLoop(Auto)").isPlaying);
         }
 
         [Fact]

@@ -92,6 +92,13 @@ namespace IxriVia.Tests
             Frames(2);
             Assert.Equal(1234, Session.Current.survivorPoints);
             Assert.Equal(1234, RscManager.GetResourceList()[0]);
+            // Resources that change between a load and its push into TDTK leave the loaded save alone.
+            RscManager.GainRsc(new List<float> { 5f, 0f }, RscManager._GainType.Generic);
+            Session.LoadFromDisk();
+            RscManager.GainRsc(new List<float> { 5f, 0f }, RscManager._GainType.Generic);
+            Frames(2);
+            Assert.Equal(1234, Session.Current.survivorPoints);
+            Assert.Equal(1234, RscManager.GetResourceList()[0]);
 
             Press("→ MainMenu");
             Assert.Equal(AppMode.MainMenu, Session.Mode);
@@ -305,6 +312,8 @@ namespace IxriVia.Tests
         {
             NewGame();
             Press("Wave 300");
+            // Started without an Advance tap, the wave still shuts the gate while it runs.
+            Assert.False(WaveController.Instance.CanAdvance);
             HashSet<UnitCreep> seen = CreepsSeenDuring(3f);
             Assert.Equal(0, SpawnManager.GetCurrentWaveIndex());
             // 41 walkers 0.15 s apart; the 2 bosses, scaled to 8, come after 1.5 s instead of 5 s.

@@ -20,6 +20,9 @@ namespace IxriVia.Tests
             Continue(save);
             Assert.Equal(-26f, GameObject.Find("Setting7_Platform").transform.position.z);
             Assert.NotNull(Build("WallSlot1", 11));
+            // Switched off and on again, the map still follows the gates.
+            MapExpansionController.Instance.enabled = false;
+            MapExpansionController.Instance.enabled = true;
 
             Advance();
             Assert.True(KillUntilCleared(32, 40));

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using IxriVia.Core;
 using TDTK;
+using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace IxriVia.Tests
@@ -64,6 +66,17 @@ namespace IxriVia.Tests
             // Ten credits reach both of Riley's first thresholds at once.
             Assert.Equal(new List<(string, int)> { ("Riley", 1), ("Riley", 2) }, unlocks);
             Assert.Equal(new List<string> { "CG_Riley_1", "CG_Riley_2" }, disk.unlockedIntimateScenes);
+
+            // A tracker kept across a reload credits through the reloaded scene's wave controller.
+            var kept = new GameObject("KeptTracker").AddComponent<GirlWaveCreditTracker>();
+            Object.DontDestroyOnLoad(kept.gameObject);
+            Save.survivorPoints = 1000;
+            SceneManager.LoadScene(SceneManager.GetActiveScene().buildIndex);
+            Frames(2);
+            Object.Destroy(Waves.GetComponent<GirlWaveCreditTracker>());
+            Build("Tower3", 110);
+            Waves.SyncWaveCleared(7);
+            Assert.Equal(new List<int> { 6, 7 }, OnDisk().girlWaveCredits.Find(c => c.girlId == "Val").waves);
         }
     }
 }

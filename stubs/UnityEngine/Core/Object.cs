@@ -98,9 +98,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
-
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
             var found = new List<T>();
