@@ -128,9 +128,9 @@ namespace IxriVia.UI
 
         private void Update()
         {
-            // Update never builds. Only Apply builds, and it runs on enable, Start, a mode change
-            // or a scene load.
-            if (rootCanvas == null) return;
+            // Only Apply builds. It runs on enable, Start, a mode change or a scene load, and from
+            // here once the canvas should show but was never built (it was suppressed then).
+            if (rootCanvas == null) { if (ShouldShow()) Apply(); return; }
             bool show = ShouldShow();
             if (rootCanvas.activeSelf != show) rootCanvas.SetActive(show);
             if (!show) return;

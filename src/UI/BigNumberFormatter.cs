@@ -19,11 +19,13 @@ namespace IxriVia.UI
                 return "-" + Format(-value);
             if (value < Thousand)
                 return value.ToString(CultureInfo.InvariantCulture);
-            if (value < Million)
+            // A value that would round up to 1000 of a unit takes the next one: 999,999 gives
+            // "1.00M", not "1000K".
+            if (value < Million - Thousand / 2)
                 return Compact(value, Thousand, "K");
-            if (value < Billion)
+            if (value < Billion - Million / 2)
                 return Compact(value, Million, "M");
-            if (value < Trillion)
+            if (value < Trillion - Billion / 2)
                 return Compact(value, Billion, "B");
             return Compact(value, Trillion, "T");
         }
@@ -37,8 +39,9 @@ namespace IxriVia.UI
         private static string Compact(long value, long unit, string suffix)
         {
             double scaled = value / (double)unit;
-            // Fewer decimals as the scaled value grows, keeping about three significant digits.
-            string format = scaled >= 100 ? "F0" : scaled >= 10 ? "F1" : "F2";
+            // Fewer decimals as the scaled value grows, keeping about three significant digits. The
+            // steps sit where rounding reaches the next digit, so 9.997 gives "10.0", not "10.00".
+            string format = scaled >= 99.95 ? "F0" : scaled >= 9.995 ? "F1" : "F2";
             return scaled.ToString(format, CultureInfo.InvariantCulture) + suffix;
         }
     }

@@ -83,8 +83,9 @@ namespace IxriVia.UI
         private void Hide()
         {
             shown = false;
-            // This skips markers that were already destroyed elsewhere.
-            foreach (var b in beams) if (b != null) Destroy(b);
+            // This skips markers that were already destroyed elsewhere. Each marker's material was
+            // made for it, so it goes with it.
+            foreach (var b in beams) if (b != null) { Destroy(b.GetComponent<MeshRenderer>().sharedMaterial); Destroy(b); }
             beams.Clear();
         }
 

@@ -74,6 +74,8 @@ namespace IxriVia.UI
         {
             TDTK.TDTK.onTowerSelectedE += OnTowerSelected;
             TDTK.TDTK.onTowerDeselectedE += HidePanel;
+            if (GameSession.Instance != null)
+                GameSession.Instance.OnModeChanged += OnModeChanged;
         }
 
         private void OnDisable()
@@ -88,7 +90,11 @@ namespace IxriVia.UI
         private void Start()
         {
             if (GameSession.Instance != null)
+            {
+                // Removing before adding keeps one subscription when OnEnable already made it.
+                GameSession.Instance.OnModeChanged -= OnModeChanged;
                 GameSession.Instance.OnModeChanged += OnModeChanged;
+            }
             upgradeButton.onClick.AddListener(OnUpgradeClicked);
             sellButton.onClick.AddListener(OnSellClicked);
 
@@ -278,7 +284,7 @@ namespace IxriVia.UI
             float cd = Mathf.Max(0.01f, useVolleyDps && tower.volleyDamageMul > 1f
                 ? tower.volleyPeriod : tower.GetCooldown());
             // Volley damage is scaled per volley to match the volley period used as cd.
-            float dmgScale = useVolleyDps ? tower.volleyDamageMul : 1f;
+            float dmgScale = useVolleyDps && tower.volleyDamageMul > 1f ? tower.volleyDamageMul : 1f;
             float dmgMin = tower.GetDamageMin() * dmgScale;
             float dmgMax = tower.GetDamageMax() * dmgScale;
             // Crit and hit chances are clamped to 0..1 and the crit multiplier to at least 1, so
@@ -737,7 +743,7 @@ namespace IxriVia.UI
                 if (effect != null) AppendEffectParts(effect, parts);
             }
 
-            if (parts.Count <= 0) return "buffs nearby towers";
+            if (parts.Count <= 0) return LocalizationTable.Get("panel.buffs_nearby");
             return string.Join(", ", parts);
         }
 

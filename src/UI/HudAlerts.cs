@@ -42,12 +42,17 @@ namespace IxriVia.UI
         {
             GirlWaveCreditTracker.OnIntimateUnlocked += OnIntimateUnlocked;
             SceneManager.sceneLoaded += OnSceneLoaded;
-
+            // Toasts still queued when the HUD went inactive are shown now.
+            if (toastQueue.Count > 0) toastRoutine = StartCoroutine(RunToasts());
         }
         void OnDisable()
         {
             GirlWaveCreditTracker.OnIntimateUnlocked -= OnIntimateUnlocked;
             SceneManager.sceneLoaded -= OnSceneLoaded;
+            // Going inactive stops the toast coroutine: the toast it was showing goes, and the
+            // next unlock or enable starts a fresh routine.
+            toastRoutine = null;
+            if (toastCanvas != null) toastCanvas.SetActive(false);
         }
 
         // A scene reload (Retry / "return after defeat") leaves the cached

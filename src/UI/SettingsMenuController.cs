@@ -76,7 +76,12 @@ namespace IxriVia.UI
         private void OnEnable()
         {
             if (GameSession.Instance != null)
+            {
                 GameSession.Instance.OnModeChanged += OnModeChanged;
+                GameSession.Instance.OnSaveLoaded += OnSaveLoadedVolumes;
+            }
+            if (LanguageManager.Instance != null)
+                LanguageManager.Instance.OnLanguageChanged += OnLanguageChangedEvt;
             SceneManager.sceneLoaded += OnSceneLoaded;
         }
 

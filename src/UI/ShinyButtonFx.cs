@@ -112,8 +112,9 @@ namespace IxriVia.UI
         private void OnEnable()
         {
             t = -0.6f;
-            if (outline != null) outline.enabled = true;
-            if (useBars)
+            // With the border off, the Outline this component added stays off.
+            if (outline != null && (border || !ownOutline)) outline.enabled = true;
+            if (useBars && border)
                 foreach (Image bI in bars)
                     if (bI != null) bI.gameObject.SetActive(true);
         }

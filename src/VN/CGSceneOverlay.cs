@@ -195,9 +195,8 @@ namespace IxriVia.VN
             // The sort sets the cycle order to ascending and makes index 0 the lowest angle, which
             // first visits use.
             foreach (var list in anglesByPose.Values) list.Sort();
-            // With angle swap off, the current pose's list shrinks to the displayed angle. Its
-            // count becomes 1, which disables the Angle button; canAngle relies on this rather
-            // than on allowAngleSwap.
+            // With angle swap off, the current pose's list shrinks to the displayed angle, so only
+            // that variant is prewarmed; canAngle checks allowAngleSwap for every pose.
             if (!allowAngleSwap && anglesByPose.TryGetValue(pose, out var oneAngle)) { oneAngle.Clear(); oneAngle.Add(angle); }
             // This entry stays for the rest of the scene, so a later open still remembers the
             // angle.
@@ -223,7 +222,7 @@ namespace IxriVia.VN
             var anglesForPose = known && anglesByPose.TryGetValue(pose, out var a) ? a : null;
             // Pose cycling needs at least two allowed poses as well as the allowPoseSwap flag.
             var canPose = known && allowPoseSwap && allowedPoses.Count > 1;
-            var canAngle = known && anglesForPose != null && anglesForPose.Count > 1;
+            var canAngle = known && allowAngleSwap && anglesForPose != null && anglesForPose.Count > 1;
 
             // Buttons are hidden, not just disabled, when the current variant isn't a CG variant.
             poseBtn.gameObject.SetActive(known);

@@ -28,6 +28,8 @@ namespace IxriVia.VN
         {
             // Without a controller in the scene, Play and Stop do nothing.
             if (Instance == null) return;
+            // A flicker moving to another actor leaves the first one at full light.
+            if (Instance._active && Instance._actorId != id) Instance.ResetTint();
             Instance._actorId = id;
             Instance._power   = Mathf.Clamp(p, 0f, 0.5f);
             Instance._active  = true;

@@ -55,6 +55,7 @@ namespace IxriVia.VN
         private void OnDestroy()
         {
             if (Instance == this) Instance = null;
+            if (videoRt != null) { videoRt.Release(); Destroy(videoRt); }
         }
 
         /// <summary>
@@ -198,12 +199,25 @@ namespace IxriVia.VN
                     videoPlayer.Stop();
                     videoImage.gameObject.SetActive(false);
 
-                    await Animate(FadeOut, token, t =>
+                    if (!open && !token.Canceled)
                     {
-                        float o = 1f - t;
-                        scrim.color = new Color(0, 0, 0, o);
-                        caption.alpha = o;
-                    });
+                        // Curtain stays shut over the black, as in the bars card below: the
+                        // caption fades and OpenCurtainAndWait reveals the new scene. A run
+                        // cancelled meanwhile never holds.
+                        await Animate(TextOut, token, t => caption.alpha = 1f - t);
+                        SetBars(1f);
+                        curtainHeld = !token.Canceled;
+                        curtainHeldAt = Time.unscaledTime;
+                    }
+                    else
+                    {
+                        await Animate(FadeOut, token, t =>
+                        {
+                            float o = 1f - t;
+                            scrim.color = new Color(0, 0, 0, o);
+                            caption.alpha = o;
+                        });
+                    }
                 }
                 else
                 {

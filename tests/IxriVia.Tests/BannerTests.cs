@@ -167,6 +167,18 @@ namespace IxriVia.Tests
             Assert.True(Shown("Canvas_GalleryToast/Toast"));
             Seconds(4.2f);
             Assert.False(Shown("Canvas_GalleryToast"));
+
+            // The HUD switched off mid-toast and on again shows what was still queued, then ends.
+            for (int i = 0; i < 10; i++) Session.Current.CreditWave("Val", 1000 + i);
+            GirlWaveCreditTracker.ApplyUnlocks(Session.Current, "Val");
+            Frames(1);
+            GameObject hud = Object.FindAnyObjectByType<HudAlerts>().gameObject;
+            hud.SetActive(false);
+            hud.SetActive(true);
+            Frames(30);
+            Assert.Equal("NEW INTIMATE SCENE UNLOCKED: VAL", TextOf("Canvas_GalleryToast/Toast"));
+            Seconds(4.3f);
+            Assert.False(Shown("Canvas_GalleryToast"));
         }
 
         [Fact]

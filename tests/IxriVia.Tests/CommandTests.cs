@@ -188,11 +188,14 @@ namespace IxriVia.Tests
         }
 
         [Fact]
-        public void TimeskipHoldsOnlyTheBarsCardAndAForgottenCurtainOpensAfterEightSeconds()
+        public void TimeskipHoldsTheCurtainWhenAskedAndAForgottenCurtainOpensAfterEightSeconds()
         {
             EnterVn();
-            // A clip's card never holds, so the curtain has nothing to open.
+            // A clip's card holds the curtain shut too, until the curtain is opened.
             Nani("@timeskip night open:false");
+            Assert.True(Shown(Card + "/BarTop"));
+            Assert.Equal(1f, GameObject.Find(Card + "/Scrim").GetComponent<Image>().color.a);
+            Assert.True(Nani("@curtainOpen", 40).IsCompleted);
             Assert.False(Shown(Card));
             Awaitable run = Nani("@timeskip dawn open:false", 100);
             Assert.Equal("[timeskip.dawn]", TextOf(Card + "/Caption"));

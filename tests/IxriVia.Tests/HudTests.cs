@@ -155,8 +155,9 @@ namespace IxriVia.Tests
             Click("Row0");
             Frames(20);
             Assert.Equal("x4", TextOf("UtilityBlock/ReadoutText0"));
-            // 100,000 less the wall's 25 SP: 99.975K rounds to "100.0K" without rolling over to "100K".
-            Assert.Equal("100.0K", TextOf("CounterPlate/ValSP"));
+            // 100,000 less the wall's 25 SP: 99.975K rounds to "100K".
+            Assert.Equal(99975, Session.Current.survivorPoints);
+            Assert.Equal("100K", TextOf("CounterPlate/ValSP"));
 
             Click("Row2");
             Frames(20);

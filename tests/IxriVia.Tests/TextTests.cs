@@ -50,9 +50,9 @@ namespace IxriVia.Tests
         {
             Assert.Equal("999", BigNumberFormatter.Format(999));
             Assert.Equal("1.23K", BigNumberFormatter.Format(1234));
-            Assert.Equal("10.00K", BigNumberFormatter.Format(9999));
-            Assert.Equal("100.0K", BigNumberFormatter.Format(99999));
-            Assert.Equal("1000K", BigNumberFormatter.Format(999999));
+            Assert.Equal("10.0K", BigNumberFormatter.Format(9999));
+            Assert.Equal("100K", BigNumberFormatter.Format(99999));
+            Assert.Equal("1.00M", BigNumberFormatter.Format(999999));
             Assert.Equal("2.50B", BigNumberFormatter.Format(2500000000));
             Assert.Equal("-12.3M", BigNumberFormatter.Format(-12345678));
             Assert.Equal("1,234,567", BigNumberFormatter.FormatExact(1234567));

@@ -60,6 +60,13 @@ namespace IxriVia.Tests
             Assert.Equal("POSE 2/2", TextOf(Overlay + "Pose"));
             Click("Pose");
             Assert.Equal("CG_Riley_1_p1_a2", Actor("CGVideo").Appearance);
+
+            // With angle swap off, no pose the Pose button reaches offers its angles.
+            Click("Continue");
+            Nani("@cgBreak CG_Riley_1_p2_a1 angleSwap:false", 10);
+            Click("Pose");
+            Assert.Equal("CG_Riley_1_p1_a2", Actor("CGVideo").Appearance);
+            Assert.False(GameObject.Find(Overlay + "Angle").GetComponent<Button>().interactable);
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace IxriVia.UI.Apoc
             {
                 UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
                 if (LanguageManager.Instance != null)
-                    LanguageManager.Instance.OnLanguageChanged += (_) => RefreshTexts();
+                    LanguageManager.Instance.OnLanguageChanged += OnLanguageChanged;
 
                 // Take over the HUD auto-fire icon (the dial is the toggle now), the
                 // auto-advance banner (the dial sits in its place), the endless UI and
@@ -71,7 +71,11 @@ namespace IxriVia.UI.Apoc
         {
             if (!PreviewMode)
                 UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnSceneLoaded;
+            if (LanguageManager.Instance != null)
+                LanguageManager.Instance.OnLanguageChanged -= OnLanguageChanged;
         }
+
+        void OnLanguageChanged(string code) => RefreshTexts();
 
         void OnSceneLoaded(UnityEngine.SceneManagement.Scene s, UnityEngine.SceneManagement.LoadSceneMode m)
         {
