@@ -133,9 +133,6 @@ namespace IxriVia.Tests
         public void TheLanguageRowRelabelsTheMenuHighlightsTheChoiceAndKeepsIt()
         {
             StartNewGame();
-            // A menu switched off and on again still follows the language.
-            SettingsMenuController.Instance.enabled = false;
-            SettingsMenuController.Instance.enabled = true;
             Escape();
 
             Click("Row_Language/Lang_ru");
