@@ -129,8 +129,8 @@ namespace IxriVia.UI
         private void Update()
         {
             // Only Apply builds. It runs on enable, Start, a mode change or a scene load, and from
-            // here once the canvas should show but was never built (it was suppressed then).
-            if (rootCanvas == null) { if (ShouldShow()) Apply(); return; }
+            // here until the canvas has been built (it may have been suppressed then).
+            if (rootCanvas == null) { Apply(); return; }
             bool show = ShouldShow();
             if (rootCanvas.activeSelf != show) rootCanvas.SetActive(show);
             if (!show) return;
