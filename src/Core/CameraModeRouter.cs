@@ -7,12 +7,12 @@ using UnityEngine.SceneManagement;
 namespace IxriVia.Core
 {
     /// <summary>
-    /// Scene adapter + navigation pause (BUG-002 / BUG-003 / BUG-027 / NAV-001).
+    /// Scene adapter + navigation pause.
     /// Outside the modes listed in enabledInModes, the TDTK gameplay cameras are disabled, the 3D
     /// scenery roots are deactivated (unless the mode is listed in sceneryOnlyModes), pan/zoom is
     /// turned off and creep movement is FROZEN.
     ///
-    /// NAV-001: creeps walking the path are frozen by deactivating every active TDTK.UnitCreep and
+    /// Creeps walking the path are frozen by deactivating every active TDTK.UnitCreep and
     /// making it untargetable. On returning to a world mode the same instances are re-activated
     /// (if they are still on the active unit list) and made targetable again, so the wave resumes
     /// at the exact path position. Update() keeps freezing while the world is hidden, which picks
@@ -39,7 +39,7 @@ namespace IxriVia.Core
             AppMode.Gameplay, AppMode.Barracks
         };
 
-        [Tooltip("Modes in which the 3D SCENERY stays visible even though the gameplay cameras are off. MainMenu renders the world through the dedicated MenuCamera (live menu backdrop, user 07-13).")]
+        [Tooltip("Modes in which the 3D SCENERY stays visible even though the gameplay cameras are off. MainMenu renders the world through the dedicated MenuCamera (live menu backdrop).")]
         [SerializeField]
         private AppMode[] sceneryOnlyModes = { AppMode.MainMenu };
 
@@ -110,7 +110,7 @@ namespace IxriVia.Core
 
             // 2) Scenery roots: deactivates the whole underlying 3D scene. This also hides
             //    it from Naninovel's object camera, which renders on top even with the
-            //    TDTK camera disabled (BUG-002). Driven by worldSceneryRootNames.
+            //    TDTK camera disabled. Driven by worldSceneryRootNames.
             foreach (Transform root in FindSceneObjects<Transform>(worldSceneryRootNames))
                 if (root.gameObject.activeSelf != sceneryVisible)
                     root.gameObject.SetActive(sceneryVisible);
@@ -119,7 +119,7 @@ namespace IxriVia.Core
             foreach (CameraControl cc in FindAllSceneComponents<CameraControl>())
                 if (cc.enabled != show) cc.enabled = show;
 
-            // NAV-001: creeps are FROZEN via SetActive(false) in every mode that hides the world,
+            // Creeps are FROZEN via SetActive(false) in every mode that hides the world,
             // and re-activated when switching back, so the wave resumes mid-path.
             if (show)
             {

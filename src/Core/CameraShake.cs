@@ -3,7 +3,7 @@ using UnityEngine;
 namespace IxriVia.Core
 {
     /// <summary>
-    /// Local ground-impact camera shake (user 07-05): jolts the MAIN camera. Lives entirely in
+    /// Local ground-impact camera shake: jolts the MAIN camera. Lives entirely in
     /// LateUpdate - it tracks its own applied offset, strips it out, and re-adds the next frame - so it
     /// never fights pan/zoom that writes the resting transform in Update. On disable the offset is
     /// stripped immediately so no in-flight jolt outlives the component.

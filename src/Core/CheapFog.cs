@@ -6,7 +6,7 @@ using UnityEngine;
 namespace IxriVia.Core
 {
     /// <summary>
-    /// "Cheap layers fog" (user 07-13): low-poly fog built ONLY from flat quads - NO Unity fog,
+    /// "Cheap layers fog": low-poly fog built ONLY from flat quads - NO Unity fog,
     /// no particles, no custom shader.
     ///
     /// Stacking N translucent mist layers with DIFFERENT sizes + scroll speeds makes each feel like a

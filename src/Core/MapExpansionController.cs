@@ -442,7 +442,7 @@ namespace IxriVia.Core
                 + "authoredZ + summed deltas, so applying twice can never double-move.")]
             public float platformAuthoredZ = -26f;
             [Tooltip("Extra root objects moved by the same delta. Only for objects OUTSIDE the platform "
-                     + "root — anything parented under it (like MC_Tower since 07-05) moves with it and would "
+                     + "root — anything parented under it (like MC_Tower) moves with it and would "
                      + "be DOUBLE-moved if also listed here.")]
             public string[] alsoMove = { };
             [Tooltip("Absolute camera Z bounds once this stage is active (CameraControl.minPosZ/maxPosZ).")]

@@ -22,7 +22,7 @@ namespace IxriVia.Core
         [Tooltip("Max corpses tumbling at once; further deaths use the normal animation.")]
         [SerializeField] int maxConcurrent = 8;
 
-        [Tooltip("Chance a kill tumbles at all (user 07-14: rare enough to read as a critical hit; the rest die with the normal animation).")]
+        [Tooltip("Chance a kill tumbles at all (rare enough to read as a critical hit; the rest die with the normal animation).")]
         [SerializeField, Range(0f, 1f)] float tumbleChance = 0.18f;
 
         // Fling arc — the corpse goes UP and AWAY from base (+Z), then gravity finishes it.

@@ -35,9 +35,9 @@ namespace IxriVia.Core
         {
             [Tooltip("StoryUnlockController scene id whose gate raise triggers this arrival.")]
             public string storySceneId;
-            [Tooltip("0.2.1: once this wave is completed the convoy departs (drives back out and despawns). 0 = stays forever.")]
+            [Tooltip("Once this wave is completed the convoy departs (drives back out and despawns). 0 = stays forever.")]
             public int departAfterWave;
-            [Tooltip("0.4 (lab expedition): the vehicles stand PARKED from the start (as soon as their scenery root is active) and DRIVE OUT along the route when the gate raises, instead of arriving. Afterwards they stay gone.")]
+            [Tooltip("Lab expedition: the vehicles stand PARKED from the start (as soon as their scenery root is active) and DRIVE OUT along the route when the gate raises, instead of arriving. Afterwards they stay gone.")]
             public bool leaveOnGate;
             public List<Vehicle> vehicles = new List<Vehicle>();
             [Tooltip("Shared approach route in world space (post-expansion coords). First point = where vehicles appear.")]

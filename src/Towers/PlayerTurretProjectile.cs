@@ -26,7 +26,7 @@ namespace IxriVia.Towers
         [Tooltip("Optional impact effect spawned at the hit point.")]
         [SerializeField] GameObject hitEffect;
 
-        [Header("Orb (Yuki, 2026-10-31): a slow shot that hurts everything near it while it glides, then bursts")]
+        [Header("Orb (Yuki): a slow shot that hurts everything near it while it glides, then bursts")]
         [Tooltip("0 = plain shot. Otherwise every creep within this distance of the orb takes an aura tick.")]
         [SerializeField] float auraRadius = 0f;
         [Tooltip("Seconds between aura ticks.")]

@@ -1,4 +1,4 @@
-// Stand-in for Unity's prefab and asset deserialization: reads the contract's plain-text .prefab format and JSON field values.
+// Stand-in for Unity's prefab and asset deserialization: reads the stand-ins' plain-text .prefab format and JSON field values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
