@@ -139,11 +139,11 @@ namespace IxriVia.Core
         {
             foreach (UnitTower tower in FindAllSceneComponents<UnitTower>())
             {
-                int owner = tower.gameObject.layer;
-                if (owner < 25 || owner > 31) continue;
+                int towerLayer = tower.gameObject.layer;
+                if (towerLayer < 25 || towerLayer > 31) continue;
                 foreach (Transform child in tower.GetComponentsInChildren<Transform>(true))
-                    if (child.gameObject.layer != owner)
-                        child.gameObject.layer = owner;
+                    if (child.gameObject.layer != towerLayer)
+                        child.gameObject.layer = towerLayer;
             }
         }
 

@@ -32,11 +32,11 @@ namespace IxriVia.Core
                 // Strength still being felt, so a new kick never weakens a shake in progress.
                 // Example: amplitude 0.2 with 0.1 of 0.4 s left gives 0.05, and a 0.12 kick then
                 // uses 0.12.
-                float remaining01 = instance.total > 0f ? instance.amplitude * Mathf.Clamp01(instance.left / instance.total) : 0f;
+                float remainingAmplitude = instance.total > 0f ? instance.amplitude * Mathf.Clamp01(instance.left / instance.total) : 0f;
                 // The 0.05 s floor keeps total above zero, since LateUpdate divides by it.
                 instance.total = Mathf.Max(0.05f, seconds);
                 instance.left = instance.total;
-                instance.amplitude = Mathf.Max(remaining01, amp);
+                instance.amplitude = Mathf.Max(remainingAmplitude, amp);
             }
         }
 

@@ -344,11 +344,11 @@ namespace IxriVia.Core
             {
                 // v runs from 0 to 1 inclusive, so the first and last rows land on angles 0 and
                 // 2π.
-                float v = j / (float)(n - 1), ang = v * Mathf.PI * 2f;
+                float v = j / (float)(n - 1), angV = v * Mathf.PI * 2f;
                 for (int i = 0; i < n; i++)
                 {
-                    float u = i / (float)(n - 1), aru = u * Mathf.PI * 2f;
-                    float a = Mathf.Clamp01(alphaAt(aru, ang, u, v));
+                    float u = i / (float)(n - 1), angU = u * Mathf.PI * 2f;
+                    float a = Mathf.Clamp01(alphaAt(angU, angV, u, v));
                     // The byte cast truncates: alpha 1 gives 255, and 0.999 gives 254.
                     px[j * n + i] = new Color32(255, 255, 255, (byte)(a * 255f));
                 }

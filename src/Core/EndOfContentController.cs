@@ -102,11 +102,11 @@ namespace IxriVia.Core
             // The story scene gated after the last wave plays before the end is reached.
             bool capScene = StoryUnlockController.Instance != null
                 && StoryUnlockController.Instance.CapSceneOutstanding(save);
-            bool at = testRaised || (completedWave >= LastContentWave && !capScene);
-            if (at == IsAtEndOfContent) return;
-            IsAtEndOfContent = at;
-            Debug.Log($"[EndOfContentController] {(at ? "Entered" : "Left")} end of content (wave {completedWave}).");
-            if (at) OnEnteredEndOfContent?.Invoke();
+            bool atEnd = testRaised || (completedWave >= LastContentWave && !capScene);
+            if (atEnd == IsAtEndOfContent) return;
+            IsAtEndOfContent = atEnd;
+            Debug.Log($"[EndOfContentController] {(atEnd ? "Entered" : "Left")} end of content (wave {completedWave}).");
+            if (atEnd) OnEnteredEndOfContent?.Invoke();
             else OnExitedEndOfContent?.Invoke();
         }
     }

@@ -78,10 +78,10 @@ namespace IxriVia.Core
         public const int LegacyEndlessCreditBase = 2000000;
         void Update()
         {
-            var gsTick = GameSession.Instance;
+            var session = GameSession.Instance;
             // Leaving gameplay drops the partial minute, so a new session starts counting from
             // zero.
-            if (gsTick == null || gsTick.Current == null || gsTick.Mode != AppMode.Gameplay) { minuteTimer = 0f; return; }  // non-gameplay modes don't count
+            if (session == null || session.Current == null || session.Mode != AppMode.Gameplay) { minuteTimer = 0f; return; }  // non-gameplay modes don't count
             // A full pause keeps the partial minute. The timer below uses unscaled time, so slow
             // motion doesn't stretch a minute.
             if (Time.timeScale <= 0f) return;
@@ -99,20 +99,20 @@ namespace IxriVia.Core
             // Subtracting keeps the overrun: a 60.3 s total leaves 0.3 s toward the next minute.
             minuteTimer -= 60f;
 
-            var save = gsTick.Current;
+            var save = session.Current;
             save.endlessMinuteCounter++;
             // This value goes where a wave number goes in CreditWave. The third endless minute
             // passes 1000003.
-            int elapsed = EndlessMinuteBase + save.endlessMinuteCounter;
+            int minuteWave = EndlessMinuteBase + save.endlessMinuteCounter;
             bool grantedAny = false;
-            var towersTick = TowerManager.GetActiveTowerList();
-            if (towersTick == null) return;
-            foreach (var t in towersTick)
+            var towers = TowerManager.GetActiveTowerList();
+            if (towers == null) return;
+            foreach (var t in towers)
             {
                 if (t == null || t.IsDestroyed()) continue;
                 var tag = t.GetComponent<GirlTowerTag>();
                 if (tag == null) continue;
-                if (save.CreditWave(tag.IdString, elapsed))
+                if (save.CreditWave(tag.IdString, minuteWave))
                 {
                     grantedAny = true;
                     if (!Sfx.Throttled("ui_trust_up", 0.5f)) { Sfx.PlayUI("ui_trust_up"); }
@@ -120,7 +120,7 @@ namespace IxriVia.Core
                 }
             }
             // Only one disk write per minute, however many girls were credited.
-            if (grantedAny) { gsTick.SaveToDisk(); }
+            if (grantedAny) { session.SaveToDisk(); }
         }
 
         private void OnWaveCompleted(int wave)

@@ -140,9 +140,9 @@ namespace IxriVia.Core
             int wave = WaveController.Instance != null ? WaveController.Instance.CurrentWave : 1;
             // HP multiplier: wave 5 at 0.15 per wave gives 1 + 4 × 0.15 = 1.6. Waves 1 and below
             // stay at 1.
-            float hp = 1f + Mathf.Max(0, wave - 1) * hpPerWave;
+            float hpMul = 1f + Mathf.Max(0, wave - 1) * hpPerWave;
             var creep = TDTK.SpawnManager.SpawnIdle(prefab,
-                paths[Random.Range(0, paths.Count)], hp,
+                paths[Random.Range(0, paths.Count)], hpMul,
                 BuildReward(wave));
             if (creep != null) alive.Add(creep);
         }
@@ -154,14 +154,14 @@ namespace IxriVia.Core
             var rscList = TDTK.RscManager.GetResourceList();
             // Without a resource list, assume two slots so the default indices 0 and 1 still fit.
             int n = rscList != null ? rscList.Count : 2;
-            var list = new List<int>(n);
-            for (int i = 0; i < n; i++) list.Add(0);
+            var reward = new List<int>(n);
+            for (int i = 0; i < n; i++) reward.Add(0);
             // Wave 6 at 5 SP and 0.20 per wave gives 5 × (1 + 5 × 0.20) = 10. The result is never
             // below 1.
             int sp = Mathf.Max(1, Mathf.RoundToInt(
                 spPerKill * (1f + Mathf.Max(0, wave - 1) * spPerWave)));
             // An index out of range is skipped, leaving that reward at zero.
-            if (spIndex >= 0 && spIndex < n) list[spIndex] = sp;
+            if (spIndex >= 0 && spIndex < n) reward[spIndex] = sp;
             // Wave 11 with defaults gives 0.05 + 10 × 0.01 = 0.15. The clamp caps the chance at 1,
             // where every kill drops.
             float chance = Mathf.Clamp01(supplyBaseChance
@@ -169,8 +169,8 @@ namespace IxriVia.Core
             // A successful roll pays at least 1 Supply, even when supplyAmount is zero or
             // negative.
             if (supplyIndex >= 0 && supplyIndex < n && Random.value < chance)
-                list[supplyIndex] = Mathf.Max(1, supplyAmount);
-            return list;
+                reward[supplyIndex] = Mathf.Max(1, supplyAmount);
+            return reward;
         }
 
         // Weighted pick over the pool entries with a prefab. Falls back to the

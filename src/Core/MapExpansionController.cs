@@ -222,7 +222,7 @@ namespace IxriVia.Core
 
             float totalDelta = 0f;
             Stage target = null;
-            var platformDeltas = new Dictionary<string, float>();
+            var authoredZByRoot = new Dictionary<string, float>();
             var alsoMove = new HashSet<string>();
             appliedSceneIds.Clear();
             // Stages are walked in list order, so "latest reached" means the last reached entry in
@@ -245,8 +245,8 @@ namespace IxriVia.Core
                 target = s;
                 // The first reached stage naming a root supplies its authored Z. Later stages'
                 // platformAuthoredZ for that root is ignored.
-                if (!platformDeltas.ContainsKey(s.platformRootName))
-                    platformDeltas[s.platformRootName] = s.platformAuthoredZ;
+                if (!authoredZByRoot.ContainsKey(s.platformRootName))
+                    authoredZByRoot[s.platformRootName] = s.platformAuthoredZ;
                 // Unlike platform roots, these objects are shifted relative to their current
                 // position. They depend on the once-per-scene guard to avoid being moved twice.
                 foreach (string name in s.alsoMove)
@@ -262,16 +262,16 @@ namespace IxriVia.Core
 
             // Platform roots are set absolutely (authored Z + summed deltas), so applying twice never
             // double-moves; alsoMove objects are shifted by the summed delta.
-            foreach (var published in platformDeltas)
+            foreach (var platform in authoredZByRoot)
             {
-                GameObject root = FindSceneObject(published.Key);
+                GameObject root = FindSceneObject(platform.Key);
                 if (root == null)
                 {
-                    Debug.LogWarning($"[MapExpansion] '{published.Key}' not found in scene.");
+                    Debug.LogWarning($"[MapExpansion] '{platform.Key}' not found in scene.");
                     continue;
                 }
                 Vector3 p = root.transform.position;
-                root.transform.position = new Vector3(p.x, p.y, published.Value + totalDelta);
+                root.transform.position = new Vector3(p.x, p.y, platform.Value + totalDelta);
                 // World-space particles keep already-emitted particles at the old location; restart them
                 // at the moved one.
                 RestartWorldSpaceParticles(root);

@@ -113,9 +113,9 @@ namespace IxriVia.Core
         {
             // Bosses that CreepIds.IsTrueBoss rejects take the elite lives and interval. Other
             // bosses take the boss values, and non-bosses the regular ones.
-            bool trueBoss = boss && !CreepIds.IsTrueBoss(creep.prefabID);
-            int lives = trueBoss ? eliteLivesPerAttack : boss ? bossLivesPerAttack : livesPerAttack;
-            float interval = trueBoss ? eliteAttackInterval : boss ? bossAttackInterval : attackInterval;
+            bool elite = boss && !CreepIds.IsTrueBoss(creep.prefabID);
+            int lives = elite ? eliteLivesPerAttack : boss ? bossLivesPerAttack : livesPerAttack;
+            float interval = elite ? eliteAttackInterval : boss ? bossAttackInterval : attackInterval;
             // Brief wind-up on arrival so stopping at the wall reads as a
             // decision, then a hit every `interval` for as long as the
             // creep lives. The HP check comes before each hit, so a dying
@@ -206,12 +206,12 @@ namespace IxriVia.Core
         [SerializeField] float firstAttackDelay = 0.8f;
 
         // ---- Elites: bosses that are not true bosses ----
-        [Header("Elites (CreepIds.Elite)")]
+        [Header("Elites (bosses that are not true bosses)")]
         [SerializeField] int eliteLivesPerAttack = 2;
         [SerializeField] float eliteAttackInterval = 6f;
 
-        // ---- Bosses (CreepIds.Boss) ----
-        [Header("Bosses (CreepIds.Boss)")]
+        // ---- Bosses (CreepIds.IsTrueBoss) ----
+        [Header("Bosses (CreepIds.IsTrueBoss)")]
         [SerializeField] int bossLivesPerAttack = 4;
         [SerializeField] float bossAttackInterval = 3f;
         [SerializeField] float bossFirstAttackDelay = 1f;

@@ -120,7 +120,7 @@ namespace IxriVia.Core
         bool readyToAdvance = true;
 
         // ----------------------------------------------------------------
-        // State sync API used by SpawnManagerBridge / core flow glue.
+        // State sync API used by WaveBridge / core flow glue.
         // Keeps GamePhase + event fanout in one place.
         // ----------------------------------------------------------------
 
