@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using IxriVia.Bridge;
 using IxriVia.Towers;
 using TDTK;
 using UnityEngine;
@@ -158,7 +159,7 @@ namespace IxriVia.Core
             // while towers are being destroyed.
             var walls = new List<UnitTower>();
             foreach (var t in active)
-                if (t != null && !t.IsDestroyed() && t.prefabID == 11)
+                if (t != null && !t.IsDestroyed() && t.prefabID == WallCapacityController.WallPid)
                     walls.Add(t);
             if (walls.Count == 0) return;
             foreach (var w in walls)

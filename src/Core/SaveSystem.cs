@@ -268,7 +268,7 @@ namespace IxriVia.Core
         public static void ClampToContentCap(SaveData data)
         {
             if (data == null) return;
-            const int contentCap = 180;
+            const int contentCap = EndOfContentController.LastContentWave;
             // Either value over the cap triggers the clamp, and Min leaves an in-range value
             // unchanged. E.g. wave 200 with checkpoint 170 → 180 and 170; checkpoint 195 → 180.
             if (data.lastWaveCompleted <= contentCap && data.checkpointWave <= contentCap) return;
@@ -352,7 +352,7 @@ namespace IxriVia.Core
                         // as already re-keyed. E.g. 95 → 2,000,095, which always fits in an int.
                         if (w > 80 && w < 1000000)
                         {
-                            int rekey = 2000000 + w;
+                            int rekey = GirlWaveCreditTracker.LegacyEndlessCreditBase + w;
                             // i-- makes the element that shifted into index i get checked next.
                             // The duplicate is dropped rather than kept twice.
                             if (entry.waves.Contains(rekey)) { entry.waves.RemoveAt(i--); continue; } // already present under the new key

@@ -93,7 +93,7 @@ namespace IxriVia.Core
             if (WaveController.Instance == null || !WaveController.Instance.IsBossWave(wave)) return;
             // Wave 180 is the last checkpoint; boss waves beyond it do
             // not move the checkpoint.
-            if (wave > 180) return;
+            if (wave > EndOfContentController.LastContentWave) return;
             SaveData data = GameSession.Instance?.Current;
             // Also ignores repeating the same boss wave. The checkpoint is written to disk at once
             // so a quit keeps it.
@@ -118,7 +118,7 @@ namespace IxriVia.Core
             int resume;
             // Example: lastWaveCompleted 195 resumes at 180. A missing save resumes at 180.
             if (EndlessSurvivalController.NotifyDefeat())
-                resume = Mathf.Min(GameSession.Instance?.Current?.lastWaveCompleted ?? 180, 180);
+                resume = Mathf.Min(GameSession.Instance?.Current?.lastWaveCompleted ?? EndOfContentController.LastContentWave, EndOfContentController.LastContentWave);
             else
                 resume = ClampProgressToCheckpoint();
             pendingResumeWave = resume;
@@ -130,7 +130,7 @@ namespace IxriVia.Core
         {
             SaveData data = GameSession.Instance?.Current;
             if (data == null) return 0;
-            int checkpoint = Mathf.Min(data.checkpointWave, 180);
+            int checkpoint = Mathf.Min(data.checkpointWave, EndOfContentController.LastContentWave);
             if (data.lastWaveCompleted > checkpoint)
             {
                 data.lastWaveCompleted = checkpoint;
