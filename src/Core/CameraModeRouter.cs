@@ -210,8 +210,7 @@ namespace IxriVia.Core
             // FindObjectsOfTypeAll also returns inactive objects, which lets deactivated roots and
             // disabled cameras be found again. It also returns prefab assets; the scene check
             // drops those.
-            T[] source = Resources.FindObjectsOfTypeAll<T>();
-            foreach (T obj in source)
+            foreach (T obj in Resources.FindObjectsOfTypeAll<T>())
             {
                 if (obj == null) continue;
                 if (!obj.gameObject.scene.IsValid()) continue;

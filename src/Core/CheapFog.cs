@@ -230,11 +230,9 @@ namespace IxriVia.Core
         {
             // The wall texture fades the curtain to NOTHING at the bottom, top and both side edges,
             // so there is no hard wall edge.
-            var (t1, _) = MakeQuad("LTS_CheapFog_Wall1", Quaternion.identity, Vector3.one, wallTint, wallAlpha, WallTexture(), 1f);
-            wall1 = t1;
+            (wall1, _) = MakeQuad("LTS_CheapFog_Wall1", Quaternion.identity, Vector3.one, wallTint, wallAlpha, WallTexture(), 1f);
             // 0.65 of the wall alpha, so 0.85 becomes about 0.55.
-            var (t2, _) = MakeQuad("LTS_CheapFog_Wall2", Quaternion.identity, Vector3.one, wallTint, wallAlpha * 0.65f, WallTexture(), 1f);
-            wall2 = t2;
+            (wall2, _) = MakeQuad("LTS_CheapFog_Wall2", Quaternion.identity, Vector3.one, wallTint, wallAlpha * 0.65f, WallTexture(), 1f);
         }
 
         /// <summary>

@@ -167,9 +167,9 @@ namespace IxriVia.Core
         void ApplyToScenery(bool force)
         {
             var scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
-            if ((int)scene.handle != sceneryHandle)
+            if (scene.handle != sceneryHandle)
             {   // scene reload: old lists hold dead refs
-                sceneryHandle = (int)scene.handle;
+                sceneryHandle = scene.handle;
                 frozenBehaviours.Clear();
                 frozenParticles.Clear();
                 sceneryFrozen = false;    // nothing frozen in the new scene yet — rebuild on demand

@@ -75,9 +75,8 @@ namespace IxriVia.Core
             rb.collisionDetectionMode = CollisionDetectionMode.Discrete;
             // Sideways drift is within ±1.5. Up is 3.5–5.5 and +Z is 1.5–4 by default, so the
             // sample (0.4, 4.2, 2.7) arcs up and away.
-            var kicked = new Vector3(Random.Range(-1.5f, 1.5f),
+            rb.linearVelocity = new Vector3(Random.Range(-1.5f, 1.5f),
                 Random.Range(upSpeed.x, upSpeed.y), Random.Range(backSpeed.x, backSpeed.y)); // always flies AWAY from the base (+Z)
-            rb.linearVelocity = kicked;
             rb.angularVelocity = Random.onUnitSphere * Random.Range(4f, 10f);
             // The local pose is captured before any physics step has moved the model, so Restore
             // puts back the pose at the moment of death.

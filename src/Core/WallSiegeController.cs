@@ -20,7 +20,7 @@ namespace IxriVia.Core
         /// Plain assignment, not +=, so only one claimant hooks creeps at a time and the last
         /// enabled controller replaces any earlier handler.
         /// </summary>
-        void OnEnable() => UnitCreep.claimDestinationE = new System.Predicate<UnitCreep>(Claim);
+        void OnEnable() => UnitCreep.claimDestinationE = Claim;
 
         void OnDisable()
         {
@@ -136,7 +136,7 @@ namespace IxriVia.Core
                 creep.PlaySiegeAttack();
                 GameControl.LostLife(lives);
                 creep.effectDestination.Spawn(creep.GetPos(), Quaternion.identity);
-                AudioManager.PlaySound(creep.soundDestination, new Vector3(), 1f, 0f);
+                AudioManager.PlaySound(creep.soundDestination, Vector3.zero, 1f, 0f);
                 // Only bosses shake the camera, elites included.
                 if (boss) Shake();
                 yield return new WaitForSeconds(interval);
