@@ -560,7 +560,7 @@ public class _DebugSaveButton : MonoBehaviour
         // Checkpoint = the multiple of 10 at or below the target.
         save.checkpointWave = (wave / 10) * 10;
         // At least 2000 SP per wave.
-        save.survivorPoints = (long)System.Math.Max(save.survivorPoints,
+        save.survivorPoints = System.Math.Max(save.survivorPoints,
             2000L * wave);
         StoryUnlockController sc = StoryUnlockController.Instance;
         if (sc != null)

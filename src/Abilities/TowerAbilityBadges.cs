@@ -47,8 +47,8 @@ namespace IxriVia.Abilities
             {
                 Badge badge = badges[i];
                 bool active = GirlAbilityBar.TryGetSlotState(
-                    i, out Vector3 bar, out float remaining, out float cooldown, out bool aiming);
-                Vector3 screen = active ? camera.WorldToScreenPoint(bar) : Vector3.zero;
+                    i, out Vector3 towerPos, out float remaining, out float cooldown, out bool aiming);
+                Vector3 screen = active ? camera.WorldToScreenPoint(towerPos) : Vector3.zero;
                 // WorldToScreenPoint also projects points behind the camera, mirrored, with z <=
                 // 0, so those slots are hidden rather than drawn at a wrong spot.
                 if (active && screen.z <= 0f) active = false;

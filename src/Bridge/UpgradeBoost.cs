@@ -218,20 +218,20 @@ namespace IxriVia.Bridge
 
         // Reset every stat to identity: Multiplier identity = 1 (x1.0, unchanged),
         // Modifier identity = 0 (+0, unchanged).
-        static void ResetStats(Stats stats, float id)
+        static void ResetStats(Stats stats, float identity)
         {
-            stats.cost = new List<float> { id, id }; stats.buildDuration = id; stats.sellDuration = id;
-            stats.hp = id; stats.sh = id; stats.shRegen = id; stats.shStagger = id; stats.hpRate = id; stats.shRate = id;
-            stats.speed = id; stats.dodge = id; stats.dmgReduc = id; stats.critReduc = id;
-            stats.damageMin = id; stats.damageMax = id; stats.attackRange = id; stats.aoeRange = id;
-            stats.cooldown = id; stats.hit = id; stats.critChance = id; stats.critMultiplier = id;
-            stats.damageMin_AOE = id; stats.damageMax_AOE = id; stats.attackRange_AOE = id;
-            stats.cooldown_AOE = id; stats.hit_AOE = id; stats.critChance_AOE = id; stats.critMultiplier_AOE = id;
-            stats.attackRange_Support = id;
-            stats.damageMin_Mine = id; stats.damageMax_Mine = id; stats.aoeRange_Mine = id;
-            stats.cooldown_Mine = id; stats.hit_Mine = id; stats.critChance_Mine = id; stats.critMultiplier_Mine = id;
-            stats.cooldown_Rsc = id; stats.rscGain = new List<float> { id, id };
-            stats.effectOnHitChance = id; stats.effectOnHitChance_AOE = id; stats.effectOnHitChance_Mine = id;
+            stats.cost = new List<float> { identity, identity }; stats.buildDuration = identity; stats.sellDuration = identity;
+            stats.hp = identity; stats.sh = identity; stats.shRegen = identity; stats.shStagger = identity; stats.hpRate = identity; stats.shRate = identity;
+            stats.speed = identity; stats.dodge = identity; stats.dmgReduc = identity; stats.critReduc = identity;
+            stats.damageMin = identity; stats.damageMax = identity; stats.attackRange = identity; stats.aoeRange = identity;
+            stats.cooldown = identity; stats.hit = identity; stats.critChance = identity; stats.critMultiplier = identity;
+            stats.damageMin_AOE = identity; stats.damageMax_AOE = identity; stats.attackRange_AOE = identity;
+            stats.cooldown_AOE = identity; stats.hit_AOE = identity; stats.critChance_AOE = identity; stats.critMultiplier_AOE = identity;
+            stats.attackRange_Support = identity;
+            stats.damageMin_Mine = identity; stats.damageMax_Mine = identity; stats.aoeRange_Mine = identity;
+            stats.cooldown_Mine = identity; stats.hit_Mine = identity; stats.critChance_Mine = identity; stats.critMultiplier_Mine = identity;
+            stats.cooldown_Rsc = identity; stats.rscGain = new List<float> { identity, identity };
+            stats.effectOnHitChance = identity; stats.effectOnHitChance_AOE = identity; stats.effectOnHitChance_Mine = identity;
             stats.effectOnHitIDList = new List<int>(); stats.effectOnHitIDList_AOE = new List<int>();
             stats.effectOnHitIDList_Mine = new List<int>(); stats.effectOnHitIDList_Support = new List<int>();
             stats.overrideExistingEffect = false; stats.overrideExistingEffect_AOE = false;

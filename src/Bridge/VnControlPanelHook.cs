@@ -29,7 +29,7 @@ namespace IxriVia.Bridge
         /// Instance ids of Log buttons that already got their three clones. A rebuilt panel brings
         /// a new Log button with a new id, so it gets its own set.
         /// </summary>
-        readonly HashSet<int> processedPanels = new HashSet<int>();
+        readonly HashSet<int> processedLogButtons = new HashSet<int>();
         // Labels driven from the localization table, with their keys.
         readonly List<(Component label, string key)> managedLabels = new List<(Component, string)>();
 
@@ -46,9 +46,9 @@ namespace IxriVia.Bridge
             nextScan = Time.unscaledTime + ScanInterval;
             if (!Engine.Initialized) return;
             // Control panel buttons are only handled while the session is in VN mode.
-            var gs0 = GameSession.Instance;
+            var gs = GameSession.Instance;
             // With no GameSession the scan still runs; only a session in another mode stops it.
-            if (gs0 != null && gs0.Mode != AppMode.VN) return;
+            if (gs != null && gs.Mode != AppMode.VN) return;
 
             // The buttons/keyboard/gamepad containers come back active after every
             // panel rebuild; keep only the button row on-screen, always.
@@ -95,7 +95,7 @@ namespace IxriVia.Bridge
                 // The id is recorded before cloning. The clones are made after FindObjectsByType
                 // ran, so this loop never sees them, even though the deferred Destroy leaves their
                 // ControlPanelLogButton in place until the frame ends.
-                if (processedPanels.Add(log.gameObject.GetInstanceID()))
+                if (processedLogButtons.Add(log.gameObject.GetInstanceID()))
                 {
                     var backObj = Instantiate(log.gameObject, log.transform.parent);
                     backObj.name = "LTS_BackButton";

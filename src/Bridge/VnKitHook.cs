@@ -18,11 +18,11 @@ namespace IxriVia.Bridge
         // The UI actors come back from VN rebuilds fresh; a light retry scan
         // (ids cached) keeps them themed.
         const float ScanInterval = 0.6f;
+        float nextScan;
         /// <summary>
         /// One id set serves printers, rows, choice panels and buttons alike. Each object's id is
         /// unique, so these entries never collide.
         /// </summary>
-        float nextScan;
         readonly HashSet<int> done = new HashSet<int>();
 
         /// <summary>
@@ -141,14 +141,14 @@ namespace IxriVia.Bridge
                 var rowPlate = buttonRow.GetComponent<Image>();
                 if (rowPlate != null) rowPlate.enabled = false;    // loose footer
 
-                var pad = textPanel.GetComponent<VerticalLayoutGroup>();
-                if (pad != null)
+                var layout = textPanel.GetComponent<VerticalLayoutGroup>();
+                if (layout != null)
                 {
-                    var p = pad.padding;
+                    var pad = layout.padding;
                     // At least 44px keeps the text clear of the 24px of the row that reaches up
                     // into the panel.
-                    p.bottom = Mathf.Max(p.bottom, 44);     // room for the overlay
-                    pad.padding = p;
+                    pad.bottom = Mathf.Max(pad.bottom, 44);     // room for the overlay
+                    layout.padding = pad;
                 }
             }
             var authorName = Find(printer.transform, "AuthorNamePanel");

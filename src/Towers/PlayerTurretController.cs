@@ -254,15 +254,14 @@ namespace IxriVia.Towers
                 var u = units[i];
                 if (u == null || u.IsDestroyed() || !u.canBeTargeted) continue;
 
-                Vector3 footY = u.transform.position;
+                Vector3 footP = u.transform.position;
                 // Body height: twice the centre point's height above the feet, clamped.
-                float top = Mathf.Clamp((u.GetTargetPoint().y - footY.y) * 2f, 0.25f, 4f);
+                float top = Mathf.Clamp((u.GetTargetPoint().y - footP.y) * 2f, 0.25f, 4f);
                 // The floor keeps zero-radius creeps pickable. Example: radius 0 with margin 0.06
                 // gives 0.18.
                 float bodyR = Mathf.Max(u.GetRadius(), 0.12f) + bodyAimMargin;
 
-                Vector3 footP = footY;
-                Vector3 headP = footY + Vector3.up * top;
+                Vector3 headP = footP + Vector3.up * top;
 
                 // Closest approach of the cursor ray to this zombie's body segment.
                 ClosestRaySegment(ray, footP, headP, out float rayDepth, out Vector3 onSeg, out float dist);
@@ -323,7 +322,7 @@ namespace IxriVia.Towers
             }
             // Pitch varies ±6% and volume 90–100% per shot, scaled by the Sfx channel.
             shotSource.pitch = Random.Range(0.94f, 1.06f);
-            shotSource.PlayOneShot(clip, 0.38f * Random.Range(0.9f, 1f) * Audio.AudioChannels.Sfx);
+            shotSource.PlayOneShot(clip, Audio.AudioChannels.Levels.McTurret * Random.Range(0.9f, 1f) * Audio.AudioChannels.Sfx);
         }
 
         void Fire()

@@ -235,7 +235,7 @@ namespace IxriVia.Towers
             float maxReach = (Mathf.Sqrt(lenSq) * 0.5f) + hitRadius + MaxCreepRadius;
             float maxReachSq = maxReach * maxReach;
             TDTK.Unit hitUnit = null;
-            float hitDist = float.MaxValue; // position along the step, for non-pierce closest-wins
+            float hitT = float.MaxValue; // position along the step, for non-pierce closest-wins
             Vector3 hitAt = q;
 
             for (int i = 0; i < units.Count; i++)
@@ -266,11 +266,11 @@ namespace IxriVia.Towers
                     hitAt = closest;
                     hitUnit = u;
                 }
-                else if (t < hitDist) // a closer hit this step wins
+                else if (t < hitT) // a closer hit this step wins
                 {
                     // The creep nearest the start of the step wins.
                     hitUnit = u;
-                    hitDist = t;
+                    hitT = t;
                     hitAt = closest;
                 }
             }
