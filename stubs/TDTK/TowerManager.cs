@@ -1,5 +1,5 @@
 // Stand-in for TDTK's TowerManager (TDTK tower-defense toolkit): the buildable tower prefabs, the build platforms
-// and the live list of active towers, plus the host's build entry point.
+// and the live list of active towers, plus the host's build and drag entry points.
 
 using System;
 using System.Collections.Generic;

@@ -82,7 +82,7 @@ namespace TDTK
             return dead || this == null;
         }
 
-        /// <summary>True for a build preview (the stand-in has no drag-and-drop build, so none exist).</summary>
+        /// <summary>True for a build preview (the stand-in's drag-and-drop spawns no preview unit, so none exist).</summary>
         public bool IsPreview()
         {
             return false;

@@ -100,7 +100,7 @@ namespace TDTK
         public float volleyDamageMul = 1f;
         public float volleyPeriod;
 
-        private readonly float[] timers = new float[3];
+        private readonly float[] timers = new float[Kinds.Length];
         private float rscTimer;
         private float constructUntil;
 
@@ -308,7 +308,7 @@ namespace TDTK
             {
                 return;
             }
-            for (int k = 0; k < 3; k++)
+            for (int k = 0; k < Kinds.Length; k++)
             {
                 if ((type & Kinds[k]) == 0)
                 {

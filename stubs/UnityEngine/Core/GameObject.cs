@@ -90,7 +90,7 @@ namespace UnityEngine
         {
             if (typeof(Transform).IsAssignableFrom(type))
             {
-                if (type == typeof(RectTransform) && !(transform is RectTransform)) ((Transform)components[0]).ReplaceWith(new RectTransform());
+                if (type == typeof(RectTransform) && !(transform is RectTransform)) transform.ReplaceWith(new RectTransform());
                 return transform;
             }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))

@@ -171,11 +171,7 @@ namespace UnityEngine.Video
                 m_Playing = false;
                 Untick();
             }
-            EventHandler handler = loopPointReached;
-            if (handler != null)
-            {
-                handler(this);
-            }
+            loopPointReached?.Invoke(this);
         }
     }
 }
