@@ -83,17 +83,17 @@ namespace IxriVia.UI
                 dismissButton.onClick.AddListener(OnDismissClicked);
             }
 
-            // This runs before ApplyLayoutFix011, whose MoveToOwnCanvas then overwrites the sprite
+            // This runs before ApplyCardLayout, whose MoveToOwnCanvas then overwrites the sprite
             // and colour of the panel's own Image.
             UiKit.SkinPanel(panel != null ? panel : gameObject, "taupe", true);
             if (patreonButtonLabel != null && UiKit.Available) patreonButtonLabel.color = UiKit.Amber;
             ApplyLocalizedLabels();
-            ApplyLayoutFix011();
+            ApplyCardLayout();
             // A continued save at the end of content entered it before this subscribed.
             TryShowOncePerLaunch();
         }
 
-        private void ApplyLayoutFix011()
+        private void ApplyCardLayout()
         {
             // This link button stays hidden. Only the other two links are laid out below.
             if (subscribeStarButton != null) subscribeStarButton.gameObject.SetActive(false);

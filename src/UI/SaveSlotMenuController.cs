@@ -138,7 +138,7 @@ namespace IxriVia.UI
             }
         }
 
-        /// <summary>v0.9.1 (D086): difficulty picker shown on every New Game (overwrite
+        /// <summary>Difficulty picker shown on every New Game (overwrite
         /// confirm chains into it). Choice recorded pending → applied by MainMenu.</summary>
         private void ShowDifficultyPicker()
         {
@@ -161,7 +161,7 @@ namespace IxriVia.UI
             ShowNamePrompt();
         }
 
-        /// <summary>v0.9.2 (D085/D086): prompt the protagonist's name after the difficulty
+        /// <summary>Prompts the protagonist's name after the difficulty
         /// pick (default "Marcus"; the field shows the default as placeholder).</summary>
         private void ShowNamePrompt()
         {
@@ -244,8 +244,8 @@ namespace IxriVia.UI
             box.GetComponent<Image>().color = PanelBg;
             AddOutline(box, Border);
 
-            // v0.9.4 PACKAGE G: full-kit window flavour — taupe plate, dark body, R1
-            // header, stripes; tier-A/B fallback unchanged (plain panel, no risk).
+            // Full-kit window look: taupe plate, dark body, header plate and stripes;
+            // without the kit the plain panel stays.
             bool uiKit = UiKit.Available;
             if (uiKit) { UiKit.Plate(box.GetComponent<Image>(), "taupe");
                 UiKit.AddBodyWindow(box.transform, 66f, 18f, 18f, "dark");
@@ -457,17 +457,17 @@ namespace IxriVia.UI
             SaveData data = SaveSystem.PeekSlot(slot);
             bool filled = data != null;
 
-            // Row = flat card (v0.9.3b): solid olive plate, gold border, no luster overlay.
+            // Row = flat card: solid olive plate, gold border, no luster overlay.
             GameObject row = new GameObject("Slot" + slot, typeof(RectTransform),
                 typeof(Image), typeof(LayoutElement));
             row.transform.SetParent(rowContainer, false);
-            // v0.9.4f: rows match the reference's taller cards in the full kit.
+            // Rows are taller in the full kit.
             row.GetComponent<LayoutElement>().preferredHeight = UiKit.Available ? 100f : 86f;
             row.GetComponent<Image>().color = RowBg;
             AddOutline(row, Border);
             UiKit.Apply(row.GetComponent<Image>(), "plate_row_olive");
 
-            // Left label block. v0.9.4f: with the kit, the trash button anchors the block's
+            // Left label block. With the kit, the trash button anchors the block's
             // left edge (filled rows), so the text starts over the PLATE (x=82) and the
             // in-box block starts past the button; empty rows keep the 22 inset.
             float textX = filled ? 82f : 22f;
@@ -475,7 +475,7 @@ namespace IxriVia.UI
             bool hasName = filled && !string.IsNullOrWhiteSpace(data.mcName);
             // Invariant upper-casing keeps the displayed name the same whatever the player's
             // culture. The null-forgiving operator rests on hasName having already checked mcName.
-            if (hasName) label = data.mcName!.ToUpperInvariant();   // v0.9.2 (D086)
+            if (hasName) label = data.mcName!.ToUpperInvariant();
             TMP_Text title = Label(row.transform, label, 19, filled ? Parchment : Muted);
             title.fontStyle = FontStyles.Bold;
             RectTransform titleRt = (RectTransform)title.transform;
@@ -544,7 +544,7 @@ namespace IxriVia.UI
             go.GetComponent<Image>().color = PanelBg;
             AddOutline(go, Border);
             go.GetComponent<Button>().onClick.AddListener(onClick);
-            // v0.9.4f: plate with the kit (the glyph sits on it) + larger glyph.
+            // With the kit: a plate under the glyph and a larger button.
             if (UiKit.Button(go.GetComponent<Button>(), true))
             { rt.sizeDelta = new Vector2(62, 62); rt.anchoredPosition = new Vector2(10, 0); }
             IconRect(go.transform, new Vector2(0, 11), new Vector2(6, 2), red);     // handle
@@ -589,7 +589,7 @@ namespace IxriVia.UI
             go.GetComponent<Button>().onClick.AddListener(onClick);
             TMP_Text label = Label(go.transform, text, 15, color);
             Stretch(label);
-            // v0.9.4f: plate the control (prime-reference language) and use the kit's
+            // With the kit, plate the control and use the kit's
             // green-on-plate action type; the local color split still tints Muted labels
             // (NEW GAME) with the parchment token under UiKit.
             if (UiKit.Button(go.GetComponent<Button>(), false))
@@ -597,7 +597,7 @@ namespace IxriVia.UI
                 // A plated button is 54 tall instead of 42, which still fits inside the 100 px kit
                 // row.
                 rt.offsetMin = new Vector2(0, -27); rt.offsetMax = new Vector2(0, 27);
-                label.fontSize = 16;   // v0.9.4f.2: explicit base with autofit
+                label.fontSize = 16;   // explicit base size for auto-fit
                 // Muted labels (NEW GAME) become the kit's parchment and every other colour
                 // becomes the kit's green. The comparison uses Unity's approximate Color equality.
                 label.color = color == Muted ? UiKit.Parchment : UiKit.Green;
@@ -614,7 +614,7 @@ namespace IxriVia.UI
                 typeof(LayoutElement));
             go.transform.SetParent(parent, false);
             LayoutElement le = go.GetComponent<LayoutElement>();
-            // v0.9.4 PACKAGE C: 50px minimum with the kit.
+            // 50 px minimum height with the kit.
             le.preferredHeight = UiKit.Available ? Mathf.Max(height, 50f) : height;
             go.GetComponent<Image>().color = RowBg;
             AddOutline(go, Border);
@@ -622,8 +622,7 @@ namespace IxriVia.UI
             TMP_Text label = Label(go.transform, text, 17, color);
             Stretch(label);
             label.characterSpacing = 2;
-            // v0.9.4f.1: CANCEL-class controls slot-plate with the kit (retrospect
-            // reference feedback: cancel boxes must have the slot).
+            // With the kit, CANCEL-type buttons get the button plate too.
             if (UiKit.Button(go.GetComponent<Button>(), false))
                 label.color = color == Muted ? UiKit.Parchment : UiKit.Green;
             return label;

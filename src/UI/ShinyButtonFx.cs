@@ -11,7 +11,7 @@ namespace IxriVia.UI
     [RequireComponent(typeof(RectTransform))]
     public class ShinyButtonFx : MonoBehaviour
     {
-        [Tooltip("Off = sheen only (kit buttons: the plate already has its frame, user 10-22).")]
+        [Tooltip("Off = sheen only (kit buttons: the plate already has its frame).")]
         public bool border = true;
         [SerializeField] private Color borderFrom = new Color(0.63f, 0.5f, 0.22f);
         [SerializeField] private Color borderTo = new Color(1f, 0.86f, 0.45f);

@@ -15,7 +15,7 @@ namespace IxriVia.UI
     ///   Vault / Forge / Company → visibleIn = [OpenWorld]
     ///   Pause panel             → visibleIn = [Paused]
     ///
-    /// Multi-scene HUD persistence (2026-04-28): GameObjects parented to DontDestroyOnLoad
+    /// Multi-scene HUD persistence: GameObjects parented to DontDestroyOnLoad
     /// persistent root survive scene transitions with their Inspector references intact, but
     /// which scene's canvases get rendered visible is the persistent component's job. This
     /// component scans the active scene for rule targets on every sceneLoaded event and
