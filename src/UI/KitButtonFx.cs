@@ -5,9 +5,10 @@ using UnityEngine.UI;
 namespace IxriVia.UI
 {
     /// <summary>
-    /// 通用按钮手感(纯代码,挂在带 Button 的节点上):按下微缩,点击时一次幽光闪,
-    /// 松手即回弹。
-    /// 子节点命名 "Flash" 会被清掉以防重挂重叠。非交互时按下不响应,禁用时复位。
+    /// Generic button feel (code only, put on a node with a Button): shrinks slightly while
+    /// pressed, one soft flash on click, springs back on release.
+    /// A child named "Flash" is removed first so re-attaching does not stack overlays. Presses
+    /// do nothing while not interactable; disabling resets it.
     /// </summary>
     public class KitButtonFx : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerExitHandler
     {

@@ -27,7 +27,7 @@ namespace IxriVia.VN
             // Unlike curtainOpen, this also skips once the script has completed.
             if (ctx.Token.Canceled || ctx.Token.Completed) return;
             
-            // 直接调用控制器进行全屏纯黑
+            // Calls the controller directly for a full-screen pure black fade.
             await TimeskipCardController.BlackFadeAndWait(Assigned(Duration) ? Duration.Value : 2.0f, ctx.Token);
         }
     }

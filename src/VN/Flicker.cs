@@ -6,9 +6,9 @@ namespace IxriVia.VN
 {
     /// <summary>
     /// @flicker play power:0.08
-    ///  - id:none (varsayilan Chapter1; baska bolumde override et)
-    /// @flicker off        -> senkronu durdur, rengi geri al
-    /// Sadece VN modunda calisir, menu/harita modunda hicbir sey yapmaz.
+    ///  - id:none (default Chapter1; override it in other chapters)
+    /// @flicker off        -> stop the flicker and restore the colour
+    /// Runs only in VN mode; does nothing in menu/map mode.
     /// </summary>
     [System.Serializable]
     [Command.Alias("flicker")]
@@ -39,7 +39,7 @@ namespace IxriVia.VN
             }
             // The command finishes after one frame while the controller keeps flickering on its
             // own.
-            await Awaitable.NextFrameAsync();  // command tamamlansin, akista beklemesin
+            await Awaitable.NextFrameAsync();  // the command completes without holding the script
         }
     }
 }
