@@ -49,15 +49,15 @@ namespace IxriVia.UI
 
             // The floor of 1 keeps the slider range above zero when full HP is 0 or negative. The
             // current HP is clamped into that range.
-            float mx = Mathf.Max(1f, boss.GetFullHP());
-            float hp = Mathf.Clamp(boss.GetHP(), 0f, mx);
+            float fullHp = Mathf.Max(1f, boss.GetFullHP());
+            float hp = Mathf.Clamp(boss.GetHP(), 0f, fullHp);
             slider.minValue = 0f;
-            slider.maxValue = mx;
+            slider.maxValue = fullHp;
             slider.value = hp;
             // A label is null when the prefab lacks that child.
             if (hpLabel != null)
                 hpLabel.text = BigNumberFormatter.Format((long)hp)
-                             + " / " + BigNumberFormatter.Format((long)mx) + " HP";
+                             + " / " + BigNumberFormatter.Format((long)fullHp) + " HP";
             if (nameLabel != null)
                 nameLabel.text = CleanName(boss.gameObject.name);
         }

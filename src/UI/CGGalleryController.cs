@@ -100,11 +100,11 @@ namespace IxriVia.UI
             GameObject row = ListRow(rowContainer, "Row_" + sceneId, 46f, true);
             row.GetComponent<Button>().onClick.AddListener(() => Play(sceneId, trust));
 
-            TMP_Text name = Label(row.transform,
+            TMP_Text nameLabel = Label(row.transform,
                 girl.ToUpperInvariant() + "  ·  " + LocalizationTable.Format("gallery.scene", n), 15f,
                 Parchment);
-            Place(name, 0f, 0.7f, 16f, 16f, TextAlignmentOptions.MidlineLeft);
-            name.fontStyle = FontStyles.Bold;
+            Place(nameLabel, 0f, 0.7f, 16f, 16f, TextAlignmentOptions.MidlineLeft);
+            nameLabel.fontStyle = FontStyles.Bold;
             TMP_Text trustLabel = Label(row.transform, LocalizationTable.Format("gallery.lv", trust), 14f,
                 UiKit.Available ? UiKit.Green : Amber);
             Place(trustLabel, 0.7f, 1f, 16f, 16f, TextAlignmentOptions.MidlineRight);

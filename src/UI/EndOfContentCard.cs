@@ -114,16 +114,16 @@ namespace IxriVia.UI
 
             if (dismissButton != null)
             {
-                var d = (RectTransform)dismissButton.transform;
-                d.localScale = Vector3.one;
+                var dismissRt = (RectTransform)dismissButton.transform;
+                dismissRt.localScale = Vector3.one;
                 // With pivot (1,1) and offset (-10,-8), the 56-unit button hangs 10 left of and 8
                 // below this point near the plate's top-right corner.
                 var corner = new Vector2(0.8f, 0.875f);
-                d.anchorMax = corner;
-                d.anchorMin = corner;
-                d.pivot = new Vector2(1f, 1f);
-                d.anchoredPosition = new Vector2(-10f, -8f);
-                d.sizeDelta = new Vector2(56f, 56f);
+                dismissRt.anchorMax = corner;
+                dismissRt.anchorMin = corner;
+                dismissRt.pivot = new Vector2(1f, 1f);
+                dismissRt.anchoredPosition = new Vector2(-10f, -8f);
+                dismissRt.sizeDelta = new Vector2(56f, 56f);
             }
 
             // The two links stack at y 0.295–0.355 and 0.215–0.275, with a 0.02 gap between them.

@@ -306,12 +306,12 @@ namespace IxriVia.UI
 
             // DPS — expected damage over the crit roll, hit chance and auto-fire penalty,
             // divided by the effective cooldown.
-            float effStat = (1f - crit) + crit * critMul;
+            float critFactor = (1f - crit) + crit * critMul;
             var mc = isMcTurret ? tower.GetComponent<IxriVia.Towers.PlayerTurretController>() : null;
             float autoFireScale = mc != null && mc.AutoFire ? mc.AutoFireDamageMul : 1f;
-            // With damage 10–20, effStat 1.09, hit 1, no auto-fire penalty and cd 0.5, this gives
-            // 15 × 1.09 / 0.5 and shows "~32.7".
-            dpsValue.text = $"~{(dmgMin + dmgMax) * 0.5f * effStat * hit * autoFireScale / cd:F1}";
+            // With damage 10–20, critFactor 1.09, hit 1, no auto-fire penalty and cd 0.5, this
+            // gives 15 × 1.09 / 0.5 and shows "~32.7".
+            dpsValue.text = $"~{(dmgMin + dmgMax) * 0.5f * critFactor * hit * autoFireScale / cd:F1}";
 
             // AURA row only on supports.
             bool isSupport = tower.IsSupport();
@@ -490,8 +490,8 @@ namespace IxriVia.UI
             if (portraitText != null)
             {
                 // The portrait backing is the Image on the monogram's parent.
-                var kiss = portraitText.transform.parent.GetComponent<Image>();
-                if (kiss != null) UiKit.Window(kiss, "dark");
+                var portraitBacking = portraitText.transform.parent.GetComponent<Image>();
+                if (portraitBacking != null) UiKit.Window(portraitBacking, "dark");
                 portraitText.color = UiKit.Amber;
             }
             if (auraRow != null) UiKit.Backdrop(auraRow, "window_crt");
@@ -601,12 +601,12 @@ namespace IxriVia.UI
 
             // An existing graphic on the row is reused as the button's tint target. A backing
             // Image is added only when there is none.
-            Graphic gradient = targetingRow.GetComponent<Graphic>();
-            if (gradient == null)
+            Graphic tintGraphic = targetingRow.GetComponent<Graphic>();
+            if (tintGraphic == null)
             {
                 var backing = targetingRow.AddComponent<Image>();
                 backing.color = new Color(0.165f, 0.141f, 0.102f, 1f);
-                gradient = backing;
+                tintGraphic = backing;
             }
             var outline = targetingRow.GetComponent<Outline>();
             if (outline == null) outline = targetingRow.AddComponent<Outline>();
@@ -614,7 +614,7 @@ namespace IxriVia.UI
             outline.effectDistance = new Vector2(1f, -1f);
             var btn = targetingRow.GetComponent<Button>();
             if (btn == null) btn = targetingRow.AddComponent<Button>();
-            btn.targetGraphic = gradient;
+            btn.targetGraphic = tintGraphic;
             btn.transition = Selectable.Transition.ColorTint;
             var c = btn.colors;
             // Hover lightens the row and press darkens it, relative to its base color.

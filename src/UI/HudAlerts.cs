@@ -30,7 +30,7 @@ namespace IxriVia.UI
         private TMP_Text previewLabel;
         private bool previewIsTerminal;   // driven by HUD_WaveTerminal vs plain box
         private bool cursorOn;
-        private SpawnManager sm;
+        private SpawnManager spawnManager;
 
         private readonly Queue<string> toastQueue = new Queue<string>();
         private GameObject toastCanvas;
@@ -59,7 +59,7 @@ namespace IxriVia.UI
         // SpawnManager referenced but destroyed — the null-conditional call then
         // skips FindWave and ManageWavePreview returns early, so the HUD "wave
         // terminal" disappears for the rest of the run. Re-resolve per scene.
-        void OnSceneLoaded(Scene s, LoadSceneMode m) => sm = null;
+        void OnSceneLoaded(Scene s, LoadSceneMode m) => spawnManager = null;
 
         void Update()
         {
@@ -131,13 +131,13 @@ namespace IxriVia.UI
 
             // The cache is cleared on each scene load; Unity's null check is also true for a
             // destroyed object, so a stale reference is found again here.
-            if (sm == null) sm = UnityEngine.Object.FindAnyObjectByType<SpawnManager>();
-            if (sm == null || sm.waveList == null) return false;
+            if (spawnManager == null) spawnManager = UnityEngine.Object.FindAnyObjectByType<SpawnManager>();
+            if (spawnManager == null || spawnManager.waveList == null) return false;
             // Previews the wave after the current one; past the last wave the range check hides
             // the preview.
             int idx = SpawnManager.GetCurrentWaveIndex() + 1;
-            if (idx < 0 || idx >= sm.waveList.Count) return false;
-            Wave w = sm.waveList[idx];
+            if (idx < 0 || idx >= spawnManager.waveList.Count) return false;
+            Wave w = spawnManager.waveList[idx];
             if (w == null || w.subWaveList == null) return false;
             foreach (SubWave sub in w.subWaveList)
             {

@@ -16,7 +16,7 @@ namespace IxriVia.UI
 
         Vector3 baseScale;
         Image flash;
-        float flashA;
+        float flashAlpha;
         bool pressed;
 
         void Awake()
@@ -36,7 +36,7 @@ namespace IxriVia.UI
             flash.raycastTarget = false;
             flash.color = new Color(1f, 1f, 0.85f, 0f);
             var btn = GetComponent<Button>();
-            if (btn != null) btn.onClick.AddListener(() => { flashA = 0.45f; });
+            if (btn != null) btn.onClick.AddListener(() => { flashAlpha = 0.45f; });
         }
 
         public void OnPointerDown(PointerEventData e) { if (GetComponent<Button>()?.interactable == false) return; pressed = true; transform.localScale = baseScale * PressScale; }
@@ -45,15 +45,15 @@ namespace IxriVia.UI
         /// Only undo a press; plain hover exits leave the scale alone.
         /// </summary>
         public void OnPointerExit(PointerEventData e) { if (pressed) { pressed = false; transform.localScale = baseScale; } }
-        void OnDisable() { pressed = false; transform.localScale = baseScale; if (flash != null) { flashA = 0f; flash.color = new Color(1f, 1f, 0.85f, 0f); } }
+        void OnDisable() { pressed = false; transform.localScale = baseScale; if (flash != null) { flashAlpha = 0f; flash.color = new Color(1f, 1f, 0.85f, 0f); } }
 
         void Update()
         {
-            if (flashA <= 0f) return;
+            if (flashAlpha <= 0f) return;
             // Unscaled time keeps the fade running while the game is paused; from 0.45 at 2.6 per
             // second it clears in about 0.17 s.
-            flashA = Mathf.Max(0f, flashA - Time.unscaledDeltaTime * 2.6f);
-            flash.color = new Color(1f, 1f, 0.85f, flashA);
+            flashAlpha = Mathf.Max(0f, flashAlpha - Time.unscaledDeltaTime * 2.6f);
+            flash.color = new Color(1f, 1f, 0.85f, flashAlpha);
         }
     }
 }

@@ -52,8 +52,8 @@ namespace IxriVia.UI
         private TMP_Text displayCaption, gameplayCaption, volumeCaption;
 
         // Translated labels (created in BuildUI, refreshed on language switch)
-        private TMP_Text titleLabel, visualHeaderLabel, musicCaption, sfxCaption, voiceCaption, langCaption;
-        private TMP_Text mainMenuLabel, closeLabel2, exitLabel, fullscreenLabel, windowedLabel, resolutionLabel;
+        private TMP_Text soundLangHeaderLabel, visualHeaderLabel, musicCaption, sfxCaption, voiceCaption, langCaption;
+        private TMP_Text mainMenuLabel, closeXLabel, exitLabel, fullscreenLabel, windowedLabel, resolutionLabel;
         private TMP_Text resetLabel, reportLabel, patreonLabel;
         private GameObject resetRowGo;
         private readonly System.Collections.Generic.List<(string code, TMP_Text label, Image bg)> langButtons
@@ -298,9 +298,9 @@ namespace IxriVia.UI
         {
             // Returns early if called before BuildUI has created the labels. The captions set
             // below without null checks must always be created in BuildUI.
-            if (titleLabel == null) return;
+            if (soundLangHeaderLabel == null) return;
             // Settings page is split: LEFT = sound & language, RIGHT = visual
-            titleLabel.text      = LocalizationTable.Get("settings.sound_lang");
+            soundLangHeaderLabel.text = LocalizationTable.Get("settings.sound_lang");
             if (panelTitleLabel != null) panelTitleLabel.text = LocalizationTable.Get("settings.title");
             if (displayCaption != null) displayCaption.text = LocalizationTable.Get("settings.cap_display");
             if (volumeCaption != null) volumeCaption.text = LocalizationTable.Get("settings.cap_volume");
@@ -627,12 +627,12 @@ namespace IxriVia.UI
             AddOutline(xBtn, Border);
             xBtn.GetComponent<Button>().onClick.AddListener(OnCloseClicked);
 
-            closeLabel2 = Label(xBtn.transform, "X", 24f, Amber, true);
-            closeLabel2.fontStyle = FontStyles.Bold;
+            closeXLabel = Label(xBtn.transform, "X", 24f, Amber, true);
+            closeXLabel.fontStyle = FontStyles.Bold;
             if (kit)
             {
                 UiKit.Button(xBtn.GetComponent<Button>());
-                closeLabel2.color = UiKit.Green;   // ui-kit close = green ✕
+                closeXLabel.color = UiKit.Green;   // ui-kit close = green ✕
             }
 
             // Panel title — amber spaced caps
@@ -709,16 +709,16 @@ namespace IxriVia.UI
             Transform rightCol = NewColumn("Col_Visual");
 
             // --- Sound & Language column (left) ---
-            titleLabel = Label(leftCol, "SOUND & LANGUAGE SETTINGS", 19f, Amber, false);
-            titleLabel.fontStyle = FontStyles.Bold;
-            titleLabel.characterSpacing = 3f;
-            titleLabel.alignment = TextAlignmentOptions.Left;
-            var titleLeRect = titleLabel.GetComponent<RectTransform>();
+            soundLangHeaderLabel = Label(leftCol, "SOUND & LANGUAGE SETTINGS", 19f, Amber, false);
+            soundLangHeaderLabel.fontStyle = FontStyles.Bold;
+            soundLangHeaderLabel.characterSpacing = 3f;
+            soundLangHeaderLabel.alignment = TextAlignmentOptions.Left;
+            var titleLeRect = soundLangHeaderLabel.GetComponent<RectTransform>();
             titleLeRect.gameObject.AddComponent<LayoutElement>().preferredHeight = 30f;
             if (kit)
             {
-                titleLabel.fontSize = 16f;
-                UiKit.SectionHeader(titleLabel);
+                soundLangHeaderLabel.fontSize = 16f;
+                UiKit.SectionHeader(soundLangHeaderLabel);
             }
 
             volumeCaption = Caption(leftCol, "VOLUME");   // ALL CAPS per project convention

@@ -12,7 +12,7 @@ namespace IxriVia.UI
     /// <summary>
     /// UI banner that surfaces a pending story gate to the player. Pops up
     /// when a new chapter becomes available; player chooses View Now (which
-    /// kicks off NaNiNovel playback) or Skip Story (which clears the gate and
+    /// kicks off Naninovel playback) or Skip Story (which clears the gate and
     /// continues the run).
     /// </summary>
     public class StoryGateBanner : MonoBehaviour

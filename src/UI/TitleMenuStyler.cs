@@ -261,9 +261,9 @@ namespace IxriVia.UI
             var exitIndex = -1;
             for (var i = 0; i < panel.childCount; i++)
             {
-                var tmp = panel.GetChild(i).GetComponentInChildren<TMP_Text>(true);
-                var t = tmp != null ? (tmp.text ?? "").ToUpperInvariant() : "";
-                if (t.Contains("EXIT") || t.Contains("QUIT")) { exitIndex = i; break; }
+                var childLabel = panel.GetChild(i).GetComponentInChildren<TMP_Text>(true);
+                var caption = childLabel != null ? (childLabel.text ?? "").ToUpperInvariant() : "";
+                if (caption.Contains("EXIT") || caption.Contains("QUIT")) { exitIndex = i; break; }
             }
             go.transform.SetSiblingIndex(exitIndex >= 0 ? exitIndex : panel.childCount - 1);
         }

@@ -48,7 +48,7 @@ namespace IxriVia.UI
             // A delta of zero counts as a drop and gets the down arrow and colour.
             bool up = delta > 0;
             // Ids that don't parse as Towers.GirlId fall back to GirlColors.Mc.
-            var gc = Enum.TryParse<Towers.GirlId>(girlId, out var g) ? GirlColors.Of(g) : GirlColors.Mc;
+            var girlColor = Enum.TryParse<Towers.GirlId>(girlId, out var g) ? GirlColors.Of(g) : GirlColors.Mc;
 
             var card = new GameObject("TrustCard", typeof(RectTransform), typeof(Image));
             card.transform.SetParent(canvas.transform, false);
@@ -68,9 +68,9 @@ namespace IxriVia.UI
             bg.raycastTarget = false;
             // The stripe is added, and the name switches to parchment, only when this returns
             // true.
-            bool classic = UiKit.Window(bg, "dark");
+            bool kitStyled = UiKit.Window(bg, "dark");
 
-            if (classic)
+            if (kitStyled)
             {
                 var stripe = new GameObject("Accent", typeof(RectTransform), typeof(Image));
                 stripe.transform.SetParent(card.transform, false);
@@ -89,7 +89,7 @@ namespace IxriVia.UI
             MakeLabel(card.transform, up ? "▲" : "▼", up ? UpColor : DownColor, 26, TextAlignmentOptions.Center, new Vector2(0.04f, 0), new Vector2(0.2f, 1));
             MakeLabel(card.transform, Localization.LocalizationTable.Get(up ? "vn.trust_up" : "vn.trust_down"),
                 up ? UpColor : DownColor, 19, TextAlignmentOptions.BottomLeft, new Vector2(0.21f, 0.42f), new Vector2(0.98f, 0.95f));
-            MakeLabel(card.transform, girlId.ToUpperInvariant(), classic ? UiKit.Parchment : gc, 15,
+            MakeLabel(card.transform, girlId.ToUpperInvariant(), kitStyled ? UiKit.Parchment : girlColor, 15,
                 TextAlignmentOptions.TopLeft, new Vector2(0.21f, 0.06f), new Vector2(0.98f, 0.44f));
 
             cards.Add(new Card { rt = rt, age = 0f });

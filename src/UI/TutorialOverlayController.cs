@@ -72,11 +72,11 @@ namespace IxriVia.UI
             // move the help button further down while the end-of-content band is showing
             if (helpButtonRt != null)
             {
-                bool chestSpot = EndOfContentController.Instance != null
+                bool atEndOfContent = EndOfContentController.Instance != null
                                  && EndOfContentController.Instance.IsAtEndOfContent;
                 // The y value must match the -84 set in BuildHelpButton, or the button jumps when
                 // first shown.
-                Vector2 want = new Vector2(-24f, chestSpot ? -224f : -84f);
+                Vector2 want = new Vector2(-24f, atEndOfContent ? -224f : -84f);
                 if (helpButtonRt.anchoredPosition != want) helpButtonRt.anchoredPosition = want;
             }
 
@@ -84,7 +84,7 @@ namespace IxriVia.UI
             // objects and the camera.
             if (open) { PositionStep(); return; }
 
-            var rec = GameSession.Instance != null ? GameSession.Instance.Current : null;
+            var save = GameSession.Instance != null ? GameSession.Instance.Current : null;
             if (girlTutTimer > 0f)
             {
                 // the girl steps, opened shortly after the first story gate clears
@@ -92,13 +92,13 @@ namespace IxriVia.UI
                 // A blocked frame only holds the girl countdown; it does not reset it. While the
                 // countdown is pending, this branch always returns, so the main auto-show cannot
                 // fire at the same time.
-                if (!gameplay || rec == null || OldHudBarGate.ScreenOpen || storyHeld) return;
+                if (!gameplay || save == null || OldHudBarGate.ScreenOpen || storyHeld) return;
                 girlTutTimer -= Time.unscaledDeltaTime;
-                if (girlTutTimer <= 0f && !rec.tutorialGirlSeen)
+                if (girlTutTimer <= 0f && !save.tutorialGirlSeen)
                 {
                     // The flag is saved before the steps open, so the girl steps appear at most
                     // once per save even if they are skipped.
-                    rec.tutorialGirlSeen = true;
+                    save.tutorialGirlSeen = true;
                     GameSession.Instance.SaveToDisk();
                     ShowRange(1, 3);
                 }
@@ -107,7 +107,7 @@ namespace IxriVia.UI
             bool held = StoryUnlockController.Instance != null && StoryUnlockController.Instance.IsGated;
             // Any frame that fails these checks resets the count. Auto-show therefore needs six
             // uninterrupted unscaled seconds of running gameplay with no screen or story gate up.
-            if (!gameplay || rec == null || rec.tutorialSeen || OldHudBarGate.ScreenOpen || Time.timeScale <= 0f || held)
+            if (!gameplay || save == null || save.tutorialSeen || OldHudBarGate.ScreenOpen || Time.timeScale <= 0f || held)
             {
                 shownTimer = 0f;
                 return;
@@ -136,8 +136,8 @@ namespace IxriVia.UI
             // Only the gate for "Scene_1_1" arms the girl steps. The 1.5-second delay then counts
             // down in Update.
             if (unlock == null || unlock.storySceneId != "Scene_1_1") return;
-            var rec = GameSession.Instance != null ? GameSession.Instance.Current : null;
-            if (rec == null || rec.tutorialGirlSeen) return;
+            var save = GameSession.Instance != null ? GameSession.Instance.Current : null;
+            if (save == null || save.tutorialGirlSeen) return;
             girlTutTimer = 1.5f;
         }
 
@@ -159,12 +159,12 @@ namespace IxriVia.UI
             // speed (or 1 if none was seen) rather than leaving the game frozen at zero.
             if (Time.timeScale > 0f) cachedTimeScale = Time.timeScale;
             Time.timeScale = 0f;
-            var rec = GameSession.Instance != null ? GameSession.Instance.Current : null;
+            var save = GameSession.Instance != null ? GameSession.Instance.Current : null;
             // Only a range that starts at step 0 marks the main tutorial as seen. The girl range
             // 1..3 leaves that flag alone, so it does not stop the six-second auto-show.
-            if (rangeFirst == 0 && rec != null && !rec.tutorialSeen)
+            if (rangeFirst == 0 && save != null && !save.tutorialSeen)
             {
-                rec.tutorialSeen = true;
+                save.tutorialSeen = true;
                 GameSession.Instance.SaveToDisk();
             }
             overlayCanvas.SetActive(true);
@@ -606,21 +606,21 @@ namespace IxriVia.UI
             scaler.referenceResolution = new Vector2(1920f, 1080f);
             scaler.matchWidthOrHeight = 0.5f;
 
-            var goB = new GameObject("HelpButton", typeof(RectTransform), typeof(Image), typeof(Button));
-            goB.transform.SetParent(helpCanvas.transform, false);
-            var rt = (RectTransform)goB.transform;
+            var helpButtonGo = new GameObject("HelpButton", typeof(RectTransform), typeof(Image), typeof(Button));
+            helpButtonGo.transform.SetParent(helpCanvas.transform, false);
+            var rt = (RectTransform)helpButtonGo.transform;
             rt.anchorMin = rt.anchorMax = new Vector2(1f, 1f);
             rt.pivot = new Vector2(1f, 1f);
             rt.anchoredPosition = new Vector2(-24f, -84f);
             rt.sizeDelta = new Vector2(52f, 52f);
             helpButtonRt = rt;
-            goB.GetComponent<Image>().color = new Color(0.16f, 0.14f, 0.11f, 0.95f);
-            var ol = goB.AddComponent<Outline>();
+            helpButtonGo.GetComponent<Image>().color = new Color(0.16f, 0.14f, 0.11f, 0.95f);
+            var ol = helpButtonGo.AddComponent<Outline>();
             ol.effectColor = new Color(0f, 0f, 0f, 0.6f);
             ol.effectDistance = new Vector2(1f, -1f);
             // The help button always reopens the full tutorial starting from step 0.
-            goB.GetComponent<Button>().onClick.AddListener(Show);
-            TMP_Text label = NewText(goB.transform, 30f, Amber, FontStyles.Bold, TextAlignmentOptions.Center);
+            helpButtonGo.GetComponent<Button>().onClick.AddListener(Show);
+            TMP_Text label = NewText(helpButtonGo.transform, 30f, Amber, FontStyles.Bold, TextAlignmentOptions.Center);
             var lr = label.rectTransform;
             lr.anchorMin = Vector2.zero; lr.anchorMax = Vector2.one;
             lr.offsetMin = Vector2.zero; lr.offsetMax = Vector2.zero;

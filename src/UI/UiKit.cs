@@ -212,35 +212,35 @@ namespace IxriVia.UI
             // The 18 left margin leaves room for the 11-wide diamond anchored at x = 0.
             caption.margin = new Vector4(18f, 0f, 0f, 0f);
             var row = caption.transform;
-            var d = new GameObject("Diamond", typeof(RectTransform), typeof(Image));
-            d.transform.SetParent(row, false);
-            var rt = (RectTransform)d.transform;
+            var diamondGo = new GameObject("Diamond", typeof(RectTransform), typeof(Image));
+            diamondGo.transform.SetParent(row, false);
+            var rt = (RectTransform)diamondGo.transform;
             rt.anchorMin = new Vector2(0f, 0.5f); rt.anchorMax = new Vector2(0f, 0.5f);
             rt.pivot = new Vector2(0f, 0.5f); rt.anchoredPosition = new Vector2(0f, -1f);
             rt.sizeDelta = new Vector2(11f, 11f);
-            var img = d.GetComponent<Image>();
+            var img = diamondGo.GetComponent<Image>();
             img.raycastTarget = false;
             if (!Apply(img, "diamond")) img.color = Amber;
             // Apply set Sliced. Simple draws the diamond whole at 11x11.
             img.type = Image.Type.Simple;
-            var r = new GameObject("Rule", typeof(RectTransform), typeof(Image));
-            r.transform.SetParent(row, false);
-            var rt2 = (RectTransform)r.transform;
-            rt2.anchorMin = new Vector2(0f, 0.5f); rt2.anchorMax = new Vector2(1f, 0.5f);
-            rt2.pivot = new Vector2(0f, 0.5f);
-            var ruleImg = r.GetComponent<Image>();
+            var ruleGo = new GameObject("Rule", typeof(RectTransform), typeof(Image));
+            ruleGo.transform.SetParent(row, false);
+            var ruleRt = (RectTransform)ruleGo.transform;
+            ruleRt.anchorMin = new Vector2(0f, 0.5f); ruleRt.anchorMax = new Vector2(1f, 0.5f);
+            ruleRt.pivot = new Vector2(0f, 0.5f);
+            var ruleImg = ruleGo.GetComponent<Image>();
             ruleImg.color = onLight ? new Color(Umber.r, Umber.g, Umber.b, 0.55f) : new Color(Amber.r, Amber.g, Amber.b, 0.6f);
             ruleImg.raycastTarget = false;
             // 18 for the margin plus a 12 gap. A caption 120 wide starts the rule at 150.
             float LeftX() => caption.preferredWidth + 18f + 12f;
-            rt2.offsetMin = new Vector2(LeftX(), -0.5f);
-            rt2.offsetMax = new Vector2(0f, 0.5f);
+            ruleRt.offsetMin = new Vector2(LeftX(), -0.5f);
+            ruleRt.offsetMax = new Vector2(0f, 0.5f);
             // seal the rule to the growing caption
             caption.RegisterDirtyLayoutCallback(new UnityEngine.Events.UnityAction(() =>
             {
                 // 30 here must stay equal to 18 + 12 in LeftX, or the rule jumps when the caption
                 // changes.
-                if (rt2 != null) rt2.offsetMin = new Vector2(caption.preferredWidth + 30f, -0.5f);
+                if (ruleRt != null) ruleRt.offsetMin = new Vector2(caption.preferredWidth + 30f, -0.5f);
             }));
         }
 

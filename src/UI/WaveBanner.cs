@@ -302,21 +302,21 @@ namespace IxriVia.UI
             // Prefer the banner prefab when it's available. Reparent it
             // under our Banner RectTransform (so the CanvasGroup fade still
             // applies) and scale it to fit.
-            GameObject stripPrefab = Resources.Load<GameObject>("UI/HUD_WaveBanner");
-            if (stripPrefab != null)
+            GameObject bannerPrefab = Resources.Load<GameObject>("UI/HUD_WaveBanner");
+            if (bannerPrefab != null)
             {
                 // Parented under Banner so the CanvasGroup fade also drives the prefab.
-                GameObject sp = Object.Instantiate(stripPrefab, bannerGo.transform);
-                sp.name = "ApocalypseBanner";
-                var spRt = (RectTransform)sp.transform;
+                GameObject banner = Object.Instantiate(bannerPrefab, bannerGo.transform);
+                banner.name = "ApocalypseBanner";
+                var bannerRt = (RectTransform)banner.transform;
                 // Anchor center-middle.
-                spRt.anchorMin = spRt.anchorMax = new Vector2(0.5f, 0.5f);
-                spRt.anchoredPosition = Vector2.zero;
-                spRt.localScale = Vector3.one * 0.72f;
+                bannerRt.anchorMin = bannerRt.anchorMax = new Vector2(0.5f, 0.5f);
+                bannerRt.anchoredPosition = Vector2.zero;
+                bannerRt.localScale = Vector3.one * 0.72f;
                 // These paths must match the prefab hierarchy. A missing child leaves the field
                 // null rather than throwing.
-                label = sp.transform.Find("Content/Label_LevelUp")?.GetComponent<TMP_Text>();
-                Transform box = sp.transform.Find("LevelBox");
+                label = banner.transform.Find("Content/Label_LevelUp")?.GetComponent<TMP_Text>();
+                Transform box = banner.transform.Find("LevelBox");
                 boxRoot = box != null ? box.gameObject : null;
                 boxLabel = box != null
                     ? box.Find("Label_PlayerLevel")?.GetComponent<TMP_Text>()
@@ -341,16 +341,16 @@ namespace IxriVia.UI
                 panel.raycastTarget = false;
 
                 // Accent strip at the bottom.
-                var emblemGo = new GameObject("Strip",
+                var stripGo = new GameObject("Strip",
                     typeof(RectTransform), typeof(Image));
-                emblemGo.transform.SetParent(bannerGo.transform, false);
-                var ert = (RectTransform)emblemGo.transform;
-                ert.anchorMin = new Vector2(0f, 0f);
-                ert.anchorMax = new Vector2(1f, 0f);
-                ert.pivot = new Vector2(0.5f, 0f);
-                ert.anchoredPosition = Vector2.zero;
-                ert.sizeDelta = new Vector2(0f, 3f);
-                strip = emblemGo.GetComponent<Image>();
+                stripGo.transform.SetParent(bannerGo.transform, false);
+                var stripRt = (RectTransform)stripGo.transform;
+                stripRt.anchorMin = new Vector2(0f, 0f);
+                stripRt.anchorMax = new Vector2(1f, 0f);
+                stripRt.pivot = new Vector2(0.5f, 0f);
+                stripRt.anchoredPosition = Vector2.zero;
+                stripRt.sizeDelta = new Vector2(0f, 3f);
+                strip = stripGo.GetComponent<Image>();
                 strip.raycastTarget = false;
 
                 // Fallback label.

@@ -32,7 +32,7 @@ namespace IxriVia.UI.Apoc
 
         // Preview-mode state (mock-up scene).
         public static bool PreviewMode;
-        private bool prevAutoOn, prevSpeedOn, prevFireOn, prevEoc;
+        private bool previewAutoOn, previewSpeedOn, previewFireOn, previewEoc;
         private const float CogSpin = 55f; // degrees per second at timeScale 1
 
         // Last shown states, so texts are only refreshed on change.
@@ -331,7 +331,7 @@ namespace IxriVia.UI.Apoc
         {
             if (EditBlocked) return;
             // In preview this flips the forced end-of-content state instead of advancing.
-            if (PreviewMode) { prevEoc = !prevEoc; RefreshTexts(); return; }
+            if (PreviewMode) { previewEoc = !previewEoc; RefreshTexts(); return; }
             var eoc = Core.EndOfContentController.Instance;
             // At end of content the plate starts an endless run, but only if none is running;
             // further clicks while a run is live do nothing. Otherwise it fires the same advance
@@ -350,7 +350,7 @@ namespace IxriVia.UI.Apoc
         private void OnAutoWave()
         {
             if (EditBlocked) return;
-            if (PreviewMode) { prevAutoOn = !prevAutoOn; RefreshTexts(); return; }
+            if (PreviewMode) { previewAutoOn = !previewAutoOn; RefreshTexts(); return; }
             AutoAdvanceController.AutoEnabled = !AutoAdvanceController.AutoEnabled;
             RefreshTexts();
         }
@@ -358,7 +358,7 @@ namespace IxriVia.UI.Apoc
         private void OnSpeed()
         {
             if (EditBlocked) return;
-            if (PreviewMode) { prevSpeedOn = !prevSpeedOn; RefreshTexts(); return; }
+            if (PreviewMode) { previewSpeedOn = !previewSpeedOn; RefreshTexts(); return; }
             // A two-way toggle. Any scale above 1 (e.g. 3) drops to 1, and any scale of 1 or
             // below, including 0, jumps to 2.
             Time.timeScale = Time.timeScale > 1f ? 1f : 2f;
@@ -368,7 +368,7 @@ namespace IxriVia.UI.Apoc
         private void OnAutoFire()
         {
             if (EditBlocked) return;
-            if (PreviewMode) { prevFireOn = !prevFireOn; RefreshTexts(); return; }
+            if (PreviewMode) { previewFireOn = !previewFireOn; RefreshTexts(); return; }
             var tc = Towers.PlayerTurretController.Instance;
             if (tc != null)
             {
@@ -384,10 +384,10 @@ namespace IxriVia.UI.Apoc
             // An unknown key changes nothing but still refreshes.
             switch (which)
             {
-                case "auto": prevAutoOn = !prevAutoOn; break;
-                case "speed": prevSpeedOn = !prevSpeedOn; break;
-                case "fire": prevFireOn = !prevFireOn; break;
-                case "endless": prevEoc = !prevEoc; break;
+                case "auto": previewAutoOn = !previewAutoOn; break;
+                case "speed": previewSpeedOn = !previewSpeedOn; break;
+                case "fire": previewFireOn = !previewFireOn; break;
+                case "endless": previewEoc = !previewEoc; break;
             }
             RefreshTexts();
         }
@@ -401,7 +401,7 @@ namespace IxriVia.UI.Apoc
                 // mock-up: always visible; cog turns at the real in-game ratio for
                 // the forced speed state
                 if (cogRt != null)
-                    cogRt.Rotate(0f, 0f, -CogSpin * (prevSpeedOn ? 2f : 1f) * Time.unscaledDeltaTime);
+                    cogRt.Rotate(0f, 0f, -CogSpin * (previewSpeedOn ? 2f : 1f) * Time.unscaledDeltaTime);
                 return;
             }
 
@@ -493,13 +493,13 @@ namespace IxriVia.UI.Apoc
             settingsLbl.text = LocalizationTable.Get("hud.settings");
             helpLbl.text = "?";
 
-            bool eoc, runEndless, auto, fast, fire; float wave;
+            bool eoc, runEndless, auto, fast, fire; float countdown;
             if (PreviewMode)
             {
-                eoc = prevEoc; runEndless = false; auto = prevAutoOn;
-                fast = prevSpeedOn; fire = prevFireOn;
+                eoc = previewEoc; runEndless = false; auto = previewAutoOn;
+                fast = previewSpeedOn; fire = previewFireOn;
                 // -1 keeps the caption when auto is off; 17 shows "17" on the dial.
-                wave = auto ? 17f : -1f; // preview pretends auto has ticked for a bit
+                countdown = auto ? 17f : -1f; // preview pretends auto has ticked for a bit
             }
             else
             {
@@ -510,12 +510,12 @@ namespace IxriVia.UI.Apoc
                 fast = Time.timeScale > 1f;
                 var tc = Towers.PlayerTurretController.Instance;
                 fire = tc != null && tc.AutoFire;
-                wave = AutoAdvanceController.CountdownSeconds;
+                countdown = AutoAdvanceController.CountdownSeconds;
                 // These are recorded on every live refresh, including clicks and language changes,
                 // so RefreshDialStates only fires on a change since the last shown state. Preview
                 // refreshes leave them alone.
                 lastEoc = eoc; lastRunning = runEndless; lastAutoOn = auto;
-                lastSpeedOn = fast; lastFireOn = fire; lastCountdown = Mathf.CeilToInt(wave);
+                lastSpeedOn = fast; lastFireOn = fire; lastCountdown = Mathf.CeilToInt(countdown);
             }
 
             // Advance nameplate.
@@ -533,9 +533,9 @@ namespace IxriVia.UI.Apoc
 
             // Auto-wave dial: seconds counter while ticking, else the caption;
             // the side lights show the state (gold = on).
-            if (auto && wave > 0f)
+            if (auto && countdown > 0f)
             {
-                autoWaveDialLbl.text = Mathf.CeilToInt(wave).ToString();
+                autoWaveDialLbl.text = Mathf.CeilToInt(countdown).ToString();
                 autoWaveDialLbl.fontSize = 30f;
             }
             else

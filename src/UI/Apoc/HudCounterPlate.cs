@@ -77,13 +77,13 @@ namespace IxriVia.UI.Apoc
 
             if (!oldPanelHidden)
             {
-                var spB = ExistingHudElements.FindTarget("ActionBar/Box_SP");
-                var supB = ExistingHudElements.FindTarget("ActionBar/Box_Supplies");
-                if (spB != null) spB.gameObject.SetActive(false);
-                if (supB != null) supB.gameObject.SetActive(false);
+                var spBox = ExistingHudElements.FindTarget("ActionBar/Box_SP");
+                var supBox = ExistingHudElements.FindTarget("ActionBar/Box_Supplies");
+                if (spBox != null) spBox.gameObject.SetActive(false);
+                if (supBox != null) supBox.gameObject.SetActive(false);
                 // This stays false until at least one box is found, so the search repeats on every
                 // refresh until then.
-                oldPanelHidden = spB != null || supB != null;
+                oldPanelHidden = spBox != null || supBox != null;
             }
         }
     }

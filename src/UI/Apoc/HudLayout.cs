@@ -52,7 +52,7 @@ namespace IxriVia.UI.Apoc
         public static bool DraftMode;   // when set, DiskPath/SavePath use the draft folder
 
         [Serializable]
-        private class File { public List<Entry> entries = new List<Entry>(); }
+        private class LayoutFile { public List<Entry> entries = new List<Entry>(); }
 
         /// <summary>
         /// An empty dictionary is cached too, so a screen with no file is not looked up again until
@@ -71,7 +71,7 @@ namespace IxriVia.UI.Apoc
             var asset = Resources.Load<TextAsset>("UI/Layouts/" + screenId);
             if (asset != null && !string.IsNullOrEmpty(asset.text))
             {
-                var file = JsonUtility.FromJson<File>(asset.text);
+                var file = JsonUtility.FromJson<LayoutFile>(asset.text);
                 // When an id appears twice, the later entry in the file replaces the earlier one.
                 if (file?.entries != null)
                     foreach (var e in file.entries) dict[e.id] = e;
@@ -157,8 +157,8 @@ namespace IxriVia.UI.Apoc
             // Walks backwards because detaching a child shifts the indices of the ones after it.
             for (int i = root.childCount - 1; i >= 0; i--)
             {
-                var go = root.GetChild(i);
-                foreach (var tag in go.GetComponentsInChildren<LayoutTag>(true))
+                var child = root.GetChild(i);
+                foreach (var tag in child.GetComponentsInChildren<LayoutTag>(true))
                 {
                     tag.screenId = "__discarded";   // stop ApplyStructure tracking it
                     tag.elementId = "";
@@ -166,9 +166,9 @@ namespace IxriVia.UI.Apoc
                 // Destroy only takes effect at the end of the frame. Detaching now makes
                 // childCount and lookups under root skip the node at once, and deactivating stops
                 // it drawing this frame.
-                go.SetParent(null, false);
-                go.gameObject.SetActive(false);
-                UnityEngine.Object.Destroy(go.gameObject);
+                child.SetParent(null, false);
+                child.gameObject.SetActive(false);
+                UnityEngine.Object.Destroy(child.gameObject);
             }
         }
 

@@ -103,8 +103,8 @@ namespace IxriVia.UI.Apoc
             farmVal.text = farmEnabled ? tray.FarmCostText + " SP" : farmMaxed ? "MAX" : "-";
             farmVal.color = farmEnabled ? UiKit.Amber : UiKit.Greyed;
 
-            var t = PlayerTurretController.Instance;
-            bool on = t != null && t.AutoFire;
+            var turret = PlayerTurretController.Instance;
+            bool on = turret != null && turret.AutoFire;
             fireName.text = Loc("hud.auto_short", "AUTO") + "-FIRE";
             fireName.color = on ? UiKit.Green : UiKit.Parchment;
             var spriteName = on ? "lamp_on" : "lamp_off";

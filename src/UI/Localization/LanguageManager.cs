@@ -130,8 +130,8 @@ namespace IxriVia.UI.Localization
             PlayerPrefs.SetString(PrefsKey, code);
             // Mirror to the persistent save so the choice survives a wiped
             // PlayerPrefs and travels with the save file.
-            SaveData s = GameSession.Instance?.Current;
-            if (s != null) s.preferredLanguage = code;
+            SaveData save = GameSession.Instance?.Current;
+            if (save != null) save.preferredLanguage = code;
             // The Naninovel push is async void. Apply returns, and fires its event, before any
             // locale switch has finished.
             TDTKLocalizer.Apply(code);     // re-resolve TDTK pooled strings

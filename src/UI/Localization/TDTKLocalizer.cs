@@ -528,7 +528,7 @@ namespace IxriVia.UI.Localization
             // Null or empty descriptions are returned as they are, and any part no rule matches
             // stays English.
             if (string.IsNullOrEmpty(en)) return en;
-            string y = en;
+            string text = en;
             // Each rule runs on the output of the rules before it, not on the English, and Replace
             // rewrites every match anywhere in the text. That makes the order of Rules a rule of
             // its own. A long sentence must come before any short rule that matches a piece of it,
@@ -539,8 +539,8 @@ namespace IxriVia.UI.Localization
             // rule then turns "+5% damage" into "+5% dégâts", giving "Total de la colonne : +5%
             // dégâts". Translated output must never match a later English pattern.
             for (int i = 0; i < Rules.Length; ++i)
-                y = Rules[i].rx.Replace(y, Rules[i].repl[li]);
-            return y;
+                text = Rules[i].rx.Replace(text, Rules[i].repl[li]);
+            return text;
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace IxriVia.UI.Localization
         {
             public Regex rx;
             public string[] repl;
-            public Rule(string pattern, params string[] r) { rx = new Regex(pattern); repl = r; }
+            public Rule(string pattern, params string[] replacements) { rx = new Regex(pattern); repl = replacements; }
         }
     }
 }
