@@ -170,9 +170,9 @@ namespace IxriVia.VN
             AngleGates.TryGetValue(scene, out var angleGateTable);
 
             // Enumerate every declared variant of this CG family that exists as a Video asset.
-            var video = new List<Asset>();
-            Assets.CollectWithPrefix(VideoPathPrefix, video);
-            foreach (var asset in video)
+            var videoAssets = new List<Asset>();
+            Assets.CollectWithPrefix(VideoPathPrefix, videoAssets);
+            foreach (var asset in videoAssets)
             {
                 // LastIndexOf returning -1 gives index 0, so a path without a slash is used whole.
                 var name = asset.FullPath.Substring(asset.FullPath.LastIndexOf('/') + 1);
@@ -180,17 +180,17 @@ namespace IxriVia.VN
                 // The greedy prefix group takes everything before the final _pN_aN.
                 // "CG_Ember_1_p2_a3" gives prefix CG_Ember_1, pose 2 and angle 3.
                 if (!m.Success || m.Groups["prefix"].Value != prefix) continue;
-                var po = int.Parse(m.Groups["pose"].Value);
-                var an = int.Parse(m.Groups["angle"].Value);
+                var assetPose = int.Parse(m.Groups["pose"].Value);
+                var assetAngle = int.Parse(m.Groups["angle"].Value);
 
                 // Gated variants stay hidden while trust is below their gate.
-                if (angleGateTable != null && angleGateTable.TryGetValue((po, an), out var gate) && trust < gate)
+                if (angleGateTable != null && angleGateTable.TryGetValue((assetPose, assetAngle), out var gate) && trust < gate)
                     continue;
 
-                if (!anglesByPose.TryGetValue(po, out var angles))
-                    anglesByPose[po] = angles = new List<int>();
+                if (!anglesByPose.TryGetValue(assetPose, out var angles))
+                    anglesByPose[assetPose] = angles = new List<int>();
                 // The same file name under two folders would otherwise add the angle twice.
-                if (!angles.Contains(an)) angles.Add(an);
+                if (!angles.Contains(assetAngle)) angles.Add(assetAngle);
             }
             // The sort sets the cycle order to ascending and makes index 0 the lowest angle, which
             // first visits use.

@@ -59,8 +59,8 @@ namespace IxriVia.VN
             // does not warn.
             if (backgrounds == null || !backgrounds.ActorExists(VideoActorId))
                 return;
-            var main = backgrounds.GetActor(VideoActorId) as CGVideoBackground;
-            if (main == null)
+            var video = backgrounds.GetActor(VideoActorId) as CGVideoBackground;
+            if (video == null)
                 return;
 
             // The clip target is ALWAYS the CGVideo actor.
@@ -74,7 +74,7 @@ namespace IxriVia.VN
                 // While a Variant is set and the appearance does not match it, the player counts
                 // as absent, so polling continues until the right clip plays or StartTimeout runs
                 // out.
-                player = variant == null || main.Appearance == variant ? main.CurrentVideo : null;
+                player = variant == null || video.Appearance == variant ? video.CurrentVideo : null;
                 if (player && player.isPrepared && player.isPlaying)
                     break;
                 await Async.NextFrame();
@@ -83,7 +83,7 @@ namespace IxriVia.VN
             // only warned about.
             if (!player || !player.isPrepared || !player.isPlaying)
             {
-                Warn($"@cgWatch: '{(Assigned(Variant) ? Variant.Value : main.Appearance)}' is not playing, nothing to wait for.");
+                Warn($"@cgWatch: '{(Assigned(Variant) ? Variant.Value : video.Appearance)}' is not playing, nothing to wait for.");
                 return;
             }
             // Step is floored at 0.5 s, so Step 0.2 gives 0.5; without Step each press skips 5 s.

@@ -24,14 +24,14 @@ namespace IxriVia.VN
         private void Awake() { Instance = this; _seed = 17.31f; }
         private void OnDestroy() { if (Instance == this) Instance = null; }
 
-        public static void Play(string id, float p)
+        public static void Play(string id, float power)
         {
             // Without a controller in the scene, Play and Stop do nothing.
             if (Instance == null) return;
             // A flicker moving to another actor leaves the first one at full light.
             if (Instance._active && Instance._actorId != id) Instance.ResetTint();
             Instance._actorId = id;
-            Instance._power   = Mathf.Clamp(p, 0f, 0.5f);
+            Instance._power   = Mathf.Clamp(power, 0f, 0.5f);
             Instance._active  = true;
         }
 

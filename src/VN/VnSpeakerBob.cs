@@ -143,20 +143,20 @@ namespace IxriVia.VN
             cycleBase = null; cycleSeq = null; cycleIdx = 0;
             // Any name shorter than 4 characters, as in "a_01", is skipped.
             if (string.IsNullOrEmpty(appearance) || appearance.Length < 4) return;
-            int us = appearance.LastIndexOf('_');
+            int underscore = appearance.LastIndexOf('_');
             // The name needs a non-leading '_' followed by a number; otherwise no cycle is built.
-            if (us <= 0 || !int.TryParse(appearance.Substring(us + 1), out int frame)) return;
-            string baseName = appearance.Substring(0, us);
+            if (underscore <= 0 || !int.TryParse(appearance.Substring(underscore + 1), out int frame)) return;
+            string baseName = appearance.Substring(0, underscore);
             HashSet<string> avail = AppearancesOf(id);
-            var b = new List<int>();
+            var frames = new List<int>();
             for (int i = 1; i <= 9; i++)
-                if (avail.Contains(baseName + "_" + i.ToString("00"))) b.Add(i);
+                if (avail.Contains(baseName + "_" + i.ToString("00"))) frames.Add(i);
             // A pose with fewer than two numbered frames has nothing to step through.
-            if (b.Count < 2) return;
-            var seq = new List<int>(b);
+            if (frames.Count < 2) return;
+            var seq = new List<int>(frames);
             // Frames 1,2,3 give the sequence 1,2,3,2. Wrapping back to index 0 completes
             // 1>2>3>2>1. With only two frames the sequence is just 1,2.
-            for (int i = b.Count - 2; i >= 1; i--) seq.Add(b[i]); // up then back down
+            for (int i = frames.Count - 2; i >= 1; i--) seq.Add(frames[i]); // up then back down
             cycleBase = baseName;
             cycleSeq = seq.ToArray();
             int at = seq.IndexOf(frame); // start on the appearance the line was printed with
