@@ -44,7 +44,7 @@ namespace IxriVia.Tests
             return seen;
         }
 
-        static int Named(IEnumerable<UnitCreep> creeps, string prefab) => creeps.Count(c => c.name == prefab + "(Clone)");
+        static int CountNamed(IEnumerable<UnitCreep> creeps, string prefab) => creeps.Count(c => c.name == prefab + "(Clone)");
 
         static bool PanelShown(string path) => GameObject.Find(path) != null;
 
@@ -317,8 +317,8 @@ namespace IxriVia.Tests
             HashSet<UnitCreep> seen = CreepsSeenDuring(3f);
             Assert.Equal(0, SpawnManager.GetCurrentWaveIndex());
             // 41 walkers 0.15 s apart; the 2 bosses, scaled to 8, come after 1.5 s instead of 5 s.
-            Assert.True(Named(seen, "Creep_Walker") >= 15);
-            Assert.Equal(8, Named(seen, "Creep_Boss"));
+            Assert.True(CountNamed(seen, "Creep_Walker") >= 15);
+            Assert.Equal(8, CountNamed(seen, "Creep_Boss"));
         }
 
         [Fact]
@@ -328,7 +328,7 @@ namespace IxriVia.Tests
             Press("Horde x10");
             HashSet<UnitCreep> seen = CreepsSeenDuring(9.2f);
             Assert.Equal(0, SpawnManager.GetCurrentWaveIndex());
-            Assert.Equal(8, Named(seen, "Creep_Horde10"));
+            Assert.Equal(8, CountNamed(seen, "Creep_Horde10"));
         }
 
         [Fact]

@@ -138,14 +138,14 @@ namespace IxriVia.Tests
             Click("Row_Language/Lang_ru");
             Assert.Equal("НАСТРОЙКИ", TextOf("Canvas_Settings/PanelRoot/Box/Label"));
             Assert.Equal("ГЛАВНОЕ МЕНЮ", TextOf("Button_MAIN MENU/Label"));
-            Assert.Equal(UiKit.Green, TextOfLabel("Row_Language/Lang_ru").color);
-            Assert.Equal(UiKit.Greyed, TextOfLabel("Row_Language/Lang_en").color);
+            Assert.Equal(UiKit.Green, LabelOf("Row_Language/Lang_ru").color);
+            Assert.Equal(UiKit.Greyed, LabelOf("Row_Language/Lang_en").color);
             Click("Close_X");
             Assert.Equal("ru", SaveSystem.PeekSlot(1).preferredLanguage);
             Assert.Equal("ru", PlayerPrefs.GetString("LTS_Language"));
         }
 
-        static TMP_Text TextOfLabel(string path) => GameObject.Find(path).GetComponentInChildren<TMP_Text>();
+        static TMP_Text LabelOf(string path) => GameObject.Find(path).GetComponentInChildren<TMP_Text>();
 
         [Fact]
         public void DisplayButtonsSwitchTheScreenAndTheQualityButtonCyclesTheTiers()
