@@ -250,7 +250,7 @@ namespace IxriVia.UI
                     if (countdown <= 0f)
                     {
                         countdown = -1f;
-                        verifyTimer = 3f;  // if no new wave starts within 3 s, retry
+                        verifyTimer = VerifyWindow;  // if no new wave starts within 3 s, retry
                         // With no subscriber this does nothing. The verify stage then re-arms
                         // after 3 s plus RetryDelay, so a new attempt comes every 8 s while
                         // CanAdvance stays true.

@@ -209,7 +209,7 @@ namespace IxriVia.UI
 
         private bool RefreshWall()
         {
-            bool isWall = tower.prefabID == 11;   // wall prefab
+            bool isWall = tower.prefabID == WallCapacityController.WallPid;
             // The "Stats" child is looked up by name once and cached.
             if (statsRoot == null) statsRoot = panelRoot.transform.Find("Stats");
             if (statsRoot != null) statsRoot.gameObject.SetActive(!isWall);

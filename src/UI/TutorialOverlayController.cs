@@ -521,7 +521,7 @@ namespace IxriVia.UI
             progress = NewText(card, 17f, new Color(0.72f, 0.68f, 0.6f, 1f), FontStyles.Normal, TextAlignmentOptions.TopRight);
             SetTextRect(progress, Pad, -24f, -Pad, 26f);
             body = NewText(card, 19f, Parchment, FontStyles.Normal, TextAlignmentOptions.TopLeft);
-            SetTextRect(body, Pad, -66f, -Pad, 130f);
+            SetTextRect(body, Pad, -BodyTop, -Pad, 130f);
             body.textWrappingMode = TextWrappingModes.Normal;
 
             // Both buttons sit 22 units above the bottom edge, inside the 90-unit button band.

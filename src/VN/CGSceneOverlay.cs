@@ -21,7 +21,7 @@ namespace IxriVia.VN
     /// </summary>
     public class CGSceneOverlay : MonoBehaviour
     {
-        private const string VideoActorId = "CGVideo";
+        private const string VideoActorId = CGVideoBackground.ActorId;
         private const string VideoPathPrefix = "Backgrounds/CGVideo";
 
         // Highest landing pose seen in the current scene; poses up to it stay reachable.

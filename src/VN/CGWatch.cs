@@ -24,7 +24,7 @@ namespace IxriVia.VN
         /// The clip is always taken from this background actor; the Variant parameter only filters
         /// by its appearance.
         /// </summary>
-        private const string VideoActorId = "CGVideo";
+        private const string VideoActorId = CGVideoBackground.ActorId;
         // always leave this much visible clip behind after a click skip, so
         // the player sees the frame he actually reached
         private const double LandBeforeEnd = 0.5;

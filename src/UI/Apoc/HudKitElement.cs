@@ -179,7 +179,7 @@ namespace IxriVia.UI.Apoc
         {
             // A saved placement means the player positioned this element, so auto-alignment must
             // not move it.
-            if (HudLayout.TryGetPlacement("hud", "existing_" + Id, out _, out _, out _)) return;
+            if (HudLayout.TryGetPlacement("hud", ExistingHudElements.Prefix + Id, out _, out _, out _)) return;
             var target = ExistingHudElements.FindTarget(targetPath);
             if (target == null || root == null) return;
 

@@ -94,7 +94,7 @@ namespace IxriVia.UI.Apoc
             wallVal.color = wallEnabled ? UiKit.Parchment : UiKit.Greyed;
 
             // Farms are capped at 8. At the cap the readout shows MAX instead of a cost.
-            bool farmMaxed = FarmController.CountFarms() >= 8;
+            bool farmMaxed = FarmController.CountFarms() >= GirlPortraitTray.FarmCap;
             bool farmEnabled = tray != null && tray.FarmAvailable && !farmMaxed;
             farmBtn.interactable = farmEnabled;
             farmName.text = Loc("hud.farm", "FARM");

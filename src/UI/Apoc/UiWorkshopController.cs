@@ -119,7 +119,7 @@ namespace IxriVia.UI.Apoc
 
         void OpenElementView(string id)
         {
-            var designId = "design_" + id;
+            var designId = HudLayout.DesignPrefix + id;
             if (designCanvas == null) BuildDesignCanvas();
             designCanvas.SetActive(true);
             // The old children are cleared first, so reopening an element does not stack a second
@@ -227,7 +227,7 @@ namespace IxriVia.UI.Apoc
                 var r = ExistingHudElements.LoadRect(def.id);
                 var tex = LoadRef(def.id);
                 if (r == null || tex == null) continue;
-                string elementId = "existing_" + def.id;
+                string elementId = ExistingHudElements.Prefix + def.id;
                 LayoutTag group = null;
                 foreach (var tg in canvas.GetComponentsInChildren<LayoutTag>(true))
                     if (tg.screenId == "hud" && tg.elementId == elementId) group = tg;
@@ -310,7 +310,7 @@ namespace IxriVia.UI.Apoc
             foreach (var id in ElementIds())
             {
                 // ● marks elements that already have a saved design.
-                string mark = HudLayout.Exists("design_" + id) ? "● " : "";
+                string mark = HudLayout.Exists(HudLayout.DesignPrefix + id) ? "● " : "";
                 if (Toggle(mark + id, current == id, 0f)) Switch(id);
             }
             GUILayout.FlexibleSpace();
@@ -399,7 +399,7 @@ namespace IxriVia.UI.Apoc
             foreach (var d in ids)
             {
                 // Every saved id is expected to start with "design_". The label shows the rest.
-                if (GUILayout.Button("Place ▸ " + d.Substring("design_".Length)))
+                if (GUILayout.Button("Place ▸ " + d.Substring(HudLayout.DesignPrefix.Length)))
                     PlaceDesignOnHud(d);
             }
             GUILayout.EndScrollView();
