@@ -107,7 +107,7 @@ namespace IxriVia.UI
             scaler.referenceResolution = new Vector2(1920, 1080);
             scaler.matchWidthOrHeight = 0.5f;
 
-            bar = (GameObject)Instantiate(prefab, canvasRoot.transform);
+            bar = Instantiate(prefab, canvasRoot.transform);
             bar.name = "BossBar";
             var r = (RectTransform)bar.transform;
             // The bar is pinned to the bottom centre and drawn 26 reference units above the screen

@@ -513,20 +513,19 @@ namespace IxriVia.UI
             subRt.offsetMin = new Vector2(textX, 8); subRt.offsetMax = new Vector2(0, 0);
             sub.alignment = TextAlignmentOptions.TopLeft;
 
-            int s = slot;
             if (filled)
             {
                 // Trash icon (confirms first).
-                TrashButton(row.transform, () => OnDeleteSlot(s));
+                TrashButton(row.transform, () => OnDeleteSlot(slot));
                 RowButton(row.transform, LocalizationTable.Get("slots.continue"), Amber,
-                    () => OnContinueSlot(s), 0.52f, 0.75f);
+                    () => OnContinueSlot(slot), 0.52f, 0.75f);
                 RowButton(row.transform, LocalizationTable.Get("slots.new_game"), Muted,
-                    () => OnNewGameSlot(s), 0.77f, 0.975f);
+                    () => OnNewGameSlot(slot), 0.77f, 0.975f);
             }
             else
             {
                 RowButton(row.transform, LocalizationTable.Get("slots.new_game"), Parchment,
-                    () => OnNewGameSlot(s), 0.56f, 0.975f);
+                    () => OnNewGameSlot(slot), 0.56f, 0.975f);
             }
         }
 

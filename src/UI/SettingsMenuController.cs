@@ -713,8 +713,7 @@ namespace IxriVia.UI
             soundLangHeaderLabel.fontStyle = FontStyles.Bold;
             soundLangHeaderLabel.characterSpacing = 3f;
             soundLangHeaderLabel.alignment = TextAlignmentOptions.Left;
-            var titleLeRect = soundLangHeaderLabel.GetComponent<RectTransform>();
-            titleLeRect.gameObject.AddComponent<LayoutElement>().preferredHeight = 30f;
+            soundLangHeaderLabel.gameObject.AddComponent<LayoutElement>().preferredHeight = 30f;
             if (kit)
             {
                 soundLangHeaderLabel.fontSize = 16f;
@@ -744,15 +743,13 @@ namespace IxriVia.UI
 
             foreach (var (code, nativeName) in LocalizationTable.Languages)
             {
-                // The button lambda captures this per-button copy of the language code.
-                string lang = code;
-                GameObject langBtn = new GameObject("Lang_" + lang,
+                GameObject langBtn = new GameObject("Lang_" + code,
                     typeof(RectTransform), typeof(Image), typeof(Button));
                 langBtn.transform.SetParent(langBar.transform, false);
                 var langBg = langBtn.GetComponent<Image>();
                 langBg.color = TrackBg;
                 AddOutline(langBtn, Border);
-                langBtn.GetComponent<Button>().onClick.AddListener(() => OnLanguageClicked(lang));
+                langBtn.GetComponent<Button>().onClick.AddListener(() => OnLanguageClicked(code));
 
                 var lbl = Label(langBtn.transform, nativeName, 15f, Muted, true);
                 if (kit)
@@ -763,7 +760,7 @@ namespace IxriVia.UI
                 }
                 // Tuples are kept so RefreshLangHighlight can recolour the label and field for
                 // each code.
-                langButtons.Add((lang, lbl, langBg));
+                langButtons.Add((code, lbl, langBg));
             }
 
             // --- Visual column (right) ---
@@ -771,8 +768,7 @@ namespace IxriVia.UI
             visualHeaderLabel.fontStyle = FontStyles.Bold;
             visualHeaderLabel.characterSpacing = 3f;
             visualHeaderLabel.alignment = TextAlignmentOptions.Left;
-            var visRect = visualHeaderLabel.GetComponent<RectTransform>();
-            visRect.gameObject.AddComponent<LayoutElement>().preferredHeight = 30f;
+            visualHeaderLabel.gameObject.AddComponent<LayoutElement>().preferredHeight = 30f;
             if (kit)
             {
                 visualHeaderLabel.fontSize = 16f;

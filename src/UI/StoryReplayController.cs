@@ -270,7 +270,7 @@ namespace IxriVia.UI
             rowGo.GetComponent<Image>().color = RowBg;
             AddOutline(rowGo, Border);
             // Themed row plate with a dark inset window.
-            if (UiKit.Apply(rowGo.GetComponent<Image>(), "plate_row_steel", default(Color?)))
+            if (UiKit.Apply(rowGo.GetComponent<Image>(), "plate_row_steel"))
                 UiKit.AddBodyWindow(rowGo.transform, 6f, 6f, 8f, "dark");
 
             TMP_Text waveLabel = Label(rowGo.transform, "W" + u.wave, 14f,

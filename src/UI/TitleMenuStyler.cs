@@ -431,14 +431,13 @@ namespace IxriVia.UI
 
             foreach (var (code, text) in LocalizationTable.Languages)
             {
-                var cap = code;
                 var go = new GameObject("Lang_" + code, typeof(RectTransform), typeof(Image),
                     typeof(Button), typeof(LayoutElement));
                 go.transform.SetParent(row, false);
                 go.GetComponent<LayoutElement>().preferredWidth = 118f;
                 go.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.55f);
                 go.GetComponent<Button>().onClick.AddListener(() =>
-                    LanguageManager.Instance?.Apply(cap));
+                    LanguageManager.Instance?.Apply(code));
 
                 var label = NewText("Label", go.transform, text, 15f, Parchment,
                     TextAlignmentOptions.Center);

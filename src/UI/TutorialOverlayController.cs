@@ -240,8 +240,7 @@ namespace IxriVia.UI
                                              "wavetimer.label");
                     if (r == null)
                     {
-                        Rect? g = DesignGroupRect("advance_button");
-                        return g ?? AdvanceRect();
+                        return DesignGroupRect("advance_button") ?? AdvanceRect();
                     }
                     return r;
                 }

@@ -236,12 +236,12 @@ namespace IxriVia.UI
             ruleRt.offsetMin = new Vector2(LeftX(), -0.5f);
             ruleRt.offsetMax = new Vector2(0f, 0.5f);
             // seal the rule to the growing caption
-            caption.RegisterDirtyLayoutCallback(new UnityEngine.Events.UnityAction(() =>
+            caption.RegisterDirtyLayoutCallback(() =>
             {
                 // 30 here must stay equal to 18 + 12 in LeftX, or the rule jumps when the caption
                 // changes.
                 if (ruleRt != null) ruleRt.offsetMin = new Vector2(caption.preferredWidth + 30f, -0.5f);
-            }));
+            });
         }
 
         /// <summary>Edge stripes along the top, sliced so the middle stretches.</summary>

@@ -65,9 +65,8 @@ namespace IxriVia.UI
                 string cost = maxed ? LocalizationTable.Get("upg.max")
                     : BigNumberFormatter.Format(UpgradeSystem.GeneralCost(col, level)) + " "
                       + LocalizationTable.Get("upg.supplies_short");
-                UpgradeSystem.GeneralCol c = col;
                 Row(col.ToString(), LocalizationTable.Get("upg.col." + col), level, cost, !maxed,
-                    () => Buy(s => UpgradeSystem.TryBuyGeneral(s, c)));
+                    () => Buy(s => UpgradeSystem.TryBuyGeneral(s, col)));
             }
         }
 

@@ -87,7 +87,7 @@ namespace IxriVia.VN
                 return;
             }
             // Step is floored at 0.5 s, so Step 0.2 gives 0.5; without Step each press skips 5 s.
-            var skipStep = Assigned(Step) ? Mathf.Max(0.5f, (float)Step.Value) : 5f;
+            var skipStep = Assigned(Step) ? Mathf.Max(0.5f, Step.Value) : 5f;
 
             void OnClick() => clicks++;
             VideoPlayer.EventHandler onEnd = _ => ended = true;

@@ -34,7 +34,7 @@ namespace IxriVia.VN
                 // Chapter1 is the default actor and power 0.08 the default depth. The controller
                 // clamps the power to 0..0.5.
                 var id = Assigned(ActorId) ? ActorId.Value : "Chapter1";
-                var power = Assigned(Power) ? (float)Power.Value : 0.08f;
+                var power = Assigned(Power) ? Power.Value : 0.08f;
                 LightFlickerController.Play(id, power);
             }
             // The command finishes after one frame while the controller keeps flickering on its

@@ -25,8 +25,8 @@ namespace IxriVia.VN
             // When canceled, nothing starts, but the command still waits one frame.
             if (!ctx.Token.Canceled)
                 MoanPlayer.Start(Prefix,
-                    Assigned(Volume) ? (float)Volume.Value : 0.55f,
-                    Assigned(Fade) ? (float)Fade.Value : 0.75f);
+                    Assigned(Volume) ? Volume.Value : 0.55f,
+                    Assigned(Fade) ? Fade.Value : 0.75f);
             await Awaitable.NextFrameAsync();  // the command finishes; the stream keeps playing
         }
     }
@@ -43,7 +43,7 @@ namespace IxriVia.VN
         {
             // Stopping also clears the active prefix, so a later @moan with the same prefix starts
             // fresh.
-            MoanPlayer.Stop(Assigned(Fade) ? (float)Fade.Value : 0.75f);
+            MoanPlayer.Stop(Assigned(Fade) ? Fade.Value : 0.75f);
             await Awaitable.NextFrameAsync();
         }
     }

@@ -181,11 +181,9 @@ namespace IxriVia.VN
                     // spacing spreads across the whole clip.
                     {
                         float dur = (float)clip.length;
-                        float shown = 0f;
 
                         await Animate(dur, token, t =>
                         {
-                            shown = t;
                             // The caption is fully opaque after the clip's first second. Spacing
                             // instead follows t across the whole clip. For a 4 s clip at t = 0.25,
                             // alpha is 1 and spacing is 2 + 12 × 0.25 = 5.

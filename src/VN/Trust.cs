@@ -26,8 +26,7 @@ namespace IxriVia.VN
 
         public override async Awaitable Execute(ExecutionContext ctx)
         {
-            AsyncToken token = ctx.Token;
-            if (token.Canceled) return;
+            if (ctx.Token.Canceled) return;
 
             string girl = Assigned(Girl) ? Girl.Value : null;
             // When amount: is omitted, the delta defaults to +1, not 0.

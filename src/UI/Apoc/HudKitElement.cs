@@ -95,12 +95,9 @@ namespace IxriVia.UI.Apoc
             rootGo.transform.SetParent(canvasRoot.transform, false);
             root = (RectTransform)rootGo.transform;
 
-            {
-                var rectTransform = root;
-                var centre = new Vector2(0.5f, 0.5f);
-                root.pivot = centre;
-                rectTransform.anchorMax = rectTransform.anchorMin = centre;
-            }
+            var centre = new Vector2(0.5f, 0.5f);
+            root.pivot = centre;
+            root.anchorMax = root.anchorMin = centre;
             // Anchors and pivot are both centred, so DefaultCentre is an offset from the screen
             // centre in reference pixels.
             root.anchoredPosition = DefaultCentre;

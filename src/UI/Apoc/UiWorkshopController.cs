@@ -179,9 +179,8 @@ namespace IxriVia.UI.Apoc
         Texture2D LoadRef(string id)
         {
             if (refCache.TryGetValue(id, out var tex)) return tex;
-            tex = null;
-            refCache[id] = tex;
-            return tex;
+            refCache[id] = null;
+            return null;
         }
 
         // Places a designed element on the full HUD as a tagged group, unless it is already there.
@@ -190,18 +189,17 @@ namespace IxriVia.UI.Apoc
             var canvas = BarCanvas;
             if (canvas == null) return;
             // The group's element id is the design id itself.
-            string element = designId; // design_<id>
             // Already applied -> do nothing.
             foreach (var tag in canvas.GetComponentsInChildren<LayoutTag>(true))
-                if (tag.screenId == "hud" && tag.elementId == element)
+                if (tag.screenId == "hud" && tag.elementId == designId)
                 {
                     Debug.Log($"[Workshop] already placed: {designId}");
                     return;
                 }
-            var group = HudLayout.SpawnGroup(canvas, element, designId, Vector2.zero);
+            var group = HudLayout.SpawnGroup(canvas, designId, designId, Vector2.zero);
             var tg = group.AddComponent<LayoutTag>();
             tg.screenId = "hud";
-            tg.elementId = element;
+            tg.elementId = designId;
             tg.isGroup = true;
             tg.groupLayout = designId;
         }

@@ -1879,7 +1879,7 @@ namespace IxriVia.UI.Localization
         /// null or empty sceneId skips the tables and returns fallback, or an empty string when
         /// fallback is also null.
         /// </summary>
-        public static string GetStoryName(string sceneId, string? fallback)
+        public static string GetStoryName(string sceneId, string fallback)
         {
             // Returns before a key is built, so an empty id never reaches the tables.
             if (string.IsNullOrEmpty(sceneId)) return fallback ?? string.Empty;
