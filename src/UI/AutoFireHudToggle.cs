@@ -122,7 +122,7 @@ namespace IxriVia.UI
             return !Suppressed
                 && GameSession.Instance != null
                 && GameSession.Instance.Mode == AppMode.Gameplay
-                // Hidden while the legacy debug HUD bar is open.
+                // Hidden while a full-screen screen (upgrades, CG gallery, story archive) is open.
                 && !OldHudBarGate.ScreenOpen;
         }
 

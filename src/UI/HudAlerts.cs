@@ -55,10 +55,8 @@ namespace IxriVia.UI
             if (toastCanvas != null) toastCanvas.SetActive(false);
         }
 
-        // A scene reload (Retry / "return after defeat") leaves the cached
-        // SpawnManager referenced but destroyed — the null-conditional call then
-        // skips FindWave and ManageWavePreview returns early, so the HUD "wave
-        // terminal" disappears for the rest of the run. Re-resolve per scene.
+        // A scene reload (Retry / "return after defeat") destroys the cached SpawnManager; the
+        // cache is cleared so PreviewWanted finds the new scene's one.
         void OnSceneLoaded(Scene s, LoadSceneMode m) => spawnManager = null;
 
         void Update()

@@ -12,8 +12,6 @@ namespace IxriVia.UI
     /// which modes, e.g.:
     ///   MainMenu canvases       → visibleIn = [MainMenu]
     ///   Gameplay canvases       → visibleIn = [Gameplay]
-    ///   Vault / Forge / Company → visibleIn = [OpenWorld]
-    ///   Pause panel             → visibleIn = [Paused]
     ///
     /// Multi-scene HUD persistence: GameObjects parented to DontDestroyOnLoad
     /// persistent root survive scene transitions with their Inspector references intact, but

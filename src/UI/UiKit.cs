@@ -57,10 +57,10 @@ namespace IxriVia.UI
             return true;
         }
 
-        /// <summary>Stone plate (header bar, slot panel). Tones: taupe | brick.</summary>
+        /// <summary>Stone plate (header bar, slot panel). Tones: taupe | mauve | olive | steel.</summary>
         public static bool Plate(Image img, string tone = "taupe") => Apply(img, "plate_" + tone);
 
-        /// <summary>Panel window. Kinds: dark | taupe | burgundy.</summary>
+        /// <summary>Panel window. Kinds: dark | crt.</summary>
         public static bool Window(Image img, string kind = "dark") => Apply(img, "window_" + kind);
 
         /// <summary>

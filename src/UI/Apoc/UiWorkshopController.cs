@@ -57,7 +57,7 @@ namespace IxriVia.UI.Apoc
                     typeof(UnityEngine.EventSystems.EventSystem),
                     typeof(UnityEngine.EventSystems.StandaloneInputModule));
 
-            // Set before AddComponent, because the bar's Awake runs inside that call. OnDestroy
+            // Set before AddComponent so the bar sees preview mode when it starts. OnDestroy
             // clears it again so the static flag does not outlive the workshop.
             ApocalypseTopBar.PreviewMode = true;
             bar = gameObject.AddComponent<ApocalypseTopBar>();
